@@ -1,0 +1,73 @@
+using System.Net.Http.Json;
+using System.Web;
+
+namespace GARVIRIO.NET.Web.Services;
+
+public class AuditLogClientService : IAuditLogClientService
+{
+    private readonly HttpClient httpClient;
+
+    public AuditLogClientService(HttpClient httpClient)
+    {
+        this.httpClient = httpClient;
+    }
+
+    /// <summary>
+    /// Any failure returns null, whether it is a network error, a status or JSON. An empty list
+    /// means nothing matched.
+    /// </summary>
+    public async Task<List<object>?> GetAuditLogsAsync(
+        string? eventType = null,
+        int? userId = null,
+        string? entityType = null,
+        DateTime? startDate = null,
+        DateTime? endDate = null,
+        int limit = 100)
+    {
+        try
+        {
+            // An empty parse gives a writable collection whose ToString URL-encodes values, so the
+            // query below is well formed.
+            var queryParams = HttpUtility.ParseQueryString(string.Empty);
+
+            if (!string.IsNullOrEmpty(eventType))
+                queryParams["eventType"] = eventType;
+
+            if (userId.HasValue)
+                queryParams["userId"] = userId.Value.ToString();
+
+            if (!string.IsNullOrEmpty(entityType))
+                queryParams["entityType"] = entityType;
+
+            if (startDate.HasValue)
+                queryParams["startDate"] = startDate.Value.ToString("o");
+
+            if (endDate.HasValue)
+                queryParams["endDate"] = endDate.Value.ToString("o");
+
+            // limit is always sent, even at its default of 100.
+            queryParams["limit"] = limit.ToString();
+
+            // With object as the item type, each entry deserializes as a JsonElement.
+            var response = await httpClient.GetFromJsonAsync<List<object>>($"/api/auditlogs?{queryParams}");
+            return response;
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
+    public async Task<List<string>> GetEventTypesAsync()
+    {
+        try
+        {
+            var response = await httpClient.GetFromJsonAsync<List<string>>("/api/auditlogs/event-types");
+            return response ?? [];
+        }
+        catch
+        {
+            return [];
+        }
+    }
+}

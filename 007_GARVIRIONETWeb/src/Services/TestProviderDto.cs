@@ -1,0 +1,14 @@
+namespace GARVIRIO.NET.Web.Services
+{
+    public class TestProviderDto
+    {
+        /// <summary>
+        /// Starts empty rather than null for a freshly built request.
+        /// </summary>
+        public string ProviderType { get; set; } = string.Empty;
+        public string? ApiBaseUrl { get; set; }
+        public string? ApiKey { get; set; }
+        public bool UseStaging { get; set; }
+        public string? AcmeEmail { get; set; }
+    }
+}
