@@ -106,39 +106,3 @@ public class TorCircuit
     [JsonIgnore]
     public string? HashedControlPassword { get; set; }
 }
-
-/// <summary>
-/// Represents the running status of a Tor circuit
-/// </summary>
-public enum TorCircuitStatus
-{
-    /// <summary>
-    /// Circuit is stopped
-    /// </summary>
-    Stopped,
-
-    /// <summary>
-    /// Circuit is starting up
-    /// </summary>
-    Starting,
-
-    /// <summary>
-    /// Circuit is bootstrapping (connecting to Tor network)
-    /// </summary>
-    Bootstrapping,
-
-    /// <summary>
-    /// Circuit is running and healthy
-    /// </summary>
-    Running,
-
-    /// <summary>
-    /// Circuit encountered an error
-    /// </summary>
-    Error,
-
-    /// <summary>
-    /// Circuit is being shut down
-    /// </summary>
-    Stopping
-}

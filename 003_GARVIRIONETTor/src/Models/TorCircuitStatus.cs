@@ -15,5 +15,10 @@ public enum TorCircuitStatus
     Starting,
     Active,
     Degraded,
-    Failed
+    Failed,
+
+    /// <summary>
+    /// Circuit is carrying traffic (counted as busy by the gateway status).
+    /// </summary>
+    Busy
 }
