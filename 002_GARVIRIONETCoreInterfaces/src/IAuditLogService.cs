@@ -13,7 +13,12 @@ public interface IAuditLogService
     /// no user.
     /// </summary>
     Task<AuditLog> LogAuthenticationEventAsync(string eventType, int? userId, string userEmail, string ipAddress, bool success = true, string? errorMessage = null);
-    Task<AuditLog> LogEntityActionAsync(string eventType, string entityType, int entityId, string entityName, string action, int? userId, string? changeData = null, string? previousData = null, string? ipAddress = null, string? metadata = null);
+    /// <summary>
+    /// The later parameters are other names callers use for the same fields: changeType for
+    /// eventType, newValues for changeData, oldValues and previousState for previousData, details
+    /// for metadata, and userName, performedBy or source for the actor when no user id is given.
+    /// </summary>
+    Task<AuditLog> LogEntityActionAsync(string? eventType = null, string entityType = "", int entityId = 0, string? entityName = null, string action = "", int? userId = null, string? changeData = null, string? previousData = null, string? ipAddress = null, string? metadata = null, string? changeType = null, string? newValues = null, string? oldValues = null, string? previousState = null, string? userName = null, string? performedBy = null, string? source = null, string? details = null);
     Task<AuditLog> LogSyncEventAsync(string eventType, Guid syncOperationId, string? entityType = null, int? entityId = null, string action = "Synced", bool success = true, string? changeData = null, string? errorMessage = null);
     Task<AuditLog> LogConfigurationChangeAsync(string eventType, string configKey, int? userId, string? changeData = null, string? previousData = null, string? ipAddress = null);
     Task<AuditLog> LogEventAsync(string eventType, string action, int? userId = null, bool success = true, string? changeData = null, string? errorMessage = null, string? ipAddress = null, string? metadata = null);

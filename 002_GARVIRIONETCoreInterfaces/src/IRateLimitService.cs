@@ -9,7 +9,7 @@ public interface IRateLimitService
     /// <summary>
     /// domain may be null; the tuple holds the rate, burst and whitelist that apply to it.
     /// </summary>
-    Task<(int rate, int burst, string[] whitelist)> GetEffectiveRateLimitAsync(string? domain);
+    Task<(int RequestsPerMinute, int WindowSeconds, string[] WhitelistIps)> GetEffectiveRateLimitAsync(string? domain);
     Task<bool> IsRateLimitingEnabledAsync();
     Task<bool> IsIpWhitelistedAsync(string ipAddress, string? domain = null);
 }
