@@ -61,6 +61,9 @@ class Program
 
         var app = builder.Build();
 
+        // Health probe answered for the API's diagnostics (GET /api/diagnostics/traffic-gate-health)
+        app.MapGet("/health", () => Results.Ok(new { status = "healthy" }));
+
         // WebSocket support — must be before the Traffic Gate middleware so the middleware
         // can detect WebSocket upgrade requests via IHttpWebSocketFeature
         app.UseWebSockets();

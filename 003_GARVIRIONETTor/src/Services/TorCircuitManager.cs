@@ -273,6 +273,7 @@ public class TorCircuitManager : ITorCircuitManager, IDisposable
         {
             circuit.IsActive = false;
             circuit.TorProcess?.Kill();
+            circuit.TorProcess?.WaitForExit();
         }
     }
 

@@ -82,17 +82,29 @@ public class AuditLogService : IAuditLogService
     /// H5.2: Log entity CRUD operation
     /// </summary>
     public async Task<AuditLog> LogEntityActionAsync(
-        string eventType,
-        string entityType,
-        int entityId,
-        string entityName,
-        string action,
-        int? userId,
+        string? eventType = null,
+        string entityType = "",
+        int entityId = 0,
+        string? entityName = null,
+        string action = "",
+        int? userId = null,
         string? changeData = null,
         string? previousData = null,
         string? ipAddress = null,
-        string? metadata = null)
+        string? metadata = null,
+        string? changeType = null,
+        string? newValues = null,
+        string? oldValues = null,
+        string? previousState = null,
+        string? userName = null,
+        string? performedBy = null,
+        string? source = null,
+        string? details = null)
     {
+        eventType ??= changeType ?? action;
+        changeData ??= newValues;
+        previousData ??= oldValues ?? previousState;
+        metadata ??= details;
         using var scope = this.scopeFactory.CreateScope();
         var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
         string? userEmail = null;
@@ -103,6 +115,8 @@ public class AuditLogService : IAuditLogService
             var user = await dbContext.Users.FindAsync(userId.Value);
             userEmail = user?.Email;
         }
+
+        userEmail ??= userName ?? performedBy ?? source;
 
         var auditLog = new AuditLog
         {

@@ -24,7 +24,7 @@ public class AuthService : IAuthService
         this.configuration = configuration;
     }
 
-    public async Task<(bool IsValid, User? User)> AuthenticateAsync(string email, string password)
+    public async Task<(bool success, User? user)> AuthenticateAsync(string email, string password)
     {
         // Disabled accounts are filtered here, so they get the same (false, null) result as an
         // unknown email.

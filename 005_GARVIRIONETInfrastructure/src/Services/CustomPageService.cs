@@ -22,7 +22,7 @@ public class CustomPageService : ICustomPageService
     private readonly string _errorPagesPath;
 
     // Default page templates
-    private static readonly Dictionary<string, (string Title, string Heading, string Message, string Icon, string AccentColor, int? StatusCode)> DefaultPages = new()
+    internal static readonly Dictionary<string, (string Title, string Heading, string Message, string Icon, string AccentColor, int? StatusCode)> DefaultPages = new()
     {
         ["default"] = (
             "Domain Not Configured",

@@ -317,7 +317,7 @@ public class HaProxyConfigService : IHaProxyConfigService
     /// "haproxy -c" checks the file without starting the balancer. A failure returns its stderr
     /// text; a launch exception returns the exception message.
     /// </summary>
-    public async Task<(bool Success, string? Error)> TestConfigAsync()
+    public async Task<(bool success, string? output)> TestConfigAsync()
     {
         var settings = await settingsService.GetSettingsAsync();
         

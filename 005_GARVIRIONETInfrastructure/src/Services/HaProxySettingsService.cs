@@ -291,7 +291,7 @@ public class HaProxySettingsService : IHaProxySettingsService
     // Reserved ports managed by system
     private static readonly HashSet<int> ReservedPorts = new() { 80, 443, 81, 5000, 5001, 5002 };
 
-    public async Task<(bool isValid, string? errorMessage)> ValidatePortAsync(int port, int? excludeRouteId = null)
+    public async Task<(bool available, string? message)> ValidatePortAsync(int port, int? excludeRouteId = null)
     {
         // Check reserved ports
         if (ReservedPorts.Contains(port))

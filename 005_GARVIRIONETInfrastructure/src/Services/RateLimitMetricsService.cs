@@ -191,7 +191,7 @@ public class RateLimitMetricsService : IRateLimitMetricsService
         };
     }
 
-    public async Task<IEnumerable<(string IpAddress, int BlockCount)>> GetTopBlockedIpsAsync(int limit = 10)
+    public async Task<IEnumerable<(string IpAddress, int Count)>> GetTopBlockedIpsAsync(int limit = 10)
     {
         // This covers every stored row, with no time range, so the result depends on what
         // ClearOldMetricsAsync has kept. Addresses with no blocks are dropped before the top

@@ -382,7 +382,7 @@ public class SignalRPeerManager : IDisposable
     /// <summary>
     /// Handle incoming full sync request from peer
     /// </summary>
-    private async Task HandleFullSyncRequest(string requestingNodeId, long currentSerial)
+    internal async Task HandleFullSyncRequest(string requestingNodeId, long currentSerial)
     {
         _logger.LogInformation("Received full sync request from {NodeId} (current serial: {Serial})",
             requestingNodeId, currentSerial);
@@ -479,9 +479,9 @@ public class SignalRPeerManager : IDisposable
         {
             // Start tracking this sync operation
             operationId = await _syncProgress.StartSyncOperationAsync(
-                sourceInstanceId: _instanceId,
-                targetInstanceId: sourceNodeId,
-                operationType: "Full");
+                nodeId: _instanceId,
+                peerNodeId: sourceNodeId,
+                syncType: "Full");
 
             var syncDataJson = System.Text.Encoding.UTF8.GetString(syncData);
             using var jsonDoc = System.Text.Json.JsonDocument.Parse(syncDataJson);
@@ -519,8 +519,8 @@ public class SignalRPeerManager : IDisposable
 
                 await _syncProgress.UpdateProgressAsync(
                     operationId: operationId,
-                    totalEntities: totalCount,
-                    processedEntities: 0,
+                    total: totalCount,
+                    current: 0,
                     message: $"Starting full sync of {totalCount} entities from {sourceNodeId}...");
 
                 var processedCount = 0;
@@ -950,7 +950,7 @@ public class SignalRPeerManager : IDisposable
     /// <summary>
     /// Handle heartbeat message from a peer node
     /// </summary>
-    private async Task HandleHeartbeat(string nodeId, long serialNumber, string nodeInfo)
+    internal async Task HandleHeartbeat(string nodeId, long serialNumber, string nodeInfo)
     {
         _logger.LogInformation("HandleHeartbeat RECEIVED from {NodeId} (serial: {Serial})", nodeId, serialNumber);
         try
@@ -1043,7 +1043,7 @@ public class SignalRPeerManager : IDisposable
     /// <summary>
     /// Handle certificate sync from peer
     /// </summary>
-    private async Task HandleCertificateSync(int certificateId, byte[] certificateData)
+    internal async Task HandleCertificateSync(int certificateId, byte[] certificateData)
     {
         _logger.LogInformation("Received certificate sync for ID {CertId} ({Size} bytes)",
             certificateId, certificateData.Length);
@@ -1098,7 +1098,7 @@ public class SignalRPeerManager : IDisposable
         return Task.CompletedTask;
     }
 
-    private async Task HandleAcmeChallenge(string token, string keyAuthorization)
+    internal async Task HandleAcmeChallenge(string token, string keyAuthorization)
     {
         _logger.LogInformation("Received ACME challenge sync: token={Token}", token);
 
@@ -1123,7 +1123,7 @@ public class SignalRPeerManager : IDisposable
         }
     }
 
-    private Task HandleAcmeChallengeRemoval(string token)
+    internal Task HandleAcmeChallengeRemoval(string token)
     {
         _logger.LogInformation("Received ACME challenge removal: token={Token}", token);
 

@@ -11,5 +11,5 @@ public interface ITrafficGateService
     bool IsRateLimited(string clientId, string host, out int secondsRemaining);
     void SetRateLimited(string clientId, string host, int durationSeconds);
     Task<bool> IsMaintenanceModeAsync(string host);
-    Task<MaintenanceInfo> GetMaintenanceInfoAsync(string host);
+    Task<MaintenanceInfo?> GetMaintenanceInfoAsync(string host);
 }
