@@ -1,4 +1,3 @@
-using GARVIRIO.NET.Models;
 using GARVIRIO.NET.Shared.DTOs;
 using System.Net.Http.Json;
 

@@ -79,7 +79,7 @@ public partial class AccessListCreate
                 Name: model.Name,
                 SatisfyAny: model.SatisfyAny,
                 PassAuth: model.PassAuth,
-                Authorization: auths.Any() ? auths : null,
+                Authorizations: auths.Any() ? auths : null,
                 Clients: clientDtos.Any() ? clientDtos : null
             );
 

@@ -22,8 +22,6 @@ namespace GARVIRIO.NET.Web.Components.Pages
     using GARVIRIO.NET.Shared.DTOs;
     using GARVIRIO.NET.Shared.Models;
     using GARVIRIO.NET.Web.Services;
-    using GARVIRIO.NET.Web.ViewModels;
-    using GARVIRIO.NET.Web.Controllers;
 
     [Authorize]
     [Route("/dead-hosts/edit/{id:int}")]

@@ -87,8 +87,8 @@ public partial class Profile
             // as null.
             var updateUserDto = new UpdateUserDto(
                 Name: editModel.Name,
-                Email: null,
-                IsActive: null,
+                Password: null,
+                IsDisabled: null,
                 Roles: null
             );
 

@@ -205,8 +205,11 @@ public partial class ProxyHostCreate : ComponentBase
                     Name: certName,
                     Provider: "letsencrypt",
                     DomainNames: domainNames,
-                    NotificationEmail: newCertificateEmail,
-                    AutoRenew: newCertificateAutoRenew
+                    AcmeEmail: newCertificateEmail,
+                    IsAutoRenew: newCertificateAutoRenew,
+                    CertificatePem: null,
+                    CertificateKeyPem: null,
+                    IntermediatePem: null
                 );
 
                 var certResult = await CertificateService.CreateAsync(createCertDto);

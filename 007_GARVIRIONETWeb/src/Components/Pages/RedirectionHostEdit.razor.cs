@@ -17,7 +17,7 @@ namespace GARVIRIO.NET.Web.Components.Pages;
 /// </summary>
 [Authorize]
 [Route("/redirection-hosts/edit/{id:int}")]
-[RenderModeInteractiveServer]
+[RedirectionHostEdit.InteractiveServerRenderModeAttribute]
 public class RedirectionHostEdit : ComponentBase
 {
     [Parameter]
@@ -1007,5 +1007,13 @@ public class RedirectionHostEdit : ComponentBase
 
         public string Value { get; set; }
         public string Label { get; set; }
+    }
+
+    /// <summary>
+    /// Gives this class-based page interactive server rendering.
+    /// </summary>
+    private sealed class InteractiveServerRenderModeAttribute : RenderModeAttribute
+    {
+        public override IComponentRenderMode Mode => Microsoft.AspNetCore.Components.Web.RenderMode.InteractiveServer;
     }
 }

@@ -126,7 +126,15 @@ public class UserCreateDialog : ComponentBase
         __builder.AddMarkupContent(62, "\n        ");
         // The strings "Label" and "Value" name RoleOption properties. Renaming either property
         // means updating these strings too.
-        __Blazor.GARVIRIO.NET.Web.Components.Shared.UserCreateDialog.TypeInference.CreateRadzenDropDown_0<string>(__builder, 63, 64, roleOptions, 65, "Label", 66, "Value", 67, "width: 100%;", 68, selectedRole, 69, EventCallback.Factory.Create<string>(this, Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => selectedRole = __value, selectedRole)), 70, () => selectedRole);
+        __builder.OpenComponent<Radzen.Blazor.RadzenDropDown<string>>(63);
+        __builder.AddComponentParameter(64, "Data", roleOptions);
+        __builder.AddComponentParameter(65, "TextProperty", "Label");
+        __builder.AddComponentParameter(66, "ValueProperty", "Value");
+        __builder.AddComponentParameter(67, "Style", "width: 100%;");
+        __builder.AddComponentParameter(68, "Value", selectedRole);
+        __builder.AddComponentParameter(69, "ValueChanged", EventCallback.Factory.Create<string>(this, __value => selectedRole = __value));
+        __builder.AddComponentParameter(70, "ValueExpression", (System.Linq.Expressions.Expression<Func<string>>)(() => selectedRole));
+        __builder.CloseComponent();
         __builder.CloseElement();
         __builder.AddMarkupContent(71, "\n\n    ");
         __builder.OpenElement(72, "div");
