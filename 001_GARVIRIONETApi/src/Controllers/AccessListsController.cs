@@ -284,7 +284,7 @@ public class AccessListsController : ControllerBase
                 AuthorizationCount = accessList.Authorizations.Count,
                 ClientCount = accessList.Clients.Count
             }),
-            previousValues: previousState,
+            previousState: previousState,
             ipAddress: this.GetClientIpAddress());
 
         return NoContent();
@@ -333,7 +333,7 @@ public class AccessListsController : ControllerBase
             action: "Updated",
             userId: this.GetCurrentUserId(),
             newValues: JsonSerializer.Serialize(new { accessList.ExternalRef }),
-            previousValues: JsonSerializer.Serialize(new { ExternalRef = previousRef }),
+            previousState: JsonSerializer.Serialize(new { ExternalRef = previousRef }),
             ipAddress: this.GetClientIpAddress());
 
         return Ok(MapToDto(accessList));
@@ -407,7 +407,7 @@ public class AccessListsController : ControllerBase
             entityName: accessListName,
             action: "Deleted",
             userId: this.GetCurrentUserId(),
-            previousValues: JsonSerializer.Serialize(new { accessList.Name }),
+            previousState: JsonSerializer.Serialize(new { accessList.Name }),
             ipAddress: this.GetClientIpAddress());
 
         return NoContent();

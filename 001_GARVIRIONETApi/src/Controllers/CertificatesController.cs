@@ -535,7 +535,7 @@ public class CertificatesController : ControllerBase
                         await nginxConfig.TestNginxConfigAsync();
                         await nginxConfig.ReloadNginxAsync();
                     },
-                    rollbackAsync: async () =>
+                    undoDb: async () =>
                     {
                         foreach (var (host, originalValues) in originalHostValues)
                         {
@@ -623,6 +623,64 @@ public class CertificatesController : ControllerBase
             ipAddress: this.GetClientIpAddress());
 
         return Ok(MapToDto(certificate));
+    }
+
+    /// <summary>
+    /// Update a certificate's name, auto-renew flag, PEM material or external reference. Fields
+    /// left null keep their value; new PEM material is written to disk and nginx reloaded.
+    /// </summary>
+    [HttpPut("{id}")]
+    [Authorize(Roles = "admin,user")]
+    public async Task<IActionResult> UpdateCertificate(int id, [FromBody] UpdateCertificateDto dto)
+    {
+        var certificate = await context.Certificates.FindAsync(id);
+        if (certificate == null)
+        {
+            return NotFound();
+        }
+
+        if (!ExternalRefValidator.IsValidOrEmpty(dto.ExternalRef))
+        {
+            return BadRequest(new { error = "ExternalRef must start with 'sd:' and be at most 64 characters" });
+        }
+
+        var pemChanged = dto.CertificatePem != null || dto.CertificateKeyPem != null || dto.IntermediatePem != null;
+        if (dto.Name != null) certificate.Name = dto.Name;
+        if (dto.IsAutoRenew.HasValue) certificate.IsAutoRenew = dto.IsAutoRenew.Value;
+        if (dto.ExternalRef != null) certificate.ExternalRef = dto.ExternalRef == string.Empty ? null : dto.ExternalRef;
+        if (dto.CertificatePem != null) certificate.CertificatePem = dto.CertificatePem;
+        if (dto.CertificateKeyPem != null) certificate.CertificateKeyPem = dto.CertificateKeyPem;
+        if (dto.IntermediatePem != null) certificate.IntermediatePem = dto.IntermediatePem;
+        if (pemChanged)
+        {
+            // As in import: the blobs mirror the PEM text, and the expiry is read from the certificate.
+            certificate.CertificateBlob = Encoding.UTF8.GetBytes(certificate.CertificatePem ?? string.Empty);
+            certificate.PrivateKeyBlob = Encoding.UTF8.GetBytes(certificate.CertificateKeyPem ?? string.Empty);
+            certificate.IntermediateChainBlob = Encoding.UTF8.GetBytes(certificate.IntermediatePem ?? string.Empty);
+            try
+            {
+                using var parsedCert = X509Certificate2.CreateFromPem(certificate.CertificatePem.AsSpan());
+                certificate.ExpiresAt = parsedCert.NotAfter.ToUniversalTime();
+            }
+            catch
+            {
+            }
+        }
+
+        certificate.ModifiedAt = DateTime.UtcNow;
+        await context.SaveChangesAsync();
+
+        if (pemChanged)
+        {
+            await certificateService.SaveCertificateFilesAsync(certificate);
+            await nginxConfig.TestNginxConfigAsync();
+            await nginxConfig.ReloadNginxAsync();
+        }
+
+        await syncService.SendNotifyAsync("Certificate", id, GARVIRIO.NET.Core.Interfaces.ChangeOperation.Update);
+        await auditLog.LogEntityActionAsync("CertificateUpdated", "Certificate", id, certificate.Name, "Updated", this.GetCurrentUserId(), JsonSerializer.Serialize(new { certificate.Name, certificate.IsAutoRenew, certificate.ExternalRef, PemChanged = pemChanged }), null, this.GetClientIpAddress());
+
+        return NoContent();
     }
 
     /// <summary>

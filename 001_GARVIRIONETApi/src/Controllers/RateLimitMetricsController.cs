@@ -52,7 +52,7 @@ public class RateLimitMetricsController : ControllerBase
         try
         {
             var topIps = await metricsService.GetTopBlockedIpsAsync(limit);
-            return Ok(topIps.Select(x => new { ip = x.ip, count = x.count }));
+            return Ok(topIps.Select(x => new { ip = x.IpAddress, count = x.Count }));
         }
         catch (Exception ex)
         {
@@ -72,10 +72,10 @@ public class RateLimitMetricsController : ControllerBase
             var metrics = await metricsService.GetMetricsByDomainAsync();
             return Ok(metrics.Select(x => new
             {
-                domain = x.domain,
-                blocked = x.blocked,
-                passed = x.passed,
-                total = x.blocked + x.passed
+                domain = x.Domain,
+                blocked = x.Blocked,
+                passed = x.Allowed,
+                total = x.Blocked + x.Allowed
             }));
         }
         catch (Exception ex)

@@ -1,0 +1,33 @@
+#!/usr/bin/env bash
+# Prepares Debian's nginx for the configs the API writes: the folders and files those configs name
+# (self-signed catch-all certificate, block-exploits snippet, websocket map, proxy cache zone),
+# without Debian's own default site (the API writes its own default server), then starts nginx.
+set -euo pipefail
+
+rm -f /etc/nginx/sites-enabled/default
+mkdir -p /etc/nginx/conf.d /etc/nginx/ssl/default /etc/nginx/error-pages /etc/nginx/snippets /etc/nginx/access-lists \
+    /etc/letsencrypt/live /var/cache/nginx/garvirio /var/www/html/.well-known/acme-challenge /var/log/garvirio-net
+
+if [ ! -f /etc/nginx/ssl/default/default.crt ]; then
+    openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=localhost" \
+        -keyout /etc/nginx/ssl/default/default.key -out /etc/nginx/ssl/default/default.crt 2>/dev/null
+fi
+
+cat > /etc/nginx/snippets/block-exploits.conf <<'CONF'
+# Refuses requests whose query string carries common injection and traversal patterns.
+if ($query_string ~* "(<|%3C).*script.*(>|%3E)|\.\./|union.*select|concat.*\(|GLOBALS(=|\[|%[0-9A-Z]{0,2})|_REQUEST(=|\[|%[0-9A-Z]{0,2})|proc/self/environ|base64_(en|de)code\(") {
+    return 403;
+}
+CONF
+
+cat > /etc/nginx/conf.d/garvirio-http.conf <<'CONF'
+# http-level pieces the generated proxy hosts use: the websocket Connection header and the proxy cache zone.
+map $http_upgrade $connection_upgrade {
+    default upgrade;
+    ''      close;
+}
+proxy_cache_path /var/cache/nginx/garvirio levels=1:2 keys_zone=garvirio_cache:10m max_size=256m inactive=60m;
+CONF
+
+nginx -t
+if [ -s /run/nginx.pid ] && kill -0 "$(cat /run/nginx.pid)" 2>/dev/null; then nginx -s reload; else nginx; fi
