@@ -29,8 +29,9 @@ public class ProxyHostsController : ControllerBase
     private readonly IAuditLogService auditLog;
     private readonly ITorBondService torBond;
     private readonly IConfiguration configuration;
+    private readonly IDnsIntegrationService dnsIntegration;
 
-    public ProxyHostsController(ApplicationDbContext context, INginxConfigService nginxConfig, IConfigurationSyncService syncService, IAuditLogService auditLog, ITorBondService torBond, IConfiguration configuration)
+    public ProxyHostsController(ApplicationDbContext context, INginxConfigService nginxConfig, IConfigurationSyncService syncService, IAuditLogService auditLog, ITorBondService torBond, IConfiguration configuration, IDnsIntegrationService dnsIntegration)
     {
         this.context = context;
         this.nginxConfig = nginxConfig;
@@ -38,6 +39,7 @@ public class ProxyHostsController : ControllerBase
         this.auditLog = auditLog;
         this.torBond = torBond;
         this.configuration = configuration;
+        this.dnsIntegration = dnsIntegration;
     }
 
     [HttpGet]
@@ -155,6 +157,7 @@ public class ProxyHostsController : ControllerBase
         }
 
         await ApplyTorBondAsync(host);
+        await dnsIntegration.OnProxyHostCreatedAsync(host);
         await syncService.SendNotifyAsync("ProxyHost", host.Id, ChangeOperation.Create);
         await auditLog.LogEntityActionAsync(
             "ProxyHostAdded",
@@ -198,6 +201,7 @@ public class ProxyHostsController : ControllerBase
         var originalValues = context.Entry(host).CurrentValues.Clone();
         var previousState = JsonSerializer.Serialize(new { host.DomainNames, host.ForwardScheme, host.ForwardHost, host.ForwardPort, host.Enabled });
         var wasEnabled = host.Enabled;
+        var previousDomains = host.DomainNames;
 
         if (dto.DomainNames != null) host.DomainNames = dto.DomainNames;
         if (dto.ForwardScheme != null) host.ForwardScheme = dto.ForwardScheme;
@@ -279,6 +283,7 @@ public class ProxyHostsController : ControllerBase
         }
 
         await ApplyTorBondAsync(host);
+        await dnsIntegration.OnProxyHostUpdatedAsync(host, previousDomains);
         await syncService.SendNotifyAsync("ProxyHost", host.Id, ChangeOperation.Update);
         await auditLog.LogEntityActionAsync(
             "ProxyHostUpdated",
@@ -325,6 +330,8 @@ public class ProxyHostsController : ControllerBase
             await torBond.RemoveHiddenServiceAsync(host.TorServiceName);
         }
 
+        // The host's DNS records go first: removing the row cascades to their tracking rows.
+        await dnsIntegration.OnProxyHostDeletedAsync(id);
         context.ProxyHosts.Remove(host);
         await context.SaveChangesAsync();
 

@@ -1,4 +1,5 @@
 using System.Net.Http.Json;
+using System.Text.Json.Serialization;
 using GARVIRIO.NET.Shared.DTOs;
 
 namespace GARVIRIO.NET.Web.Services;
@@ -215,7 +216,7 @@ public class DnsClientService : IDnsClientService
     /// The private records only take in the server's JSON; the web serializer defaults match
     /// camelCase property names case-insensitively.
     /// </summary>
-    private sealed record DnsTestResultResponse(bool Success, string? ErrorMessage, string? ErrorCode);
+    private sealed record DnsTestResultResponse(bool Success, [property: JsonPropertyName("message")] string? ErrorMessage, string? ErrorCode);
     private sealed record DnsSyncResultResponse(
         bool Success, 
         string Message, 
