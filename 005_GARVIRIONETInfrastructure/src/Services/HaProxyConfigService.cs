@@ -472,7 +472,10 @@ public class HaProxyConfigService : IHaProxyConfigService
 
         if (mode == "docker")
         {
-            await RunCommandAsync("haproxy", "-f", settings.ConfigPath, "-D");
+            // The generated config's stats socket lives here; without systemd nothing else makes it.
+            Directory.CreateDirectory("/run/haproxy");
+            // -W (master-worker) makes the master reload on the USR2 that ReloadAsync sends.
+            await RunCommandAsync("haproxy", "-W", "-f", settings.ConfigPath, "-D");
         }
         else
         {
@@ -674,14 +677,14 @@ public class HaProxyConfigService : IHaProxyConfigService
     }
 
     /// <summary>
-    /// "-x" matches the exact process name. Several matching processes print several lines, which
-    /// do not parse, so null is returned.
+    /// "-x" matches the exact process name; "-o" picks the oldest match, the master of a
+    /// master-worker HAProxy.
     /// </summary>
     private static async Task<int?> GetHaProxyPidAsync()
     {
         try
         {
-            var (exitCode, output, _) = await RunCommandAsync("pgrep", "-x haproxy");
+            var (exitCode, output, _) = await RunCommandAsync("pgrep", "-o -x haproxy");
             if (exitCode == 0 && int.TryParse(output.Trim(), out var pid))
             {
                 return pid;
