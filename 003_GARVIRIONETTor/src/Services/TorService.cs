@@ -15,6 +15,7 @@ public class TorService : ITorService
     private readonly ITorLoadBalancer _loadBalancer;
     private readonly IOptionsMonitor<Models.TorSettings> _settingsMonitor;
     private readonly ITorStateRepository? _stateRepository;
+    private readonly ITorBondService? _torBond;
     
     /// <summary>
     /// Keyed by proxy host id. The value is that host's onion address.
@@ -34,13 +35,15 @@ public class TorService : ITorService
         ITorCircuitManager circuitManager,
         ITorLoadBalancer loadBalancer,
         IOptionsMonitor<Models.TorSettings> settingsMonitor,
-        ITorStateRepository? stateRepository = null)
+        ITorStateRepository? stateRepository = null,
+        ITorBondService? torBond = null)
     {
         _logger = logger;
         _circuitManager = circuitManager;
         _loadBalancer = loadBalancer;
         _settingsMonitor = settingsMonitor;
         _stateRepository = stateRepository;
+        _torBond = torBond;
     }
 
     public async Task<Models.TorStatus> GetStatusAsync()
@@ -596,8 +599,10 @@ public class TorService : ITorService
             return onionAddress.Trim();
         }
 
-        // Generate a placeholder onion address and save it
-        var placeholderOnion = GeneratePlaceholderOnionAddress();
+        // TorBond's tor makes the real address; without TorBond a placeholder is generated. Either is saved.
+        var placeholderOnion = _torBond != null
+            ? await SetTorBondHiddenServiceAsync(proxyHostId, enabled: true, settings.BootstrapTimeoutSeconds)
+            : GeneratePlaceholderOnionAddress();
         await File.WriteAllTextAsync(hostnameFile, placeholderOnion);
 
         _hiddenServices[proxyHostId] = placeholderOnion;
@@ -618,6 +623,11 @@ public class TorService : ITorService
             Directory.Delete(hiddenServicePath, recursive: true);
         }
 
+        if (_torBond != null)
+        {
+            await SetTorBondHiddenServiceAsync(proxyHostId, enabled: false, settings.BootstrapTimeoutSeconds);
+        }
+
         _hiddenServices.Remove(proxyHostId);
         _logger.LogInformation("Disabled hidden service for proxy host {ProxyHostId}", proxyHostId);
     }
@@ -629,6 +639,29 @@ public class TorService : ITorService
         await DisableHiddenServiceAsync(proxyHostId);
         await Task.Delay(500);
         return await EnableHiddenServiceAsync(proxyHostId);
+    }
+
+    /// <summary>
+    /// Adds (enabled) or removes the hidden service "host_{id}" (port 80 to nginx) in TorBond's config,
+    /// then waits until TorBond's tor has written its hostname file, or has removed it, so a regenerate
+    /// gets fresh keys. Returns the first address; throws when none appeared in time.
+    /// </summary>
+    private async Task<string> SetTorBondHiddenServiceAsync(int proxyHostId, bool enabled, int timeoutSeconds)
+    {
+        var serviceName = $"host_{proxyHostId}";
+        await (enabled ? _torBond!.AddHiddenServiceAsync(serviceName, 80, 80) : _torBond!.RemoveHiddenServiceAsync(serviceName));
+        for (var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds); DateTime.UtcNow < deadline; await Task.Delay(500))
+        {
+            var addresses = await _torBond.GetOnionAddressesAsync(serviceName);
+            if (addresses.Count > 0 == enabled)
+            {
+                return addresses.FirstOrDefault() ?? string.Empty;
+            }
+        }
+
+        return enabled
+            ? throw new InvalidOperationException($"TorBond wrote no onion address for {serviceName} within {timeoutSeconds}s; is TorBond running?")
+            : string.Empty;
     }
 
     /// <summary>
