@@ -13,6 +13,12 @@ if [ ! -f /etc/nginx/ssl/default/default.crt ]; then
         -keyout /etc/nginx/ssl/default/default.key -out /etc/nginx/ssl/default/default.crt 2>/dev/null
 fi
 
+# Streams: Debian ships the stream module apart; the API's stream-{id}.conf files sit in conf.d too, so the http
+# block includes the other files there ([!s]*.conf) and a top-level stream block includes the stream files.
+dpkg -s libnginx-mod-stream >/dev/null 2>&1 || apt-get install -y -qq libnginx-mod-stream >/dev/null
+sed -i 's#include /etc/nginx/conf.d/\*\.conf;#include /etc/nginx/conf.d/[!s]*.conf;#' /etc/nginx/nginx.conf
+grep -q '^stream {' /etc/nginx/nginx.conf || printf '\nstream {\n\tinclude /etc/nginx/conf.d/stream-*.conf;\n}\n' >> /etc/nginx/nginx.conf
+
 cat > /etc/nginx/snippets/block-exploits.conf <<'CONF'
 # Refuses requests whose query string carries common injection and traversal patterns.
 if ($query_string ~* "(<|%3C).*script.*(>|%3E)|\.\./|union.*select|concat.*\(|GLOBALS(=|\[|%[0-9A-Z]{0,2})|_REQUEST(=|\[|%[0-9A-Z]{0,2})|proc/self/environ|base64_(en|de)code\(") {

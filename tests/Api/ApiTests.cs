@@ -18,7 +18,7 @@ namespace GARVIRIO.NET.Tests.Api;
 /// The real API program on a temporary SQLite file and temporary nginx directories. The API still
 /// tests and reloads the machine's nginx, which is started here when it is not running.
 /// </summary>
-public sealed class ApiFixture : WebApplicationFactory<Api::Program>
+public class ApiFixture : WebApplicationFactory<Api::Program>
 {
     public string Dir { get; } = Directory.CreateTempSubdirectory("garvirio-api-").FullName;
 

@@ -547,7 +547,7 @@ public class ProxyHostsController : ControllerBase
 
     /// <summary>
     /// Returns why the host cannot be saved, or null: a domain another host already serves, an
-    /// unknown mTLS mode, or mTLS without a client CA and a certificate.
+    /// unknown mTLS mode, or mTLS without a client CA and a certificate or with an unknown client CA.
     /// </summary>
     private async Task<string?> ValidateAsync(string[] domainNames, string sslVerifyClient, int? clientCaCertificateId, int? certificateId)
     {
@@ -566,6 +566,11 @@ public class ProxyHostsController : ControllerBase
         if (sslVerifyClient != "off" && (!clientCaCertificateId.HasValue || !certificateId.HasValue))
         {
             return "clientCaCertificateId and certificateId are required when sslVerifyClient is not 'off'";
+        }
+
+        if (sslVerifyClient != "off" && !await context.ClientCaCertificates.AnyAsync(c => c.Id == clientCaCertificateId))
+        {
+            return $"Client CA certificate with ID {clientCaCertificateId} does not exist";
         }
 
         return null;

@@ -183,15 +183,17 @@ public class NginxConfigService : INginxConfigService
             
             if (whitelistIps.Distinct().Any())
             {
-                config.AppendLine();
-                config.AppendLine("    # IP whitelist (bypass rate limiting for these IPs)");
-                config.AppendLine($"    geo $ratelimit_bypass_{proxyHost.Id} {{");
-                config.AppendLine("        default 1;"); // Default: apply rate limit
+                // geo is allowed only at http level, where nginx includes this file: it goes once above the servers.
+                var geo = new StringBuilder();
+                geo.AppendLine("# IP whitelist (bypass rate limiting for these IPs)");
+                geo.AppendLine($"geo $ratelimit_bypass_{proxyHost.Id} {{");
+                geo.AppendLine("    default 1;"); // Default: apply rate limit
                 foreach (var ip in whitelistIps.Distinct())
                 {
-                    config.AppendLine($"        {ip.Trim()} 0;"); // Whitelisted: bypass
+                    geo.AppendLine($"    {ip.Trim()} 0;"); // Whitelisted: bypass
                 }
-                config.AppendLine("    }");
+                geo.AppendLine("}");
+                if (!config.ToString().Contains(geo.ToString())) config.Insert(0, geo.AppendLine().ToString());
                 config.AppendLine();
                 config.AppendLine("    # Only apply rate limit if not whitelisted");
                 config.AppendLine($"    if ($ratelimit_bypass_{proxyHost.Id}) {{");
@@ -282,7 +284,7 @@ public class NginxConfigService : INginxConfigService
         config.AppendLine();
         config.AppendLine("    location ^~ /error-pages/ {");
         config.AppendLine("        internal;");
-        config.AppendLine("        root /etc/nginx;");
+        config.AppendLine($"        alias {configuration["Nginx:ErrorPagesPath"] ?? "/etc/nginx/error-pages"}/;");
         config.AppendLine("    }");
         config.AppendLine();
 
@@ -709,13 +711,13 @@ public class NginxConfigService : INginxConfigService
         var configFile = Path.Combine(configPath, $"stream-{stream.Id}.conf");
 
         config.AppendLine($"# Stream {stream.Id}");
-        config.AppendLine($"upstream stream_backend {{");
+        config.AppendLine($"upstream stream_backend_{stream.Id} {{");
         config.AppendLine($"    server {stream.ForwardingHost}:{stream.ForwardingPort};");
         config.AppendLine($"}}");
         config.AppendLine();
         config.AppendLine("server {");
-        config.AppendLine($"    listen {stream.IncomingPort} {stream.Protocol};");
-        config.AppendLine($"    proxy_pass stream_backend;");
+        config.AppendLine($"    listen {stream.IncomingPort}{(stream.Protocol == "udp" ? " udp" : string.Empty)};");
+        config.AppendLine($"    proxy_pass stream_backend_{stream.Id};");
         config.AppendLine("}");
 
         await WriteConfigFileAsync(configFile, config.ToString());
