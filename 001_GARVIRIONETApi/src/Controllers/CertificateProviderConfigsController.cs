@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using GARVIRIO.NET.Core.Interfaces;
 using GARVIRIO.NET.Infrastructure.Data;
 using GARVIRIO.NET.Infrastructure.Services;
 
@@ -17,15 +18,18 @@ public class CertificateProviderConfigsController : ControllerBase
     private readonly ApplicationDbContext _context;
     private readonly CertificateProviderFactory _providerFactory;
     private readonly ILogger<CertificateProviderConfigsController> _logger;
+    private readonly IEncryptionService _encryptionService;
 
     public CertificateProviderConfigsController(
         ApplicationDbContext context,
         CertificateProviderFactory providerFactory,
-        ILogger<CertificateProviderConfigsController> logger)
+        ILogger<CertificateProviderConfigsController> logger,
+        IEncryptionService encryptionService)
     {
         _context = context;
         _providerFactory = providerFactory;
         _logger = logger;
+        _encryptionService = encryptionService;
     }
 
     /// <summary>
@@ -87,7 +91,7 @@ public class CertificateProviderConfigsController : ControllerBase
             IsActive = dto.IsActive,
             Priority = dto.Priority,
             ApiBaseUrl = dto.ApiBaseUrl,
-            ApiKey = dto.ApiKey,
+            ApiKey = await EncryptApiKeyAsync(dto.ApiKey),
             AutoInstallRootCa = dto.AutoInstallRootCa,
             UseStaging = dto.UseStaging,
             AcmeEmail = dto.AcmeEmail,
@@ -132,7 +136,7 @@ public class CertificateProviderConfigsController : ControllerBase
         config.ApiBaseUrl = dto.ApiBaseUrl;
         // The stored key is replaced by the request's value exactly as sent, so a PUT with no
         // ApiKey clears the key on record.
-        config.ApiKey = dto.ApiKey;
+        config.ApiKey = await EncryptApiKeyAsync(dto.ApiKey);
         config.AutoInstallRootCa = dto.AutoInstallRootCa;
         config.UseStaging = dto.UseStaging;
         config.AcmeEmail = dto.AcmeEmail;
@@ -199,7 +203,7 @@ public class CertificateProviderConfigsController : ControllerBase
                 Name = "Test Connection",
                 ProviderType = dto.ProviderType,
                 ApiBaseUrl = dto.ApiBaseUrl,
-                ApiKey = dto.ApiKey,
+                ApiKey = await EncryptApiKeyAsync(dto.ApiKey),
                 UseStaging = dto.UseStaging,
                 AcmeEmail = dto.AcmeEmail
             };
@@ -260,6 +264,13 @@ public class CertificateProviderConfigsController : ControllerBase
 
         return Ok(result);
     }
+
+    /// <summary>
+    /// The providers read ApiKey as IEncryptionService ciphertext, so a key arriving in plain text is
+    /// encrypted before it is stored or handed to a provider.
+    /// </summary>
+    private async Task<string?> EncryptApiKeyAsync(string? apiKey) =>
+        apiKey == null ? null : await _encryptionService.EncryptAsync(apiKey);
 
     /// <summary>
     /// Every reply that carries a stored configuration is built here, so masking the key in this

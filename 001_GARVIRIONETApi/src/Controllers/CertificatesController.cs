@@ -67,7 +67,7 @@ public class CertificatesController : ControllerBase
 
     /// <summary>
     /// Issues a Let's Encrypt certificate on the primary node, or forwards the request to the
-    /// primary. Failures never throw: they come back as (false, null, message), and any exception's
+    /// primary. Failures never throw: they come back as (false, null, message), and the innermost exception's
     /// message becomes the error text. With persist=false the certificate is neither added to the
     /// context nor written to disk on this node.
     /// </summary>
@@ -184,7 +184,7 @@ public class CertificatesController : ControllerBase
                 ex,
                 "Let's Encrypt certificate request failed for {Domains}",
                 string.Join(", ", domainNames));
-            return (false, null, ex.Message);
+            return (false, null, ex.GetBaseException().Message);
         }
     }
 
@@ -292,33 +292,11 @@ public class CertificatesController : ControllerBase
                     return BadRequest(new { error = "No active ValraVik certificate provider configured. Please configure one in Certificate Providers settings." });
                 }
 
-                var provider = providerFactory.GetProviderByType("valravik");
-                var requestData = new CertificateRequestData
-                {
-                    Domains = dto.DomainNames,
-                    Config = providerConfig,
-                    ApiBaseUrl = providerConfig.ApiBaseUrl,
-                    ApiKey = providerConfig.ApiKey
-                };
-
-                var result = await provider.RequestCertificateAsync(requestData);
-
-                if (!result.Success)
-                {
-                    logger.LogError(
-                        "Failed to request ValraVik certificate for {Domains}: {Error}",
-                        string.Join(", ", dto.DomainNames),
-                        result.ErrorMessage);
-                    return BadRequest(new { error = "Failed to request ValraVik certificate", details = result.ErrorMessage, domains = dto.DomainNames });
-                }
-
-                certificate.CertificatePem = result.CertificatePem;
-                certificate.CertificateKeyPem = result.PrivateKeyPem;
-                certificate.IntermediatePem = result.IntermediatePem;
-                certificate.ExpiresAt = result.ExpiresAt;
+                // The certificate service asks the provider, records the ValraVik order on the
+                // certificate and installs the CA's root (RootCertificateInstaller); it throws on failure.
+                certificate.CertificateProviderConfig = providerConfig;
                 certificate.CertificateProviderConfigId = providerConfig.Id;
-                // The provider's order id is kept in ProviderMetadata.
-                certificate.ProviderMetadata = result.ProviderOrderId;
+                certificate = await certificateService.RequestCertificateAsync(certificate, "valravik");
 
                 context.Certificates.Add(certificate);
                 await context.SaveChangesAsync();
@@ -335,7 +313,7 @@ public class CertificatesController : ControllerBase
                     ex,
                     "ValraVik certificate request failed for {Domains}",
                     string.Join(", ", dto.DomainNames));
-                return BadRequest(new { error = "Failed to request ValraVik certificate", details = ex.Message });
+                return BadRequest(new { error = "Failed to request ValraVik certificate", details = ex.GetBaseException().Message });
             }
         }
         else

@@ -101,8 +101,9 @@ public static class RootCertificateInstaller
     {
         try
         {
-            // Export certificate to DER format
-            var certBytes = certificate.Export(X509ContentType.Cert);
+            // Export certificate as PEM: update-ca-certificates takes only PEM .crt files and copies
+            // them verbatim into the system bundle
+            var certBytes = System.Text.Encoding.ASCII.GetBytes(certificate.ExportCertificatePem() + "\n");
             // A random name keeps concurrent installs from clashing. The finally block removes the
             // file whichever method wins or if all fail.
             var tempFile = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".crt");

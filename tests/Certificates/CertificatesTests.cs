@@ -1,0 +1,167 @@
+extern alias Api;
+
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using GARVIRIO.NET.Shared.DTOs;
+using GARVIRIO.NET.Tests.Api;
+using TestResult = Api::GARVIRIO.NET.Api.Controllers.TestConnectionResultDto;
+
+namespace GARVIRIO.NET.Tests.Certificates;
+
+/// <summary>
+/// Certificate jobs through the real API: Let's Encrypt against Debian's pebble (started by
+/// stubs/Certes/start-pebble.sh), the ValraVik CA stand-in on a free port, and imported PEMs.
+/// </summary>
+public sealed class CertificatesTests : IClassFixture<ApiFixture>
+{
+    private static readonly string Root = FindRoot();
+    private readonly ApiFixture api;
+
+    public CertificatesTests(ApiFixture api)
+    {
+        this.api = api;
+    }
+
+    [Fact]
+    public async Task Lets_encrypt_certificate_from_pebble_is_written_for_nginx_and_renewed_with_a_later_expiry()
+    {
+        foreach (var line in ApiFixture.Run("bash", $"{Root}/stubs/Certes/start-pebble.sh").Output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var pair = line.Replace("export ", "").Split('=', 2);
+            Environment.SetEnvironmentVariable(pair[0], pair[1]);
+        }
+
+        var client = await api.SignInAsync("le@example.test");
+        var response = await client.PostAsJsonAsync("/api/certificates", new CreateCertificateDto("le", "letsencrypt", ["le.certs.test"], "le@example.test", true, null, null, null));
+        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+        var issued = (await response.Content.ReadFromJsonAsync<CertificateDto>())!;
+
+        var dir = Path.Combine(api.Dir, "certs", $"garvirio-{issued.Id}");
+        var conf = Path.Combine(api.Dir, "le-nginx.conf");
+        File.WriteAllText(conf, $"pid {api.Dir}/nginx.pid;\nevents {{}}\nhttp {{ server {{ listen 127.0.0.1:8443 ssl; server_name le.certs.test; ssl_certificate {dir}/fullchain.pem; ssl_certificate_key {dir}/privkey.pem; }} }}\n");
+        var test = ApiFixture.Run("nginx", $"-t -c {conf}");
+        Assert.True(test.ExitCode == 0, test.Output);
+
+        var first = File.ReadAllText($"{dir}/cert.pem");
+        await Task.Delay(1000);
+        var renewed = await (await client.PostAsync($"/api/certificates/{issued.Id}/renew", null)).Content.ReadFromJsonAsync<CertificateDto>();
+        Assert.True(renewed!.ExpiresAt > issued.ExpiresAt);
+        Assert.NotEqual(first, File.ReadAllText($"{dir}/cert.pem"));
+    }
+
+    [Fact]
+    public async Task Lets_encrypt_order_without_domains_or_acme_email_fails_with_the_providers_message()
+    {
+        var client = await api.SignInAsync("le-fail@example.test");
+
+        var noDomains = await client.PostAsJsonAsync("/api/certificates", new CreateCertificateDto("x", "letsencrypt", [], "a@example.test", true, null, null, null));
+        Assert.Equal(HttpStatusCode.BadRequest, noDomains.StatusCode);
+        Assert.Contains("No domains specified", await noDomains.Content.ReadAsStringAsync());
+
+        var noEmail = await client.PostAsJsonAsync("/api/certificates", new CreateCertificateDto("x", "letsencrypt", ["x.certs.test"], "", true, null, null, null));
+        Assert.Contains("ACME email is required for Let's Encrypt certificates", await noEmail.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task ValraVik_provider_test_passes_with_its_key_and_fails_with_the_cas_message_on_a_wrong_one()
+    {
+        using var ca = StartValraVikCa(out var url);
+        var client = await api.SignInAsync("vv-test@example.test");
+
+        var good = await client.PostAsJsonAsync("/api/certificateproviderconfigs/test", new { providerType = "valravik", apiBaseUrl = url, apiKey = "vv-key" });
+        var goodResult = (await good.Content.ReadFromJsonAsync<TestResult>())!;
+        Assert.True(goodResult.Success, goodResult.ErrorMessage);
+
+        var wrong = await client.PostAsJsonAsync("/api/certificateproviderconfigs/test", new { providerType = "valravik", apiBaseUrl = url, apiKey = "other" });
+        Assert.Contains("Invalid or missing API key", (await wrong.Content.ReadFromJsonAsync<TestResult>())!.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task ValraVik_certificate_is_issued_stored_and_its_root_installed_in_the_system_trust_store()
+    {
+        using var ca = StartValraVikCa(out var url);
+        var client = await api.SignInAsync("vv@example.test");
+        await client.PostAsJsonAsync("/api/certificateproviderconfigs", new { name = "VV", providerType = "valravik", apiBaseUrl = url, apiKey = "vv-key" });
+
+        try
+        {
+            var response = await client.PostAsJsonAsync("/api/certificates", new CreateCertificateDto("vv", "valravik", ["app.quatadex.local"], "", true, null, null, null));
+            Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+            var issued = (await response.Content.ReadFromJsonAsync<CertificateDto>())!;
+            Assert.Equal("valravik", (await client.GetFromJsonAsync<CertificateDto>($"/api/certificates/{issued.Id}"))!.Provider);
+
+            var verify = ApiFixture.Run("openssl", $"verify {api.Dir}/certs/garvirio-{issued.Id}/cert.pem");
+            Assert.True(verify.ExitCode == 0, verify.Output);
+        }
+        finally
+        {
+            File.Delete("/usr/local/share/ca-certificates/quatadex-root-ca.crt");
+            ApiFixture.Run("update-ca-certificates", "--fresh");
+        }
+    }
+
+    [Fact]
+    public async Task Imported_pems_are_exported_unchanged_and_deleted_with_their_files()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var cert = new CertificateRequest("CN=imp.certs.test", key, HashAlgorithmName.SHA256).CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(30));
+        var client = await api.SignInAsync("imp@example.test");
+
+        var response = await client.PostAsJsonAsync("/api/certificates/import",
+            new ImportCertificateDto("sd:cert:imp", "imp", ["imp.certs.test"], cert.ExportCertificatePem(), null, key.ExportPkcs8PrivateKeyPem()));
+        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+        var id = (await response.Content.ReadFromJsonAsync<CertificateDto>())!.Id;
+
+        var export = await client.GetFromJsonAsync<CertificateExportDto>($"/api/certificates/{id}/export");
+        Assert.Equal((cert.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem()), (export!.CertificatePem, export.PrivateKeyPem));
+
+        Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/certificates/{id}")).StatusCode);
+        Assert.False(Directory.Exists(Path.Combine(api.Dir, "certs", $"garvirio-{id}")));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/certificates/{id}")).StatusCode);
+    }
+
+    /// <summary>
+    /// Starts the built ValraVik CA stand-in with key "vv-key" on a free 127.0.0.1 port and waits until it answers.
+    /// </summary>
+    private static IDisposable StartValraVikCa(out string url)
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+
+        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
+        var process = Process.Start(new ProcessStartInfo("dotnet", $"{Root}/stubs/ValraVikCa/bin/{configuration}/net10.0/ValraVikCa.dll --urls {url} --ApiKey vv-key") { RedirectStandardOutput = true })!;
+        using var http = new HttpClient();
+        for (var i = 0; i < 100 && !http.GetAsync(url).ContinueWith(t => t.IsCompletedSuccessfully).Result; i++)
+        {
+            Thread.Sleep(100);
+        }
+
+        return new Stopper(process);
+    }
+
+    private static string FindRoot()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "GARVIRIO.NET.sln")))
+        {
+            dir = Path.GetDirectoryName(dir)!;
+        }
+
+        return dir;
+    }
+
+    private sealed class Stopper(Process process) : IDisposable
+    {
+        public void Dispose()
+        {
+            process.Kill();
+            process.Dispose();
+        }
+    }
+}
