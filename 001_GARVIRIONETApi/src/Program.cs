@@ -82,6 +82,7 @@ services.AddHostedService<TorAutoStartService>();
 
 services.AddHostedService<AuditLogCleanupService>();
 services.AddHostedService<ConfigSyncBackgroundService>();
+services.AddHostedService<ClusterHeartbeatService>();
 services.AddHostedService<CertificateRenewalBackgroundService>();
 services.AddHostedService<MetricsAggregationBackgroundService>();
 

@@ -20,19 +20,20 @@ public class ConfigurationChangeEvent
 }
 
 /// <summary>
-/// Kind of configuration change. Created, Updated and Deleted are aliases of Create, Update and Delete.
+/// Kind of configuration change. Created, Updated and Deleted are aliases of Create, Update and Delete;
+/// Insert, which peers apply, is the Create the controllers send.
 /// </summary>
 public enum ChangeOperation
 {
     Create,
     Update,
     Delete,
-    Insert,
     FullSync,
     ConfigRegenerated,
     Created = Create,
     Updated = Update,
-    Deleted = Delete
+    Deleted = Delete,
+    Insert = Create
 }
 
 /// <summary>

@@ -73,8 +73,7 @@ public class ClusterClientService : IClusterClientService
     {
         try
         {
-            // Items deserialize as JsonElement, since object gives no item type.
-            return await httpClient.GetFromJsonAsync<List<object>>($"/api/cluster/sync/history?limit={limit}");
+            return await GetSyncOperationsAsync($"/api/cluster/sync/history?limit={limit}");
         }
         catch
         {
@@ -86,12 +85,21 @@ public class ClusterClientService : IClusterClientService
     {
         try
         {
-            return await httpClient.GetFromJsonAsync<List<object>>("/api/cluster/sync/current");
+            return await GetSyncOperationsAsync("/api/cluster/sync/current");
         }
         catch
         {
             return null;
         }
+    }
+
+    /// <summary>
+    /// The API answers {instance, operationCount, operations}; the operations are the list.
+    /// </summary>
+    private async Task<List<object>?> GetSyncOperationsAsync(string url)
+    {
+        var response = await httpClient.GetFromJsonAsync<JsonElement>(url);
+        return response.GetProperty("operations").Deserialize<List<SyncOperationDto>>(JsonSerializerOptions.Web)?.Cast<object>().ToList();
     }
 
     /// <summary>

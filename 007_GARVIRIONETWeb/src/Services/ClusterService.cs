@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace GARVIRIO.NET.Web.Services
 {
@@ -8,18 +9,22 @@ namespace GARVIRIO.NET.Web.Services
     /// </summary>
     public class ClusterStatusResponse
     {
+        [JsonPropertyName("currentInstanceId")]
         public string CurrentInstance { get; set; } = string.Empty;
         /// <summary>
         /// Starts empty and stays empty when the response omits the list, so enumeration needs no
         /// null check.
         /// </summary>
         public List<ClusterInstanceStatusDto> Instances { get; set; } = new();
+        [JsonPropertyName("currentSerialNumber")]
         public long GlobalSerial { get; set; }
         /// <summary>
         /// This and ClusterHealth are nullable and may be absent; check both before reading their
         /// fields.
         /// </summary>
+        [JsonPropertyName("latestConfigVersion")]
         public ConfigVersionDto? ConfigVersion { get; set; }
+        [JsonPropertyName("summary")]
         public ClusterHealthDto? ClusterHealth { get; set; }
     }
 
@@ -37,9 +42,12 @@ namespace GARVIRIO.NET.Web.Services
         /// System.Text.Json reads a TimeSpan in constant format, so 90 seconds arrives as
         /// "00:01:30".
         /// </summary>
+        [JsonPropertyName("timeSinceHeartbeat")]
         public TimeSpan HeartbeatAge { get; set; }
         public long ConfigSerial { get; set; }
+        [JsonPropertyName("isSynchronized")]
         public bool IsUpToDate { get; set; }
+        [JsonPropertyName("configLag")]
         public long SerialLag { get; set; }
         public bool IsHealthy { get; set; }
         public string? Version { get; set; }
@@ -71,7 +79,9 @@ namespace GARVIRIO.NET.Web.Services
         public int TotalInstances { get; set; }
         public int HealthyInstances { get; set; }
         public int UnhealthyInstances { get; set; }
+        [JsonPropertyName("synchronizedInstances")]
         public int UpToDateInstances { get; set; }
+        [JsonPropertyName("outOfSyncInstances")]
         public int OutdatedInstances { get; set; }
     }
 
@@ -115,12 +125,15 @@ namespace GARVIRIO.NET.Web.Services
     /// </summary>
     public class PrimaryNodeResponse
     {
+        [JsonPropertyName("hasPrimary")]
         public bool HasPrimaryNode { get; set; }
+        [JsonPropertyName("nodeId")]
         public string? PrimaryNodeId { get; set; }
         /// <summary>
         /// This type does not tie the nullable members to HasPrimaryNode; null-check them even when
         /// it is true.
         /// </summary>
+        [JsonPropertyName("nodeInfo")]
         public PrimaryNodeInstanceInfo? PrimaryInstance { get; set; }
         public string? Message { get; set; }
     }
@@ -156,5 +169,27 @@ namespace GARVIRIO.NET.Web.Services
         /// </summary>
         public string ConflictStrategy { get; set; } = "primary_then_timestamp";
         public int MaxSyncRetries { get; set; } = 3;
+    }
+
+    /// <summary>
+    /// One sync operation of /api/cluster/sync/history or /sync/current. The sync history page reads
+    /// its items through dynamic, which needs real properties (a JsonElement has none).
+    /// </summary>
+    public class SyncOperationDto
+    {
+        public string SyncType { get; set; } = string.Empty;
+        public string? PeerNodeId { get; set; }
+        public DateTime StartedAt { get; set; }
+        public double? DurationSeconds { get; set; }
+        public string? Status { get; set; }
+        public int TotalEntities { get; set; }
+        public int ProcessedEntities { get; set; }
+        public int SyncedEntities { get; set; }
+        public int SkippedEntities { get; set; }
+        public int ConflictedEntities { get; set; }
+        public int FailedEntities { get; set; }
+        [JsonPropertyName("progressPercentage")]
+        public double ProgressPercent { get; set; }
+        public string? UserEmail { get; set; }
     }
 }

@@ -1,0 +1,209 @@
+extern alias Api;
+
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Text.Json;
+using GARVIRIO.NET.Shared.DTOs;
+using GARVIRIO.NET.Tests.Api;
+using GARVIRIO.NET.Web.Services;
+
+namespace GARVIRIO.NET.Tests.Cluster;
+
+/// <summary>
+/// One API node: the built API program as a child process on its own port, SQLite file and nginx
+/// folder, with the other node as its peer (INSTANCE_ID is read per process, so two nodes need two).
+/// </summary>
+public sealed class ClusterNode : IDisposable
+{
+    private Process? process;
+
+    public ClusterNode(string id)
+    {
+        Id = id;
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        Directory.CreateDirectory(Path.Combine(Dir, "conf.d"));
+    }
+
+    public string Id { get; }
+
+    public string Url { get; }
+
+    public string Dir { get; } = Directory.CreateTempSubdirectory("garvirio-cluster-").FullName;
+
+    public async Task StartAsync(string peerUrl)
+    {
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        start.Environment["INSTANCE_ID"] = Id;
+        foreach (var arg in new[]
+        {
+            typeof(Api::Program).Assembly.Location, "--urls", Url, $"--ConnectionStrings:DefaultConnection=Data Source={Dir}/api.db",
+            $"--Nginx:ConfigPath={Dir}/conf.d", $"--Nginx:SelfSignedCertPath={Dir}/ssl", $"--Nginx:ErrorPagesPath={Dir}/error-pages",
+            $"--Nginx:AccessListsPath={Dir}/access-lists", $"--Nginx:CertPath={Dir}/certs", $"--TorBond:ConfigDirectory={Dir}/torbond",
+            "--Clustering:Enabled=true", $"--Clustering:NodeId={Id}", $"--Clustering:PeerNodes:0={peerUrl}", "--Logging:LogLevel:Default=Warning"
+        })
+        {
+            start.ArgumentList.Add(arg);
+        }
+
+        process = Process.Start(start)!;
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var http = new HttpClient();
+        Assert.True(await ClusterTests.Until(async () => (await http.GetAsync($"{Url}/api/cluster/health")).IsSuccessStatusCode));
+    }
+
+    /// <summary>
+    /// Registers an admin on this node and returns a client carrying the JWT its login answered with.
+    /// </summary>
+    public async Task<HttpClient> SignInAsync()
+    {
+        var client = new HttpClient { BaseAddress = new Uri(Url) };
+        await client.PostAsJsonAsync("/api/auth/register", new CreateUserDto($"admin@{Id}.test", "Admin", "s3cret-pass", ["admin"]));
+        var login = await client.PostAsJsonAsync("/api/auth/login", new LoginDto($"admin@{Id}.test", "s3cret-pass"));
+        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await login.Content.ReadFromJsonAsync<LoginResponseDto>())!.Token);
+        return client;
+    }
+
+    public void Dispose()
+    {
+        process?.Kill(true);
+        process?.WaitForExit();
+        Directory.Delete(Dir, true);
+    }
+}
+
+/// <summary>
+/// Node A starts first, so B's connection to A's hub is up when B starts (and B's first heartbeat
+/// reaches A); A's connection to B comes up on one of its retries, which is awaited here.
+/// </summary>
+public sealed class ClusterFixture : IAsyncLifetime
+{
+    private bool startedNginx;
+
+    public ClusterNode A { get; } = new("node-a");
+
+    public ClusterNode B { get; } = new("node-b");
+
+    public async Task InitializeAsync()
+    {
+        if (!File.Exists("/run/nginx.pid"))
+        {
+            startedNginx = ApiFixture.Run("nginx", "").ExitCode == 0;
+        }
+
+        await A.StartAsync(B.Url);
+        await B.StartAsync(A.Url);
+        var a = await A.SignInAsync();
+        Assert.True(await ClusterTests.Until(
+            async () => (await a.GetFromJsonAsync<JsonElement>("/api/cluster/diagnostic")).GetProperty("thisInstance").GetProperty("signalR").GetProperty("peerConnections").GetInt32() == 1,
+            60));
+    }
+
+    public Task DisposeAsync()
+    {
+        A.Dispose();
+        B.Dispose();
+        if (startedNginx)
+        {
+            ApiFixture.Run("nginx", "-s quit");
+        }
+
+        return Task.CompletedTask;
+    }
+}
+
+public sealed class ClusterTests : IClassFixture<ClusterFixture>
+{
+    private readonly ClusterFixture cluster;
+
+    public ClusterTests(ClusterFixture cluster)
+    {
+        this.cluster = cluster;
+    }
+
+    /// <summary>
+    /// Polls until the check holds, for at most the given seconds.
+    /// </summary>
+    public static async Task<bool> Until(Func<Task<bool>> check, int seconds = 30)
+    {
+        for (var stop = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < stop; await Task.Delay(250))
+        {
+            try
+            {
+                if (await check())
+                {
+                    return true;
+                }
+            }
+            catch (HttpRequestException)
+            {
+            }
+        }
+
+        return false;
+    }
+
+    private static async Task<int> CreateProxyHostAsync(HttpClient client, string domain)
+    {
+        var dto = new CreateProxyHostDto([domain], "http", "127.0.0.1", 8080, false, false, false, false, false, false,
+            null, null, false, null, null, null, false, false, null, null, null, false, 0);
+        var response = await client.PostAsJsonAsync("/api/proxyhosts", dto);
+        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
+        return (await response.Content.ReadFromJsonAsync<ProxyHostDto>())!.Id;
+    }
+
+    [Fact]
+    public async Task A_proxy_host_created_on_one_node_appears_on_the_other_with_its_nginx_config()
+    {
+        var id = await CreateProxyHostAsync(await cluster.A.SignInAsync(), "synced.example.test");
+
+        var config = Path.Combine(cluster.B.Dir, "conf.d", $"proxy-host-{id}.conf");
+        Assert.True(await Until(() => Task.FromResult(File.Exists(config))));
+        Assert.Contains("server_name synced.example.test;", File.ReadAllText(config));
+        var onB = await (await cluster.B.SignInAsync()).GetFromJsonAsync<ProxyHostDto>($"/api/proxyhosts/{id}");
+        Assert.Equal("synced.example.test", onB!.DomainNames.Single());
+    }
+
+    [Fact]
+    public async Task The_cluster_status_page_data_shows_both_nodes_healthy_after_their_heartbeats()
+    {
+        var web = new ClusterClientService(await cluster.A.SignInAsync());
+
+        Assert.True(await Until(async () => (await web.GetClusterStatusAsync())!.Instances.Count(i => i.IsHealthy) == 2));
+        var status = await web.GetClusterStatusAsync();
+        Assert.Equal("node-a", status!.CurrentInstance);
+        Assert.Equal(["node-a", "node-b"], status.Instances.Select(i => i.InstanceId).Order());
+        Assert.Equal(2, status.ClusterHealth!.HealthyInstances);
+    }
+
+    [Fact]
+    public async Task A_full_sync_requested_by_the_node_behind_imports_the_peers_data_into_its_sync_history()
+    {
+        await CreateProxyHostAsync(await cluster.A.SignInAsync(), "full.example.test");
+        var web = new ClusterClientService(await cluster.B.SignInAsync());
+
+        Assert.True(await web.RequestFullSyncAsync());
+
+        Assert.True(await Until(async () => (await web.GetSyncHistoryAsync())!.Cast<SyncOperationDto>()
+            .Any(op => op.SyncType == "Full" && op.PeerNodeId == "node-a" && op.Status == "Completed")));
+    }
+
+    [Fact]
+    public async Task The_primary_node_is_set_to_a_peer_read_back_and_cleared()
+    {
+        var web = new ClusterClientService(await cluster.A.SignInAsync());
+
+        Assert.True(await Until(() => web.SetPrimaryNodeAsync("node-b")));
+        Assert.Equal("node-b", (await web.GetPrimaryNodeAsync())!.PrimaryNodeId);
+
+        // GET /primary goes through ConflictResolutionService's 60 s cache; the leader view reads the row.
+        Assert.True(await web.ClearPrimaryNodeAsync());
+        Assert.False((await web.GetLeaderInfoAsync())!.HasLeader);
+    }
+}
