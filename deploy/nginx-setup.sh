@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
 # Prepares Debian's nginx for the configs the API writes: the folders and files those configs name
-# (self-signed catch-all certificate, block-exploits snippet, websocket map, proxy cache zone),
+# (self-signed catch-all certificate, block-exploits snippet, websocket map, proxy cache zone, ACME webroot),
 # without Debian's own default site (the API writes its own default server), then starts nginx.
 set -euo pipefail
 
@@ -18,6 +18,19 @@ fi
 dpkg -s libnginx-mod-stream >/dev/null 2>&1 || apt-get install -y -qq libnginx-mod-stream >/dev/null
 sed -i 's#include /etc/nginx/conf.d/\*\.conf;#include /etc/nginx/conf.d/[!s]*.conf;#' /etc/nginx/nginx.conf
 grep -q '^stream {' /etc/nginx/nginx.conf || printf '\nstream {\n\tinclude /etc/nginx/conf.d/stream-*.conf;\n}\n' >> /etc/nginx/nginx.conf
+
+# ACME HTTP-01: the challenge files under /var/www/html answer on port 80 even before the API has written its own
+# default server (which serves them too and then takes the unknown names).
+cat > /etc/nginx/conf.d/acme-webroot.conf <<'CONF'
+server {
+    listen 80;
+    server_name acme-webroot.invalid;
+    location /.well-known/acme-challenge/ {
+        root /var/www/html;
+        try_files $uri =404;
+    }
+}
+CONF
 
 cat > /etc/nginx/snippets/block-exploits.conf <<'CONF'
 # Refuses requests whose query string carries common injection and traversal patterns.
