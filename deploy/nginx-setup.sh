@@ -21,12 +21,15 @@ if ($query_string ~* "(<|%3C).*script.*(>|%3E)|\.\./|union.*select|concat.*\(|GL
 CONF
 
 cat > /etc/nginx/conf.d/garvirio-http.conf <<'CONF'
-# http-level pieces the generated proxy hosts use: the websocket Connection header and the proxy cache zone.
+# http-level pieces the generated proxy hosts use: the websocket Connection header, the proxy cache zone and the access log.
 map $http_upgrade $connection_upgrade {
     default upgrade;
     ''      close;
 }
 proxy_cache_path /var/cache/nginx/garvirio levels=1:2 keys_zone=garvirio_cache:10m max_size=256m inactive=60m;
+# The access log in the format MetricsAggregationBackgroundService parses into per-host metrics.
+log_format garvirio '$remote_addr - - [$time_local] "$request" $status $body_bytes_sent "$http_referer" "$http_user_agent" "$http_host"';
+access_log /var/log/garvirio-net/nginx-access.log garvirio;
 CONF
 
 nginx -t

@@ -19,6 +19,9 @@ var builder = WebApplication.CreateBuilder(args);
 var configuration = builder.Configuration;
 var services = builder.Services;
 
+// The API's own log, one file a day, which GET /api/cluster/logs (the web UI's logs page) reads.
+builder.Logging.AddFile("/var/log/garvirio-net/api-{Date}.log");
+
 services.AddControllers(options => options.Filters.Add<NginxConfigValidationExceptionFilter>());
 services.AddSignalR();
 services.AddHttpClient();

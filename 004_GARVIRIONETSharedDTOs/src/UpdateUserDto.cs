@@ -1,10 +1,10 @@
 namespace GARVIRIO.NET.Shared.DTOs;
 
 /// <summary>
-/// IsDisabled alone is nullable, so it can be left unset.
+/// A null field is left unchanged.
 /// </summary>
 public record UpdateUserDto(
-    string Name,
-    string Password,
+    string? Name,
+    string? Password,
     bool? IsDisabled,
-    string[] Roles);
+    string[]? Roles);

@@ -448,7 +448,7 @@ public class ClusterController : ControllerBase
                     op.StartedAt,
                     op.CompletedAt,
                     op.DurationSeconds,
-                    op.Status,
+                    Status = op.Status.ToString(),
                     op.TotalEntities,
                     op.SyncedEntities,
                     op.SkippedEntities,

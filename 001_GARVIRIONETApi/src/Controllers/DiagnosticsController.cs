@@ -65,9 +65,9 @@ public class DiagnosticsController : ControllerBase
     return this.Ok(new
     {
       isDegraded = this.healthState.IsDegraded || !redisConnected,
-      message = this.healthState.GetStatusMessage(),
+      status = this.healthState.GetStatusMessage(),
       databaseConnected = this.healthState.DatabaseConnected,
-      dbProvider,
+      databaseProvider = dbProvider,
       migrationsApplied = this.healthState.MigrationsApplied,
       canManageNginx = this.healthState.CanManageNginx,
       rateLimitingAvailable = this.healthState.RateLimitingAvailable,

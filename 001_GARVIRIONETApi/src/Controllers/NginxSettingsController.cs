@@ -420,8 +420,8 @@ public partial class NginxSettingsController : ControllerBase
             // The file is read through the service by name. fullPath is only reported back and is
             // never opened here.
             var content = await nginxConfigService.ReadConfigFileAsync(fileName);
-            // A missing file still returns 200, with success false and empty content.
-            return Ok(new { success = content != null, content = content ?? string.Empty, path = fullPath, message = content != null ? "Configuration file loaded successfully" : "Configuration file does not exist on disk" });
+            // A missing file still returns 200, with exists false and empty content.
+            return Ok(new { exists = content != null, content = content ?? string.Empty, configPath = fullPath, message = content != null ? "Configuration file loaded successfully" : "Configuration file does not exist on disk" });
         }
         catch (Exception ex)
         {

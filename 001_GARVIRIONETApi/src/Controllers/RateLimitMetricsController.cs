@@ -52,7 +52,7 @@ public class RateLimitMetricsController : ControllerBase
         try
         {
             var topIps = await metricsService.GetTopBlockedIpsAsync(limit);
-            return Ok(topIps.Select(x => new { ip = x.IpAddress, count = x.Count }));
+            return Ok(topIps.Select(x => new { ipAddress = x.IpAddress, blockCount = x.Count }));
         }
         catch (Exception ex)
         {
@@ -74,7 +74,7 @@ public class RateLimitMetricsController : ControllerBase
             {
                 domain = x.Domain,
                 blocked = x.Blocked,
-                passed = x.Allowed,
+                allowed = x.Allowed,
                 total = x.Blocked + x.Allowed
             }));
         }

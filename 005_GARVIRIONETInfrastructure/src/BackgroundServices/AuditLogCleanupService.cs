@@ -77,9 +77,9 @@ public class AuditLogCleanupService : BackgroundService
             using var scope = scopeFactory.CreateScope();
             var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
 
-            // Get retention setting (default: 90 days)
-            var retentionSetting = await dbContext.ClusterConfigurations
-                .FirstOrDefaultAsync(c => c.Key == "AuditLogRetentionDays");
+            // Get retention setting (default: 90 days), as the cluster configuration page saves it
+            var retentionSetting = await dbContext.Settings
+                .FirstOrDefaultAsync(c => c.Key == "Cluster.AuditLogRetentionDays");
 
             // If the key is missing or its value is not an integer, 90 days is used. Any parsed
             // integer, including zero or negative, is passed on unchanged.

@@ -48,9 +48,9 @@ public class AuditLogClientService : IAuditLogClientService
             // limit is always sent, even at its default of 100.
             queryParams["limit"] = limit.ToString();
 
-            // With object as the item type, each entry deserializes as a JsonElement.
-            var response = await httpClient.GetFromJsonAsync<List<object>>($"/api/auditlogs?{queryParams}");
-            return response;
+            // The API wraps the rows in "logs"; typed rows let the page bind their members dynamically.
+            var response = await httpClient.GetFromJsonAsync<AuditLogPage>($"/api/auditlogs?{queryParams}");
+            return response?.Logs.Cast<object>().ToList();
         }
         catch
         {
@@ -62,12 +62,31 @@ public class AuditLogClientService : IAuditLogClientService
     {
         try
         {
-            var response = await httpClient.GetFromJsonAsync<List<string>>("/api/auditlogs/event-types");
-            return response ?? [];
+            var response = await httpClient.GetFromJsonAsync<EventTypeList>("/api/auditlogs/event-types");
+            return response?.EventTypes ?? [];
         }
         catch
         {
             return [];
         }
     }
+
+    private sealed record AuditLogPage(List<AuditLogEntry> Logs);
+
+    private sealed record EventTypeList(List<string> EventTypes);
 }
+
+/// <summary>
+/// One audit log row as GET /api/auditlogs lists it.
+/// </summary>
+public sealed record AuditLogEntry(
+    DateTime Timestamp,
+    string NodeId,
+    string? UserEmail,
+    string EventType,
+    string? EntityType,
+    int? EntityId,
+    string? EntityName,
+    string Action,
+    bool Success,
+    string? IpAddress);

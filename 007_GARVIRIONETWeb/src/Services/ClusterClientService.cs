@@ -73,8 +73,8 @@ public class ClusterClientService : IClusterClientService
     {
         try
         {
-            // Items deserialize as JsonElement, since object gives no item type.
-            return await httpClient.GetFromJsonAsync<List<object>>($"/api/cluster/sync/history?limit={limit}");
+            // The API wraps the rows in "operations"; typed rows let the page bind their members dynamically.
+            return (await httpClient.GetFromJsonAsync<SyncOperationList>($"/api/cluster/sync/history?limit={limit}"))?.Operations.Cast<object>().ToList();
         }
         catch
         {
@@ -86,7 +86,7 @@ public class ClusterClientService : IClusterClientService
     {
         try
         {
-            return await httpClient.GetFromJsonAsync<List<object>>("/api/cluster/sync/current");
+            return (await httpClient.GetFromJsonAsync<SyncOperationList>("/api/cluster/sync/current"))?.Operations.Cast<object>().ToList();
         }
         catch
         {
@@ -230,4 +230,24 @@ public class ClusterClientService : IClusterClientService
             return false;
         }
     }
+
+    private sealed record SyncOperationList(List<SyncOperationRow> Operations);
 }
+
+/// <summary>
+/// One sync operation as the sync history and current-operations endpoints list it.
+/// </summary>
+public sealed record SyncOperationRow(
+    string SyncType,
+    string PeerNodeId,
+    DateTime StartedAt,
+    double? DurationSeconds,
+    string Status,
+    int TotalEntities,
+    int ProcessedEntities,
+    int SyncedEntities,
+    int SkippedEntities,
+    int ConflictedEntities,
+    int FailedEntities,
+    [property: System.Text.Json.Serialization.JsonPropertyName("progressPercentage")] double ProgressPercent,
+    string? UserEmail);

@@ -1332,6 +1332,7 @@ public class Diagnostics : ComponentBase
     /// </summary>
     private sealed class TrafficGateHealth
     {
+        [System.Text.Json.Serialization.JsonPropertyName("connected")]
         public bool IsAvailable { get; init; }
         /// <summary>
         /// Nullable so an absent port hides the port badge instead of showing 0.
@@ -1342,6 +1343,7 @@ public class Diagnostics : ComponentBase
 
     private sealed class RedisHealth
     {
+        [System.Text.Json.Serialization.JsonPropertyName("connected")]
         public bool IsAvailable { get; init; }
         public string? Message { get; init; }
         /// <summary>

@@ -136,17 +136,17 @@ namespace GARVIRIO.NET.Web.Components.Pages
                 {
                     // A missing property makes GetProperty throw, which leaves metricsAvailable
                     // false.
-                    var last24Hours = metrics.Value.GetProperty("last24Hours");
+                    var last24Hours = metrics.Value.GetProperty("last24h");
                     totalRequests = last24Hours.GetProperty("totalRequests").GetInt64();
                     totalBytes = last24Hours.GetProperty("totalBytes").GetInt64();
-                    requestsPerSecond = last24Hours.GetProperty("requestsPerSecond").GetDouble();
+                    requestsPerSecond = last24Hours.GetProperty("avgRequestsPerDay").GetDouble();
 
                     var statusCodes = last24Hours.GetProperty("statusCodes");
                     // GetInt32 throws if a count does not fit an int, and the catch below then
                     // hides the whole traffic section.
-                    var success = statusCodes.GetProperty("success").GetInt32();
-                    var clientErrors = statusCodes.GetProperty("clientErrors4xx").GetInt32();
-                    var serverErrors = statusCodes.GetProperty("serverErrors5xx").GetInt32();
+                    var success = statusCodes.GetProperty("status2xx").GetInt32();
+                    var clientErrors = statusCodes.GetProperty("status4xx").GetInt32();
+                    var serverErrors = statusCodes.GetProperty("status5xx").GetInt32();
 
                     clientErrorCount = clientErrors;
                     serverErrorCount = serverErrors;
@@ -161,7 +161,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
                     }
 
                     // Top error hosts
-                    if (metrics.Value.TryGetProperty("topErrorHosts", out var errHosts))
+                    if (metrics.Value.TryGetProperty("topHostsByErrors24h", out var errHosts))
                     {
                         topErrorHosts = errHosts.EnumerateArray()
                             .Select(h => new ErrorHostRow(

@@ -49,15 +49,15 @@ public partial class Logs : ComponentBase
             if (result.HasValue)
             {
                 var json = result.Value;
-                // GetProperty throws if "instance" or "logs" is missing, and the catch below
+                // GetProperty throws if "instance" or "lines" is missing, and the catch below
                 // reports that as a load error.
                 instanceId = json.GetProperty("instance").GetString();
-                logs = json.GetProperty("logs")
+                logs = json.GetProperty("lines")
                     .EnumerateArray()
                     .Select(l => l.GetString() ?? "")
                     .ToList();
 
-                if (json.TryGetProperty("files", out var files))
+                if (json.TryGetProperty("logFiles", out var files))
                 {
                     logFiles = files.EnumerateArray()
                         .Select(f => f.GetString() ?? "")
