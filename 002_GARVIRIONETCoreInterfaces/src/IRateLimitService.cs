@@ -7,7 +7,7 @@ public interface IRateLimitService
     Task<RateLimitSettings> GetSettingsAsync();
     Task<RateLimitSettings> UpdateSettingsAsync(RateLimitSettings settings);
     /// <summary>
-    /// domain may be null; the tuple holds the rate, burst and whitelist that apply to it.
+    /// domain may be null; the tuple holds the rate, window and whitelist that apply to it.
     /// </summary>
     Task<(int RequestsPerMinute, int WindowSeconds, string[] WhitelistIps)> GetEffectiveRateLimitAsync(string? domain);
     Task<bool> IsRateLimitingEnabledAsync();

@@ -3,7 +3,7 @@ using GARVIRIO.NET.Core.Interfaces;
 namespace GARVIRIO.NET.Core.Entities;
 
 /// <summary>
-/// A key/value cluster setting (e.g. "PrimaryNodeId", "AuditLogRetentionDays").
+/// A key/value cluster setting (e.g. "PrimaryNodeId").
 /// </summary>
 public class ClusterConfiguration : BaseEntity
 {

@@ -6,8 +6,6 @@ namespace GARVIRIO.NET.Core.Services;
 /// </summary>
 public class ApplicationHealthState
 {
-    private readonly object sync = new();
-
     public bool DatabaseConnected { get; private set; } = true;
 
     public bool MigrationsApplied { get; private set; } = true;
@@ -58,50 +56,35 @@ public class ApplicationHealthState
 
     public void SetMigrationsApplied()
     {
-        lock (this.sync)
-        {
-            this.MigrationsApplied = true;
-            this.PendingMigrations = new List<string>();
-            this.LastChecked = DateTime.UtcNow;
-        }
+        this.MigrationsApplied = true;
+        this.PendingMigrations = new List<string>();
+        this.LastChecked = DateTime.UtcNow;
     }
 
     public void SetMigrationsFailed(List<string> pendingMigrations, string error)
     {
-        lock (this.sync)
-        {
-            this.MigrationsApplied = false;
-            this.PendingMigrations = pendingMigrations;
-            this.LastError = error;
-            this.LastChecked = DateTime.UtcNow;
-        }
+        this.MigrationsApplied = false;
+        this.PendingMigrations = pendingMigrations;
+        this.LastError = error;
+        this.LastChecked = DateTime.UtcNow;
     }
 
     public void SetDatabaseConnected()
     {
-        lock (this.sync)
-        {
-            this.DatabaseConnected = true;
-            this.LastChecked = DateTime.UtcNow;
-        }
+        this.DatabaseConnected = true;
+        this.LastChecked = DateTime.UtcNow;
     }
 
     public void SetDatabaseConnectionFailed(string error)
     {
-        lock (this.sync)
-        {
-            this.DatabaseConnected = false;
-            this.LastError = error;
-            this.LastChecked = DateTime.UtcNow;
-        }
+        this.DatabaseConnected = false;
+        this.LastError = error;
+        this.LastChecked = DateTime.UtcNow;
     }
 
     public void SetMissingTables(List<string> missingTables)
     {
-        lock (this.sync)
-        {
-            this.MissingTables = missingTables;
-            this.LastChecked = DateTime.UtcNow;
-        }
+        this.MissingTables = missingTables;
+        this.LastChecked = DateTime.UtcNow;
     }
 }

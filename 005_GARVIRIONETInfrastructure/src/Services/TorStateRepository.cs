@@ -56,7 +56,6 @@ public class TorStateRepository : ITorStateRepository
         else
         {
             setting.Value = value;
-            setting.ModifiedAt = DateTime.UtcNow;
         }
 
         await dbContext.SaveChangesAsync();

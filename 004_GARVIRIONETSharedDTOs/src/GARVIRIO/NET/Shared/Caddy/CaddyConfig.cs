@@ -5,10 +5,6 @@ namespace GARVIRIO.NET.Shared.Caddy;
 /// </summary>
 public class CaddyConfig
 {
-    /// <summary>
-    /// The configured Caddy apps, keyed by app name.
-    /// </summary>
-    public Dictionary<string, CaddyApp> Apps { get; set; } = new();
 }
 
 /// <summary>
