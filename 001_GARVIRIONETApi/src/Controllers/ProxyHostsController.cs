@@ -67,15 +67,10 @@ public class ProxyHostsController : ControllerBase
     {
         // The same rules as the create_proxy_host MCP tool.
         var sslVerifyClient = dto.SslVerifyClient ?? "off";
-        var error = await ValidateAsync(dto.DomainNames, sslVerifyClient, dto.ClientCaCertificateId, dto.CertificateId);
+        var error = await ValidateAsync(dto.DomainNames, sslVerifyClient, dto.ClientCaCertificateId, dto.CertificateId, dto.ExternalRef);
         if (error != null)
         {
             return BadRequest(new { error });
-        }
-
-        if (!ExternalRefValidator.IsValidOrEmpty(dto.ExternalRef))
-        {
-            return BadRequest(new { error = "ExternalRef must start with 'sd:' and be at most 64 characters" });
         }
 
         var host = new ProxyHost
@@ -187,15 +182,10 @@ public class ProxyHostsController : ControllerBase
         // domain names are not checked against other hosts.
         var certificateId = dto.CertificateId.HasValue ? (dto.CertificateId == 0 ? null : dto.CertificateId) : host.CertificateId;
         var clientCaCertificateId = dto.ClientCaCertificateId.HasValue ? (dto.ClientCaCertificateId == 0 ? null : dto.ClientCaCertificateId) : host.ClientCaCertificateId;
-        var error = await ValidateAsync(Array.Empty<string>(), dto.SslVerifyClient ?? "off", clientCaCertificateId, certificateId);
+        var error = await ValidateAsync(Array.Empty<string>(), dto.SslVerifyClient ?? "off", clientCaCertificateId, certificateId, dto.ExternalRef);
         if (error != null)
         {
             return BadRequest(new { error });
-        }
-
-        if (dto.ExternalRef != null && !ExternalRefValidator.IsValidOrEmpty(dto.ExternalRef))
-        {
-            return BadRequest(new { error = "ExternalRef must start with 'sd:' and be at most 64 characters" });
         }
 
         var originalValues = context.Entry(host).CurrentValues.Clone();
@@ -437,7 +427,7 @@ public class ProxyHostsController : ControllerBase
             return BadRequest(new { error = "ExternalRef is required (send an empty string to clear it)" });
         }
 
-        if (dto.ExternalRef != string.Empty && !ExternalRefValidator.IsValid(dto.ExternalRef))
+        if (!ExternalRefValidator.IsValidOrEmpty(dto.ExternalRef))
         {
             return BadRequest(new { error = "ExternalRef must start with 'sd:' and be at most 64 characters" });
         }
@@ -554,9 +544,10 @@ public class ProxyHostsController : ControllerBase
 
     /// <summary>
     /// Returns why the host cannot be saved, or null: a domain another host already serves, an
-    /// unknown mTLS mode, or mTLS without a client CA and a certificate or with an unknown client CA.
+    /// unknown mTLS mode, mTLS without a client CA and a certificate or with an unknown client CA,
+    /// or an external reference in the wrong form.
     /// </summary>
-    private async Task<string?> ValidateAsync(string[] domainNames, string sslVerifyClient, int? clientCaCertificateId, int? certificateId)
+    private async Task<string?> ValidateAsync(string[] domainNames, string sslVerifyClient, int? clientCaCertificateId, int? certificateId, string? externalRef)
     {
         var others = await context.ProxyHosts.AsNoTracking().ToListAsync();
         var taken = domainNames.FirstOrDefault(d => others.Any(p => p.DomainNames.Contains(d, StringComparer.OrdinalIgnoreCase)));
@@ -580,7 +571,7 @@ public class ProxyHostsController : ControllerBase
             return $"Client CA certificate with ID {clientCaCertificateId} does not exist";
         }
 
-        return null;
+        return ExternalRefValidator.IsValidOrEmpty(externalRef) ? null : "ExternalRef must start with 'sd:' and be at most 64 characters";
     }
 
     /// <summary>
