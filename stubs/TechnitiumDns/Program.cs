@@ -34,16 +34,13 @@ IResult Api(HttpRequest http, Func<Func<string, string?>, object?> action)
     }
 }
 
-// The zone named by zone=, or else the longest zone that the domain falls in.
-string ZoneOf(string domain, string? zone)
+// The zone named by zone=, which the domain must fall in.
+string ZoneOf(string domain, Func<string, string?> arg)
 {
-    zone = zone?.TrimEnd('.').ToLowerInvariant();
-    var found = string.IsNullOrEmpty(zone)
-        ? zones.Keys.Where(z => domain == z || domain.EndsWith("." + z)).MaxBy(z => z.Length)
-        : zones.ContainsKey(zone) ? zone : null;
-    if (found is null) throw new InvalidOperationException($"No such zone was found: {zone ?? domain}");
-    if (domain != found && !domain.EndsWith("." + found)) throw new InvalidOperationException($"The domain name '{domain}' does not belong to the zone '{found}'.");
-    return found;
+    var zone = Required(arg, "zone");
+    if (!zones.ContainsKey(zone)) throw new InvalidOperationException($"No such zone was found: {zone}");
+    if (domain != zone && !domain.EndsWith("." + zone)) throw new InvalidOperationException($"The domain name '{domain}' does not belong to the zone '{zone}'.");
+    return zone;
 }
 
 string Required(Func<string, string?> arg, string name) =>
@@ -68,56 +65,39 @@ Dictionary<string, string> RData(Func<string, string?> arg, string type)
 
 app.MapGet("/api/zones/list", (HttpRequest http) => Api(http, _ => new
 {
-    pageNumber = 1,
-    totalPages = 1,
-    totalZones = zones.Count,
-    zones = zones.Keys.Order().Select(z => new { name = z, type = "Primary", @internal = false, disabled = false }),
+    zones = zones.Keys.Order().Select(z => new { name = z, type = "Primary" }),
 }));
 
 app.MapGet("/api/zones/records/get", (HttpRequest http) => Api(http, arg =>
 {
     var domain = Required(arg, "domain");
-    var zone = ZoneOf(domain, arg("zone"));
-    var listZone = string.Equals(arg("listZone"), "true", StringComparison.OrdinalIgnoreCase);
-    return new
-    {
-        zone = new { name = zone, type = "Primary", @internal = false, disabled = false },
-        name = domain,
-        records = zones[zone].Where(r => listZone || r.Name == domain).Select(r => r.ToJson()),
-    };
+    return new { records = zones[ZoneOf(domain, arg)].Where(r => r.Name == domain).Select(r => r.ToJson()) };
 }));
 
 app.MapGet("/api/zones/records/add", (HttpRequest http) => Api(http, arg =>
 {
     var domain = Required(arg, "domain");
-    var records = zones[ZoneOf(domain, arg("zone"))];
+    var records = zones[ZoneOf(domain, arg)];
     var type = Required(arg, "type").ToUpperInvariant();
     var rdata = RData(arg, type);
     var ttl = int.TryParse(arg("ttl"), out var t) && t > 0 ? t : 3600;
     var atName = records.Where(r => r.Name == domain).ToList();
-    if (string.Equals(arg("overwrite"), "true", StringComparison.OrdinalIgnoreCase))
-    {
-        records.RemoveAll(r => r.Name == domain && r.Type == type);
-        atName.RemoveAll(r => r.Type == type);
-    }
     if (atName.Any(r => (r.Type == "CNAME") != (type == "CNAME")) || (type == "CNAME" && atName.Count > 0 && !atName[0].Same(rdata)))
     {
         throw new InvalidOperationException($"Cannot add {type} record: a CNAME record cannot exist together with other records for '{domain}'.");
     }
-    var record = atName.FirstOrDefault(r => r.Type == type && r.Same(rdata));
-    if (record is null)
+    if (!atName.Any(r => r.Type == type && r.Same(rdata)))
     {
-        record = new DnsRecord(domain, type, ttl, rdata);
-        records.Add(record);
+        records.Add(new DnsRecord(domain, type, ttl, rdata));
     }
     app.Logger.LogInformation("Added {Type} {Domain} -> {Data} (TTL {Ttl})", type, domain, string.Join(",", rdata.Values), ttl);
-    return new { zone = new { name = ZoneOf(domain, arg("zone")), type = "Primary" }, addedRecord = record.ToJson() };
+    return null;
 }));
 
 app.MapGet("/api/zones/records/delete", (HttpRequest http) => Api(http, arg =>
 {
     var domain = Required(arg, "domain");
-    var records = zones[ZoneOf(domain, arg("zone"))];
+    var records = zones[ZoneOf(domain, arg)];
     var type = Required(arg, "type").ToUpperInvariant();
     var rdata = RData(arg, type);
     if (records.RemoveAll(r => r.Name == domain && r.Type == type && r.Same(rdata)) == 0)

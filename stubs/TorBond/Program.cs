@@ -12,7 +12,6 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.RegularExpressions;
 
 [assembly: System.Runtime.Versioning.SupportedOSPlatform("linux")]
 
@@ -91,7 +90,7 @@ void Apply()
         };
         foreach (var hs in config.EnableHiddenServices ? config.HiddenServices : [])
         {
-            if (!Regex.IsMatch(hs.Name, "^[A-Za-z0-9_-]+$") || (i > 0 && !hs.EnableMultipleOnions))
+            if (i > 0 && !hs.EnableMultipleOnions)
             {
                 continue;
             }

@@ -7,8 +7,7 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 
 var builder = WebApplication.CreateBuilder(args);
-var apiKey = builder.Configuration["ApiKey"] ?? Environment.GetEnvironmentVariable("VALRAVIK_API_KEY")
-    ?? throw new InvalidOperationException("Start with --ApiKey <key> (or VALRAVIK_API_KEY)");
+var apiKey = builder.Configuration["ApiKey"] ?? throw new InvalidOperationException("Start with --ApiKey <key>");
 var root = LoadOrCreateRoot(builder.Configuration["DataDir"]);
 var app = builder.Build();
 

@@ -1,7 +1,5 @@
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.Json;
 using GARVIRIO.NET.Core.Entities;
@@ -44,8 +42,7 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         settings.DefaultReadTimeoutSeconds = 0;
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PutAsJsonAsync("/api/nginxsettings", settings)).StatusCode);
 
-        var host = await Json(client.PostAsJsonAsync("/api/proxyhosts", new CreateProxyHostDto(["cfg.example.test"], "http", "127.0.0.1", 8080,
-            false, false, false, false, false, false, null, null, false, null, null, null, false, false, null, null, null, false, 0)));
+        var host = await Json(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("cfg.example.test")));
         var name = $"proxy-host-{host.GetProperty("id").GetInt32()}.conf";
         var list = (await client.GetFromJsonAsync<NginxConfigFileListResponse>("/api/nginxsettings/config-files"))!;
         Assert.Contains(list.ProxyHosts, f => f.FileName == name && f.ExistsOnDisk);
@@ -113,7 +110,7 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         Assert.True(await users.UpdateAsync(user.Id, new UpdateUserDto("Plain Renamed", null, false, ["user"])));
         Assert.True(await users.AdminResetPasswordAsync(user.Id, new AdminChangePasswordDto("plain-pass-2")));
 
-        var plain = await LoginAsync("plain@example.test", "plain-pass-2");
+        var plain = await ApiFixture.LoginAsync(api.CreateClient(), "plain@example.test", "plain-pass-2");
         Assert.Equal(HttpStatusCode.Forbidden, (await plain.GetAsync("/api/users")).StatusCode);
         Assert.Equal(HttpStatusCode.Forbidden, (await plain.DeleteAsync($"/api/users/{user.Id}")).StatusCode);
         Assert.True(await users.DeleteAsync(user.Id));
@@ -129,7 +126,7 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
 
         Assert.False(await profile.ChangePasswordAsync(new ChangePasswordDto("wrong-pass", "n3w-pass-123")));
         Assert.True(await profile.ChangePasswordAsync(new ChangePasswordDto("s3cret-pass", "n3w-pass-123")));
-        await LoginAsync("profile@example.test", "n3w-pass-123");
+        await ApiFixture.LoginAsync(api.CreateClient(), "profile@example.test", "n3w-pass-123");
     }
 
     [Fact]
@@ -168,7 +165,7 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
     [Fact]
     public async Task External_logs_are_ingested_posted_to_the_webhook_listed_counted_and_purged()
     {
-        var port = FreePort();
+        var port = ApiFixture.FreePort();
         using var webhook = new HttpListener();
         webhook.Prefixes.Add($"http://127.0.0.1:{port}/hooks/x/");
         webhook.Start();
@@ -182,8 +179,7 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         using var hooked = api.WithWebHostBuilder(b => b
             .UseSetting("Mattermost:WebhookUrl", $"http://127.0.0.1:{port}/hooks/x/")
             .UseSetting("Mattermost:MaxNotificationsPerMinute", "1"));
-        var client = hooked.CreateClient();
-        client.DefaultRequestHeaders.Authorization = (await api.SignInAsync("extlogs@example.test")).DefaultRequestHeaders.Authorization;
+        var client = await ApiFixture.SignInAsync(hooked.CreateClient(), "extlogs@example.test");
 
         var log = new { sourceHost = "backup-01", severity = "error", facility = "backup", message = "db down password=hunter2" };
         Assert.True((await Json(client.PostAsJsonAsync("/api/externallogs", log))).GetProperty("notificationSent").GetBoolean());
@@ -246,7 +242,6 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
             .WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={api.Dir}/api.db"));
         gate.UseKestrel(5002);
         gate.StartServer();
-        await gate.CreateClient().GetAsync("/health");
 
         var health = await api.CreateClient().GetFromJsonAsync<JsonElement>("/api/diagnostics/traffic-gate-health");
         Assert.True(health.GetProperty("connected").GetBoolean(), health.ToString());
@@ -267,24 +262,10 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         }
 
         // A private nginx with the http-level settings deploy/nginx-setup.sh writes, which include the access log.
-        var port = FreePort();
-        var conf = Path.Combine(api.Dir, "metrics-nginx.conf");
-        File.WriteAllText(conf, $"pid {api.Dir}/metrics-nginx.pid;\nerror_log {api.Dir}/metrics-nginx.err;\nevents {{}}\n" +
-            $"http {{ include /etc/nginx/conf.d/garvirio-http.conf; server {{ listen 127.0.0.1:{port}; return 204; }} }}\n");
-        var start = ApiFixture.Run("nginx", $"-c {conf}");
-        Assert.True(start.ExitCode == 0, start.Output);
-        try
-        {
-            using var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/");
-            request.Headers.Host = domain;
-            Assert.Equal(HttpStatusCode.NoContent, (await new HttpClient().SendAsync(request)).StatusCode);
-        }
-        finally
-        {
-            // A graceful quit: nginx has written the request's log line once its pid file is gone.
-            ApiFixture.Run("nginx", $"-c {conf} -s quit");
-            SpinWait.SpinUntil(() => !File.Exists($"{api.Dir}/metrics-nginx.pid"), 5000);
-        }
+        var port = ApiFixture.FreePort();
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/") { Headers = { Host = domain } };
+        var answer = await api.ServeAsync($"include /etc/nginx/conf.d/garvirio-http.conf; server {{ listen 127.0.0.1:{port}; return 204; }}", request);
+        Assert.Equal(HttpStatusCode.NoContent, answer.StatusCode);
 
         var aggregation = api.Services.GetServices<IHostedService>().OfType<MetricsAggregationBackgroundService>().Single();
         await (Task)typeof(MetricsAggregationBackgroundService).GetMethod("AggregateMetricsAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(aggregation, null)!;
@@ -309,14 +290,6 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         Assert.All(logs.GetProperty("logFiles").EnumerateArray(), f => Assert.StartsWith("api-", f.GetString()));
     }
 
-    private async Task<HttpClient> LoginAsync(string email, string password)
-    {
-        var client = api.CreateClient();
-        var login = await client.PostAsJsonAsync("/api/auth/login", new LoginDto(email, password));
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await login.Content.ReadFromJsonAsync<LoginResponseDto>())!.Token);
-        return client;
-    }
-
     private async Task AddAuditLogAsync(string eventType, int days)
     {
         using var scope = api.Services.CreateScope();
@@ -327,13 +300,4 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
 
     private static async Task<JsonElement> Json(Task<HttpResponseMessage> response) =>
         await (await response).Content.ReadFromJsonAsync<JsonElement>();
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        return port;
-    }
 }

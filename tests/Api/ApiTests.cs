@@ -4,6 +4,8 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using GARVIRIO.NET.Shared.DTOs;
@@ -17,12 +19,13 @@ namespace GARVIRIO.NET.Tests.Api;
 /// <summary>
 /// The real API program on a temporary SQLite file and temporary nginx directories. The API still
 /// tests and reloads the machine's nginx, which is started here when it is not running.
+/// Also the helpers the other test classes share.
 /// </summary>
 public class ApiFixture : WebApplicationFactory<Api::Program>
 {
     public string Dir { get; } = Directory.CreateTempSubdirectory("garvirio-api-").FullName;
 
-    private readonly bool startedNginx;
+    private readonly bool startedNginx = StartNginx();
 
     public ApiFixture()
     {
@@ -33,11 +36,6 @@ public class ApiFixture : WebApplicationFactory<Api::Program>
             .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
         File.WriteAllText(Path.Combine(Dir, "ssl", "default.crt"), cert.ExportCertificatePem());
         File.WriteAllText(Path.Combine(Dir, "ssl", "default.key"), key.ExportPkcs8PrivateKeyPem());
-
-        if (!File.Exists("/run/nginx.pid"))
-        {
-            startedNginx = Run("nginx", "").ExitCode == 0;
-        }
     }
 
     public static (int ExitCode, string Output) Run(string file, string args)
@@ -47,6 +45,67 @@ public class ApiFixture : WebApplicationFactory<Api::Program>
         process.WaitForExit();
         return (process.ExitCode, output);
     }
+
+    /// <summary>
+    /// Starts the machine's nginx when it is not running; true when it was started here (and is to be stopped).
+    /// </summary>
+    public static bool StartNginx() => !File.Exists("/run/nginx.pid") && Run("nginx", "").ExitCode == 0;
+
+    /// <summary>
+    /// A 127.0.0.1 port that is free now.
+    /// </summary>
+    public static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    public static bool IsListening(int port) => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port);
+
+    /// <summary>
+    /// Polls until the check holds, for at most the given seconds.
+    /// </summary>
+    public static async Task<bool> Until(Func<Task<bool>> check, int seconds = 30)
+    {
+        for (var stop = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < stop; await Task.Delay(250))
+        {
+            try
+            {
+                if (await check())
+                {
+                    return true;
+                }
+            }
+            catch (HttpRequestException)
+            {
+            }
+        }
+
+        return false;
+    }
+
+    /// <summary>
+    /// Starts pebble unless it answers (stubs/Certes/start-pebble.sh) and sets the settings the script prints,
+    /// which point the Certes stand-in at it.
+    /// </summary>
+    public static void StartPebble()
+    {
+        var script = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Certes/start-pebble.sh");
+        foreach (var line in Run("bash", script).Output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var setting = line["export ".Length..].Split('=', 2);
+            Environment.SetEnvironmentVariable(setting[0], setting[1]);
+        }
+    }
+
+    /// <summary>
+    /// A plain proxy host for the domain, forwarding to a port nothing listens on.
+    /// </summary>
+    public static CreateProxyHostDto NewProxyHost(string domain, int port = 18699) =>
+        new([domain], "http", "127.0.0.1", port, false, false, false, false, false, false, null, null, false, null, null, null, false, false, null, null, null, false, 0);
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -62,14 +121,58 @@ public class ApiFixture : WebApplicationFactory<Api::Program>
     /// <summary>
     /// Registers a user through the API and returns a client carrying the JWT its login answered with.
     /// </summary>
-    public async Task<HttpClient> SignInAsync(string email)
+    public Task<HttpClient> SignInAsync(string email) => SignInAsync(CreateClient(), email);
+
+    /// <summary>
+    /// Registers a user through the API the client reaches and gives the client the JWT its login answered with.
+    /// </summary>
+    public static async Task<HttpClient> SignInAsync(HttpClient client, string email)
     {
-        var client = CreateClient();
         await client.PostAsJsonAsync("/api/auth/register", new CreateUserDto(email, "Admin", "s3cret-pass", ["admin"]));
-        var login = await client.PostAsJsonAsync("/api/auth/login", new LoginDto(email, "s3cret-pass"));
+        return await LoginAsync(client, email, "s3cret-pass");
+    }
+
+    /// <summary>
+    /// Logs in and gives the client the JWT the login answered with.
+    /// </summary>
+    public static async Task<HttpClient> LoginAsync(HttpClient client, string email, string password)
+    {
+        var login = await client.PostAsJsonAsync("/api/auth/login", new LoginDto(email, password));
+        login.EnsureSuccessStatusCode();
         var token = (await login.Content.ReadFromJsonAsync<LoginResponseDto>())!.Token;
         client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
         return client;
+    }
+
+    /// <summary>
+    /// An MCP client on the API's /mcp endpoint, as an MCP client program connects.
+    /// </summary>
+    public Task<McpClient> ConnectMcpAsync()
+    {
+        var http = CreateClient();
+        return McpClient.CreateAsync(new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(http.BaseAddress!, "/mcp"), TransportMode = HttpTransportMode.StreamableHttp }, http));
+    }
+
+    /// <summary>
+    /// Runs a private nginx (pid and error log in Dir) with the given http block, sends it the request and quits it
+    /// gracefully: once its pid file is gone it has also written the request's log line.
+    /// </summary>
+    public async Task<HttpResponseMessage> ServeAsync(string http, HttpRequestMessage request)
+    {
+        var conf = Path.Combine(Dir, "serve.conf");
+        File.WriteAllText(conf, $"user root; pid {Dir}/serve.pid; error_log {Dir}/serve.log; events {{}}\nhttp {{ {http}\n}}\n");
+        var start = Run("nginx", $"-c {conf}");
+        Assert.True(start.ExitCode == 0, start.Output);
+        try
+        {
+            using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            return await client.SendAsync(request);
+        }
+        finally
+        {
+            Run("nginx", $"-c {conf} -s quit");
+            SpinWait.SpinUntil(() => !File.Exists($"{Dir}/serve.pid"), 5000);
+        }
     }
 
     protected override void Dispose(bool disposing)
@@ -89,6 +192,35 @@ public class ApiFixture : WebApplicationFactory<Api::Program>
     }
 }
 
+/// <summary>
+/// A stand-in web program of stubs/ (built with the tests) on a free 127.0.0.1 port, started with the given
+/// arguments; it answers once this is made, and disposing stops it.
+/// </summary>
+public class StandIn : IDisposable
+{
+    private readonly Process process;
+
+    public StandIn(string name, string args)
+    {
+        Url = $"http://127.0.0.1:{ApiFixture.FreePort()}";
+        var dll = AppContext.BaseDirectory.Replace("/tests/bin/", $"/stubs/{name}/bin/") + $"{name}.dll";
+        process = Process.Start(new ProcessStartInfo("dotnet", $"{dll} --urls {Url} {args}") { RedirectStandardOutput = true })!;
+        using var http = new HttpClient();
+        for (var i = 0; i < 100 && !http.GetAsync(Url).ContinueWith(t => t.IsCompletedSuccessfully).Result; i++)
+        {
+            Thread.Sleep(100);
+        }
+    }
+
+    public string Url { get; }
+
+    public void Dispose()
+    {
+        process.Kill();
+        process.Dispose();
+    }
+}
+
 public sealed class ApiTests : IClassFixture<ApiFixture>
 {
     private readonly ApiFixture api;
@@ -105,9 +237,7 @@ public sealed class ApiTests : IClassFixture<ApiFixture>
         var register = await client.PostAsJsonAsync("/api/auth/register", new CreateUserDto("first@example.test", "First", "right-pass", ["admin"]));
         Assert.Equal(HttpStatusCode.Created, register.StatusCode);
 
-        var login = await client.PostAsJsonAsync("/api/auth/login", new LoginDto("first@example.test", "right-pass"));
-        var token = (await login.Content.ReadFromJsonAsync<LoginResponseDto>())!.Token;
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", token);
+        await ApiFixture.LoginAsync(client, "first@example.test", "right-pass");
         Assert.Equal(HttpStatusCode.OK, (await client.GetAsync("/api/users")).StatusCode);
 
         var wrong = await client.PostAsJsonAsync("/api/auth/login", new LoginDto("first@example.test", "wrong-pass"));
@@ -115,30 +245,9 @@ public sealed class ApiTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task Creating_a_proxy_host_writes_a_config_nginx_accepts()
-    {
-        var client = await api.SignInAsync("hosts@example.test");
-        var dto = new CreateProxyHostDto(["app.example.test"], "http", "127.0.0.1", 8080, false, false, false, false, false, false,
-            null, null, false, null, null, null, false, false, null, null, null, false, 0);
-
-        var response = await client.PostAsJsonAsync("/api/proxyhosts", dto);
-        Assert.Equal(HttpStatusCode.Created, response.StatusCode);
-        var host = (await response.Content.ReadFromJsonAsync<ProxyHostDto>())!;
-
-        var config = File.ReadAllText(Path.Combine(api.Dir, "conf.d", $"proxy-host-{host.Id}.conf"));
-        Assert.Contains("server_name app.example.test;", config);
-        var nginxConf = Path.Combine(api.Dir, "nginx.conf");
-        File.WriteAllText(nginxConf, $"pid {api.Dir}/nginx.pid;\nevents {{}}\nhttp {{ include {api.Dir}/conf.d/*.conf; }}\n");
-        var test = ApiFixture.Run("nginx", $"-t -c {nginxConf}");
-        Assert.True(test.ExitCode == 0, test.Output);
-    }
-
-    [Fact]
     public async Task Mcp_endpoint_lists_the_tools_and_answers_a_call()
     {
-        var http = api.CreateClient();
-        var transport = new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(http.BaseAddress!, "/mcp"), TransportMode = HttpTransportMode.StreamableHttp }, http);
-        await using var mcp = await McpClient.CreateAsync(transport);
+        await using var mcp = await api.ConnectMcpAsync();
 
         var tools = await mcp.ListToolsAsync();
         Assert.Equal(45, tools.Count);

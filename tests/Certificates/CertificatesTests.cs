@@ -1,9 +1,7 @@
 extern alias Api;
 
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using GARVIRIO.NET.Shared.DTOs;
@@ -14,11 +12,10 @@ namespace GARVIRIO.NET.Tests.Certificates;
 
 /// <summary>
 /// Certificate jobs through the real API: Let's Encrypt against Debian's pebble (started by
-/// stubs/Certes/start-pebble.sh), the ValraVik CA stand-in on a free port, and imported PEMs.
+/// stubs/Certes/start-pebble.sh), the ValraVik CA stand-in (key "vv-key") on a free port, and imported PEMs.
 /// </summary>
 public sealed class CertificatesTests : IClassFixture<ApiFixture>
 {
-    private static readonly string Root = FindRoot();
     private readonly ApiFixture api;
 
     public CertificatesTests(ApiFixture api)
@@ -29,12 +26,7 @@ public sealed class CertificatesTests : IClassFixture<ApiFixture>
     [Fact]
     public async Task Lets_encrypt_certificate_from_pebble_is_written_for_nginx_and_renewed_with_a_later_expiry()
     {
-        foreach (var line in ApiFixture.Run("bash", $"{Root}/stubs/Certes/start-pebble.sh").Output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
-        {
-            var pair = line.Replace("export ", "").Split('=', 2);
-            Environment.SetEnvironmentVariable(pair[0], pair[1]);
-        }
-
+        ApiFixture.StartPebble();
         var client = await api.SignInAsync("le@example.test");
         var response = await client.PostAsJsonAsync("/api/certificates", new CreateCertificateDto("le", "letsencrypt", ["le.certs.test"], "le@example.test", true, null, null, null));
         Assert.Equal(HttpStatusCode.Created, response.StatusCode);
@@ -69,23 +61,23 @@ public sealed class CertificatesTests : IClassFixture<ApiFixture>
     [Fact]
     public async Task ValraVik_provider_test_passes_with_its_key_and_fails_with_the_cas_message_on_a_wrong_one()
     {
-        using var ca = StartValraVikCa(out var url);
+        using var ca = new StandIn("ValraVikCa", "--ApiKey vv-key");
         var client = await api.SignInAsync("vv-test@example.test");
 
-        var good = await client.PostAsJsonAsync("/api/certificateproviderconfigs/test", new { providerType = "valravik", apiBaseUrl = url, apiKey = "vv-key" });
+        var good = await client.PostAsJsonAsync("/api/certificateproviderconfigs/test", new { providerType = "valravik", apiBaseUrl = ca.Url, apiKey = "vv-key" });
         var goodResult = (await good.Content.ReadFromJsonAsync<TestResult>())!;
         Assert.True(goodResult.Success, goodResult.ErrorMessage);
 
-        var wrong = await client.PostAsJsonAsync("/api/certificateproviderconfigs/test", new { providerType = "valravik", apiBaseUrl = url, apiKey = "other" });
+        var wrong = await client.PostAsJsonAsync("/api/certificateproviderconfigs/test", new { providerType = "valravik", apiBaseUrl = ca.Url, apiKey = "other" });
         Assert.Contains("Invalid or missing API key", (await wrong.Content.ReadFromJsonAsync<TestResult>())!.ErrorMessage);
     }
 
     [Fact]
     public async Task ValraVik_certificate_is_issued_stored_and_its_root_installed_in_the_system_trust_store()
     {
-        using var ca = StartValraVikCa(out var url);
+        using var ca = new StandIn("ValraVikCa", "--ApiKey vv-key");
         var client = await api.SignInAsync("vv@example.test");
-        await client.PostAsJsonAsync("/api/certificateproviderconfigs", new { name = "VV", providerType = "valravik", apiBaseUrl = url, apiKey = "vv-key" });
+        await client.PostAsJsonAsync("/api/certificateproviderconfigs", new { name = "VV", providerType = "valravik", apiBaseUrl = ca.Url, apiKey = "vv-key" });
 
         try
         {
@@ -122,46 +114,5 @@ public sealed class CertificatesTests : IClassFixture<ApiFixture>
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/certificates/{id}")).StatusCode);
         Assert.False(Directory.Exists(Path.Combine(api.Dir, "certs", $"garvirio-{id}")));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/api/certificates/{id}")).StatusCode);
-    }
-
-    /// <summary>
-    /// Starts the built ValraVik CA stand-in with key "vv-key" on a free 127.0.0.1 port and waits until it answers.
-    /// </summary>
-    private static IDisposable StartValraVikCa(out string url)
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-
-        var configuration = Path.GetFileName(Path.GetDirectoryName(AppContext.BaseDirectory.TrimEnd('/')));
-        var process = Process.Start(new ProcessStartInfo("dotnet", $"{Root}/stubs/ValraVikCa/bin/{configuration}/net10.0/ValraVikCa.dll --urls {url} --ApiKey vv-key") { RedirectStandardOutput = true })!;
-        using var http = new HttpClient();
-        for (var i = 0; i < 100 && !http.GetAsync(url).ContinueWith(t => t.IsCompletedSuccessfully).Result; i++)
-        {
-            Thread.Sleep(100);
-        }
-
-        return new Stopper(process);
-    }
-
-    private static string FindRoot()
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "GARVIRIO.NET.sln")))
-        {
-            dir = Path.GetDirectoryName(dir)!;
-        }
-
-        return dir;
-    }
-
-    private sealed class Stopper(Process process) : IDisposable
-    {
-        public void Dispose()
-        {
-            process.Kill();
-            process.Dispose();
-        }
     }
 }

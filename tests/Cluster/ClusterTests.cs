@@ -2,9 +2,7 @@ extern alias Api;
 
 using System.Diagnostics;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using GARVIRIO.NET.Shared.DTOs;
 using GARVIRIO.NET.Tests.Api;
@@ -23,10 +21,7 @@ public sealed class ClusterNode : IDisposable
     public ClusterNode(string id)
     {
         Id = id;
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        Url = $"http://127.0.0.1:{ApiFixture.FreePort()}";
         Directory.CreateDirectory(Path.Combine(Dir, "conf.d"));
     }
 
@@ -55,20 +50,13 @@ public sealed class ClusterNode : IDisposable
         process.BeginOutputReadLine();
         process.BeginErrorReadLine();
         using var http = new HttpClient();
-        Assert.True(await ClusterTests.Until(async () => (await http.GetAsync($"{Url}/api/cluster/health")).IsSuccessStatusCode));
+        Assert.True(await ApiFixture.Until(async () => (await http.GetAsync($"{Url}/api/cluster/health")).IsSuccessStatusCode));
     }
 
     /// <summary>
     /// Registers an admin on this node and returns a client carrying the JWT its login answered with.
     /// </summary>
-    public async Task<HttpClient> SignInAsync()
-    {
-        var client = new HttpClient { BaseAddress = new Uri(Url) };
-        await client.PostAsJsonAsync("/api/auth/register", new CreateUserDto($"admin@{Id}.test", "Admin", "s3cret-pass", ["admin"]));
-        var login = await client.PostAsJsonAsync("/api/auth/login", new LoginDto($"admin@{Id}.test", "s3cret-pass"));
-        client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (await login.Content.ReadFromJsonAsync<LoginResponseDto>())!.Token);
-        return client;
-    }
+    public Task<HttpClient> SignInAsync() => ApiFixture.SignInAsync(new HttpClient { BaseAddress = new Uri(Url) }, $"admin@{Id}.test");
 
     public void Dispose()
     {
@@ -84,7 +72,7 @@ public sealed class ClusterNode : IDisposable
 /// </summary>
 public sealed class ClusterFixture : IAsyncLifetime
 {
-    private bool startedNginx;
+    private readonly bool startedNginx = ApiFixture.StartNginx();
 
     public ClusterNode A { get; } = new("node-a");
 
@@ -92,15 +80,10 @@ public sealed class ClusterFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        if (!File.Exists("/run/nginx.pid"))
-        {
-            startedNginx = ApiFixture.Run("nginx", "").ExitCode == 0;
-        }
-
         await A.StartAsync(B.Url);
         await B.StartAsync(A.Url);
         var a = await A.SignInAsync();
-        Assert.True(await ClusterTests.Until(
+        Assert.True(await ApiFixture.Until(
             async () => (await a.GetFromJsonAsync<JsonElement>("/api/cluster/diagnostic")).GetProperty("thisInstance").GetProperty("signalR").GetProperty("peerConnections").GetInt32() == 1,
             60));
     }
@@ -127,33 +110,9 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
         this.cluster = cluster;
     }
 
-    /// <summary>
-    /// Polls until the check holds, for at most the given seconds.
-    /// </summary>
-    public static async Task<bool> Until(Func<Task<bool>> check, int seconds = 30)
-    {
-        for (var stop = DateTime.UtcNow.AddSeconds(seconds); DateTime.UtcNow < stop; await Task.Delay(250))
-        {
-            try
-            {
-                if (await check())
-                {
-                    return true;
-                }
-            }
-            catch (HttpRequestException)
-            {
-            }
-        }
-
-        return false;
-    }
-
     private static async Task<int> CreateProxyHostAsync(HttpClient client, string domain)
     {
-        var dto = new CreateProxyHostDto([domain], "http", "127.0.0.1", 8080, false, false, false, false, false, false,
-            null, null, false, null, null, null, false, false, null, null, null, false, 0);
-        var response = await client.PostAsJsonAsync("/api/proxyhosts", dto);
+        var response = await client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost(domain));
         Assert.Equal(HttpStatusCode.Created, response.StatusCode);
         return (await response.Content.ReadFromJsonAsync<ProxyHostDto>())!.Id;
     }
@@ -164,7 +123,7 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
         var id = await CreateProxyHostAsync(await cluster.A.SignInAsync(), "synced.example.test");
 
         var config = Path.Combine(cluster.B.Dir, "conf.d", $"proxy-host-{id}.conf");
-        Assert.True(await Until(() => Task.FromResult(File.Exists(config))));
+        Assert.True(await ApiFixture.Until(() => Task.FromResult(File.Exists(config))));
         Assert.Contains("server_name synced.example.test;", File.ReadAllText(config));
         var onB = await (await cluster.B.SignInAsync()).GetFromJsonAsync<ProxyHostDto>($"/api/proxyhosts/{id}");
         Assert.Equal("synced.example.test", onB!.DomainNames.Single());
@@ -175,7 +134,7 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
     {
         var web = new ClusterClientService(await cluster.A.SignInAsync());
 
-        Assert.True(await Until(async () => (await web.GetClusterStatusAsync())!.Instances.Count(i => i.IsHealthy) == 2));
+        Assert.True(await ApiFixture.Until(async () => (await web.GetClusterStatusAsync())!.Instances.Count(i => i.IsHealthy) == 2));
         var status = await web.GetClusterStatusAsync();
         Assert.Equal("node-a", status!.CurrentInstance);
         Assert.Equal(["node-a", "node-b"], status.Instances.Select(i => i.InstanceId).Order());
@@ -190,7 +149,7 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
 
         Assert.True(await web.RequestFullSyncAsync());
 
-        Assert.True(await Until(async () => (await web.GetSyncHistoryAsync())!.Cast<SyncOperationDto>()
+        Assert.True(await ApiFixture.Until(async () => (await web.GetSyncHistoryAsync())!.Cast<SyncOperationDto>()
             .Any(op => op.SyncType == "Full" && op.PeerNodeId == "node-a" && op.Status == "Completed")));
     }
 
@@ -199,7 +158,7 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
     {
         var web = new ClusterClientService(await cluster.A.SignInAsync());
 
-        Assert.True(await Until(() => web.SetPrimaryNodeAsync("node-b")));
+        Assert.True(await ApiFixture.Until(() => web.SetPrimaryNodeAsync("node-b")));
         Assert.Equal("node-b", (await web.GetPrimaryNodeAsync())!.PrimaryNodeId);
 
         // GET /primary goes through ConflictResolutionService's 60 s cache; the leader view reads the row.

@@ -3,12 +3,11 @@ using GARVIRIO.NET.Core.Entities;
 using GARVIRIO.NET.Core.Interfaces;
 using GARVIRIO.NET.Shared.DTOs;
 using GARVIRIO.NET.Shared.Validation;
-using GARVIRIO.NET.Tor.Models;
 
 namespace GARVIRIO.NET.Tests.Core;
 
 /// <summary>
-/// Rules of the core entities, the shared DTOs and the Tor models that jobs rest on.
+/// Rules of the core entities and the shared DTOs that jobs rest on.
 /// </summary>
 public class CoreRulesTests
 {
@@ -58,11 +57,5 @@ public class CoreRulesTests
     {
         Assert.True(ExternalRefValidator.IsValid("sd:" + new string('a', ExternalRefValidator.MaxLength - 3)));
         Assert.False(ExternalRefValidator.IsValid("sd:" + new string('a', ExternalRefValidator.MaxLength - 2)));
-    }
-
-    [Fact]
-    public void TorCircuitStatus_SerializesAsTheNameTheWebUiMatches()
-    {
-        Assert.Equal("\"Active\"", JsonSerializer.Serialize(TorCircuitStatus.Active));
     }
 }

@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using GARVIRIO.NET.Shared.DTOs;
 using GARVIRIO.NET.Tests.Api;
@@ -12,43 +10,17 @@ namespace GARVIRIO.NET.Tests.Dns;
 /// The Technitium DNS stand-in (stubs/TechnitiumDns, built with the tests) on a free loopback port,
 /// with token "good-token" and the zone example.test.
 /// </summary>
-public sealed class TechnitiumStandIn : IDisposable
+public sealed class TechnitiumStandIn() : StandIn("TechnitiumDns", "--Token good-token --Zones example.test")
 {
-    private readonly Process process;
-
-    public string Url { get; }
-
-    public TechnitiumStandIn()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var sep = Path.DirectorySeparatorChar;
-        var dll = AppContext.BaseDirectory.Replace($"{sep}tests{sep}bin{sep}", $"{sep}stubs{sep}TechnitiumDns{sep}bin{sep}") + "TechnitiumDns.dll";
-        process = Process.Start(new ProcessStartInfo("dotnet", $"{dll} --urls {Url} --Token good-token --Zones example.test") { RedirectStandardOutput = true })!;
-        using var http = new HttpClient();
-        for (var i = 0; i < 100 && !http.GetAsync($"{Url}/api/zones/list").ContinueWith(t => t.IsCompletedSuccessfully).Result; i++)
-        {
-            Thread.Sleep(100);
-        }
-    }
-
     /// <summary>
     /// The "type value" strings of the records the stand-in holds for a name.
     /// </summary>
     public async Task<string[]> RecordsAsync(string domain)
     {
         using var http = new HttpClient();
-        var json = await http.GetFromJsonAsync<JsonElement>($"{Url}/api/zones/records/get?token=good-token&domain={domain}");
+        var json = await http.GetFromJsonAsync<JsonElement>($"{Url}/api/zones/records/get?token=good-token&zone=example.test&domain={domain}");
         return json.GetProperty("response").GetProperty("records").EnumerateArray()
             .Select(r => $"{r.GetProperty("type")} {r.GetProperty("rData").EnumerateObject().First().Value}").ToArray();
-    }
-
-    public void Dispose()
-    {
-        process.Kill();
-        process.Dispose();
     }
 }
 
@@ -101,8 +73,7 @@ public sealed class DnsTests : IClassFixture<ApiFixture>, IClassFixture<Techniti
     {
         var client = await api.SignInAsync("dns@example.test");
         var provider = await (await client.PostAsJsonAsync("/api/dns/providers", Provider("auto", true))).Content.ReadFromJsonAsync<DnsProviderDto>();
-        var response = await client.PostAsJsonAsync("/api/proxyhosts", new CreateProxyHostDto(["app.example.test"], "http", "127.0.0.1", 8080, false, false, false, false, false, false,
-            null, null, false, null, null, null, false, false, null, null, null, false, 0, AutoManageDns: true));
+        var response = await client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("app.example.test") with { AutoManageDns = true });
         var host = (await response.Content.ReadFromJsonAsync<ProxyHostDto>())!;
         Assert.Equal(["A 10.0.0.1"], await dns.RecordsAsync("app.example.test"));
         var record = Assert.Single(await client.GetFromJsonAsync<DnsRecordDto[]>($"/api/dns/records?proxyHostId={host.Id}") ?? []);

@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using GARVIRIO.NET.Shared.DTOs;
 using GARVIRIO.NET.Tests.Api;
 
@@ -27,29 +26,6 @@ public sealed class HaProxyTests : IClassFixture<ApiFixture>
         var settings = new UpdateHaProxySettingsDto(true, Path.Combine(api.Dir, "haproxy.cfg"), 2000, null, null, null, null, null, null, null, null, null, null, null);
         (await client.PutAsJsonAsync("/api/haproxy/settings", settings)).EnsureSuccessStatusCode();
         return client;
-    }
-
-    private static async Task<bool> UntilAsync(Func<bool> condition)
-    {
-        for (var i = 0; i < 50 && !condition(); i++)
-        {
-            await Task.Delay(100);
-        }
-
-        return condition();
-    }
-
-    private static bool Listening(int port)
-    {
-        try
-        {
-            using var tcp = new TcpClient("127.0.0.1", port);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
     }
 
     [Fact]
@@ -83,7 +59,7 @@ public sealed class HaProxyTests : IClassFixture<ApiFixture>
 
             // Creating a route while HAProxy runs reloads it, so the new port starts listening.
             await client.PostAsJsonAsync("/api/haproxy/routes", new CreateSniRouteDto(18482, "new.example.test", "127.0.0.1", 18492));
-            Assert.True(await UntilAsync(() => Listening(18482)));
+            Assert.True(await ApiFixture.Until(() => Task.FromResult(ApiFixture.IsListening(18482))));
         }
         finally
         {
@@ -91,8 +67,8 @@ public sealed class HaProxyTests : IClassFixture<ApiFixture>
         }
 
         // A stopped daemon may linger as a zombie until init reaps it.
-        Assert.True(await UntilAsync(() => !File.Exists($"/proc/{pid}/status") || File.ReadAllText($"/proc/{pid}/status").Contains("State:\tZ")));
-        Assert.False(Listening(18481));
+        Assert.True(await ApiFixture.Until(() => Task.FromResult(!File.Exists($"/proc/{pid}/status") || File.ReadAllText($"/proc/{pid}/status").Contains("State:\tZ"))));
+        Assert.False(ApiFixture.IsListening(18481));
     }
 
     [Fact]

@@ -64,9 +64,6 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
 
     private string Conf(string file) => Path.Combine(api.Dir, "conf.d", file);
 
-    private static CreateProxyHostDto Host(string domain, int port = 18699) =>
-        new([domain], "http", "127.0.0.1", port, false, false, false, false, false, false, null, null, false, null, null, null, false, false, null, null, null, false, 0);
-
     private static async Task<T> Created<T>(Task<HttpResponseMessage> request)
     {
         var response = await request;
@@ -84,30 +81,15 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     }
 
     /// <summary>
-    /// Serves one config the API wrote through a private nginx on 127.0.0.1:18680 (its port 80 moved
+    /// Serves one config the API wrote through a private nginx on a free port (its port 80 moved
     /// there) and answers one request to it.
     /// </summary>
-    private async Task<HttpResponseMessage> ServeAsync(string file, string host, string path, AuthenticationHeaderValue? auth = null)
+    private Task<HttpResponseMessage> ServeAsync(string file, string host, string path, AuthenticationHeaderValue? auth = null)
     {
-        var conf = Path.Combine(api.Dir, "serve.conf");
-        var served = File.ReadAllText(Conf(file)).Replace("listen 80;", "listen 127.0.0.1:18680;");
-        File.WriteAllText(conf, $"user root; pid {api.Dir}/serve.pid; error_log {api.Dir}/serve.log; events {{}}\nhttp {{ access_log off;\n{served}\n}}\n");
-        var start = ApiFixture.Run("nginx", $"-c {conf}");
-        Assert.True(start.ExitCode == 0, start.Output);
-        try
-        {
-            using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            using var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:18680{path}") { Headers = { Host = host, Authorization = auth } };
-            return await http.SendAsync(request);
-        }
-        finally
-        {
-            ApiFixture.Run("nginx", $"-c {conf} -s stop");
-            while (File.Exists(Path.Combine(api.Dir, "serve.pid")))
-            {
-                await Task.Delay(50);
-            }
-        }
+        var port = ApiFixture.FreePort();
+        var served = File.ReadAllText(Conf(file)).Replace("listen 80;", $"listen 127.0.0.1:{port};");
+        var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}{path}") { Headers = { Host = host, Authorization = auth } };
+        return api.ServeAsync($"access_log off;\n{served}", request);
     }
 
     [Fact]
@@ -122,7 +104,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         var ca = await Created<ClientCaCertificateDto>(client.PostAsJsonAsync("/api/clientcacertificates", new CreateClientCaCertificateDto("Clients", null, CaPem("Clients CA"))));
         var list = await Created<AccessListDto>(client.PostAsJsonAsync("/api/accesslists", new CreateAccessListDto("Staff", false, false, [new("alice", "wonder")], [new("allow", "127.0.0.1")])));
 
-        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", Host("app.hosts.test", 18600) with
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("app.hosts.test", 18600) with
         {
             CertificateId = certificate.Id, ClientCaCertificateId = ca.Id, SslVerifyClient = "on", AccessListId = list.Id,
             UseCustomRateLimit = true, CustomRequestsPerMinute = 120, CustomWhitelistIps = "10.0.0.0/8",
@@ -143,7 +125,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     public async Task Editing_a_proxy_host_rewrites_its_config_and_stores_maintenance_mode()
     {
         var client = await api.SignInAsync("hosts@example.test");
-        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", Host("edit.hosts.test")));
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("edit.hosts.test")));
 
         var response = await client.PutAsJsonAsync($"/api/proxyhosts/{host.Id}", new
         {
@@ -164,7 +146,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     public async Task Maintenance_endpoint_and_external_ref_store_their_values()
     {
         var client = await api.SignInAsync("hosts@example.test");
-        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", Host("ref.hosts.test")));
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("ref.hosts.test")));
 
         var maintenance = await client.PutAsJsonAsync($"/api/proxyhosts/{host.Id}/maintenance", new SetMaintenanceModeDto(true, "upgrading"));
         var setRef = await client.PutAsJsonAsync($"/api/proxyhosts/{host.Id}/external-ref", new SetProxyHostExternalRefDto("sd:app-1"));
@@ -181,7 +163,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     public async Task Regenerate_one_and_all_the_config_viewer_and_presets_answer()
     {
         var client = await api.SignInAsync("hosts@example.test");
-        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", Host("regen.hosts.test")));
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("regen.hosts.test")));
         var file = Conf($"proxy-host-{host.Id}.conf");
 
         File.Delete(file);
@@ -200,7 +182,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     public async Task Deleting_a_proxy_host_removes_its_row_and_config()
     {
         var client = await api.SignInAsync("hosts@example.test");
-        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", Host("gone.hosts.test")));
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("gone.hosts.test")));
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/proxyhosts/{host.Id}")).StatusCode);
 
@@ -270,7 +252,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         Assert.Equal(HttpStatusCode.NoContent, edit.StatusCode);
         Assert.Contains("allow all;", File.ReadAllText(Path.Combine(api.Dir, "access-lists", $"access-list-{list.Id}.conf")));
         Assert.StartsWith("bob:$2", File.ReadAllText(Path.Combine(api.Dir, "access-lists", $"access-list-{list.Id}.htpasswd")));
-        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", Host("team.hosts.test") with { AccessListId = list.Id }));
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("team.hosts.test") with { AccessListId = list.Id }));
 
         var file = $"proxy-host-{host.Id}.conf";
         Assert.Equal(HttpStatusCode.Unauthorized, (await ServeAsync(file, "team.hosts.test", "/")).StatusCode);
@@ -306,7 +288,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync("/api/custompages/502", page)).StatusCode);
         Assert.Contains("Backend is napping", await client.GetStringAsync("/api/custompages/502/preview"));
 
-        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", Host("down.hosts.test")));
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("down.hosts.test")));
         var answer = await ServeAsync($"proxy-host-{host.Id}.conf", "down.hosts.test", "/");
         Assert.Equal(HttpStatusCode.BadGateway, answer.StatusCode);
         Assert.Contains("Backend is napping", await answer.Content.ReadAsStringAsync());
@@ -321,9 +303,9 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     public async Task A_domain_another_proxy_host_serves_is_refused()
     {
         var client = await api.SignInAsync("hosts@example.test");
-        await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", Host("twice.hosts.test")));
+        await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("twice.hosts.test")));
 
-        var again = await client.PostAsJsonAsync("/api/proxyhosts", Host("TWICE.hosts.test"));
+        var again = await client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("TWICE.hosts.test"));
 
         Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
         Assert.Contains("already assigned", await again.Content.ReadAsStringAsync());
@@ -334,7 +316,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     {
         var client = await api.SignInAsync("hosts@example.test");
 
-        var response = await client.PostAsJsonAsync("/api/proxyhosts", Host("bad.hosts.test") with { AdvancedConfig = "no_such_directive on;" });
+        var response = await client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("bad.hosts.test") with { AdvancedConfig = "no_such_directive on;" });
 
         Assert.Equal((HttpStatusCode)422, response.StatusCode);
         Assert.Contains("unknown directive", await response.Content.ReadAsStringAsync());

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using GARVIRIO.NET.Tests.Api;
-using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 
 namespace GARVIRIO.NET.Tests.Mcp;
@@ -21,9 +20,7 @@ public sealed class McpToolTests : IClassFixture<ApiFixture>
 
     private async Task<JsonElement> CallAsync(string tool, Dictionary<string, object?>? args = null)
     {
-        var http = api.CreateClient();
-        var transport = new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(http.BaseAddress!, "/mcp"), TransportMode = HttpTransportMode.StreamableHttp }, http);
-        await using var mcp = await McpClient.CreateAsync(transport);
+        await using var mcp = await api.ConnectMcpAsync();
         var result = await mcp.CallToolAsync(tool, args);
         return JsonDocument.Parse(((TextContentBlock)result.Content[0]).Text).RootElement;
     }
@@ -93,14 +90,7 @@ public sealed class McpToolTests : IClassFixture<ApiFixture>
     [Fact]
     public async Task Certificate_is_requested_from_the_acme_server()
     {
-        // Pebble (started here unless .ci/run did) and the settings that point the Certes stand-in at it.
-        var script = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/Certes/start-pebble.sh");
-        foreach (var line in ApiFixture.Run("bash", script).Output.Split('\n', StringSplitOptions.RemoveEmptyEntries))
-        {
-            var setting = line["export ".Length..].Split('=', 2);
-            Environment.SetEnvironmentVariable(setting[0], setting[1]);
-        }
-
+        ApiFixture.StartPebble();
         var cert = await CallAsync("request_certificate", new() { ["name"] = "mcp", ["domainNames"] = new[] { "mcp-cert.example.test" }, ["acmeEmail"] = "mcp@example.test" });
         Assert.StartsWith("-----BEGIN CERTIFICATE-----", Conf("certs", $"garvirio-{cert.GetProperty("id")}/fullchain.pem"));
     }

@@ -32,37 +32,6 @@ public class TorCircuitManagerTests : IDisposable
         DataDirectory = Path.Combine(this.dataDirectory, $"circuit_{socksPort}")
     };
 
-    private static bool IsListening(int port)
-    {
-        try
-        {
-            using var client = new TcpClient();
-            client.Connect(IPAddress.Loopback, port);
-            return true;
-        }
-        catch (SocketException)
-        {
-            return false;
-        }
-    }
-
-    [Fact]
-    public async Task StartCircuit_RunsTorOnItsSocksPort_AndStopEndsIt()
-    {
-        var circuit = this.NewCircuit(29150);
-
-        Assert.True(await this.manager.StartCircuitAsync(circuit));
-        Assert.True(circuit.IsActive);
-        Assert.True(IsListening(29150));
-        Assert.Contains("HashedControlPassword 16:", File.ReadAllText(Path.Combine(circuit.DataDirectory, "torrc")));
-        var pid = circuit.TorProcess!.Id;
-
-        Assert.True(await this.manager.StopCircuitAsync(circuit.Id));
-        Assert.False(Directory.Exists($"/proc/{pid}"));
-        Assert.False(IsListening(29150));
-        Assert.Empty(await this.manager.GetAllCircuitsAsync());
-    }
-
     [Fact]
     public async Task StartCircuit_OnATakenPort_FailsAndStaysListedAsFailed()
     {

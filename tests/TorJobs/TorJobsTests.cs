@@ -1,51 +1,31 @@
-extern alias Api;
-
 using System.Diagnostics;
-using System.Net.NetworkInformation;
 using GARVIRIO.NET.Core.Entities;
 using GARVIRIO.NET.Infrastructure.Data;
 using GARVIRIO.NET.Tests.Api;
 using GARVIRIO.NET.Web.Services;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVIRIO.NET.Tests.TorJobs;
 
 /// <summary>
-/// The API of ApiFixture with Tor enabled on its own ports: circuits on SOCKS 19050+ and control
-/// 20050+, TorBond (the stand-in, started by the test that needs it) on SOCKS 19150.
+/// ApiFixture with Tor enabled on its own ports: circuits on SOCKS 19050+ and control 20050+,
+/// TorBond (the stand-in, started by the test that needs it) on SOCKS 19150.
 /// </summary>
-public sealed class TorApiFixture : IDisposable
+public sealed class TorApiFixture : ApiFixture
 {
-    public ApiFixture Api { get; } = new();
-
-    public WebApplicationFactory<Api::Program> Factory { get; }
-
-    public TorApiFixture()
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
-        this.Factory = this.Api.WithWebHostBuilder(b => b
-            .UseSetting("Tor:Enabled", "true")
+        base.ConfigureWebHost(builder);
+        builder.UseSetting("Tor:Enabled", "true")
             .UseSetting("Tor:DefaultCircuitCount", "1")
             .UseSetting("Tor:StartingSocksPort", "19050")
             .UseSetting("Tor:StartingControlPort", "20050")
-            .UseSetting("Tor:DataDirectory", $"{this.Api.Dir}/tor")
-            .UseSetting("TorBond:DataDirectory", $"{this.Api.Dir}/tor-data")
+            .UseSetting("Tor:DataDirectory", $"{this.Dir}/tor")
+            .UseSetting("TorBond:DataDirectory", $"{this.Dir}/tor-data")
             .UseSetting("TorBond:StartingSocksPort", "19150")
-            .UseSetting("TorBond:CircuitCount", "1"));
+            .UseSetting("TorBond:CircuitCount", "1");
     }
-
-    /// <summary>
-    /// The web UI's Tor client on this API, signed in (both hosts share the database and JWT key).
-    /// </summary>
-    public async Task<TorClientService> SignInAsync(string email)
-    {
-        var client = this.Factory.CreateClient();
-        client.DefaultRequestHeaders.Authorization = (await this.Api.SignInAsync(email)).DefaultRequestHeaders.Authorization;
-        return new TorClientService(client);
-    }
-
-    public void Dispose() => this.Api.Dispose();
 }
 
 /// <summary>
@@ -60,27 +40,25 @@ public sealed class TorJobsTests : IClassFixture<TorApiFixture>
         this.fixture = fixture;
     }
 
-    private static bool IsListening(int port) => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port);
-
     [Fact]
     public async Task Start_runs_tor_on_its_socks_port_and_stop_ends_it()
     {
-        var tor = await this.fixture.SignInAsync("start@example.test");
+        var tor = new TorClientService(await this.fixture.SignInAsync("start@example.test"));
 
         Assert.True(await tor.StartTorAsync());
         Assert.True((await tor.GetStatusAsync()).IsRunning);
         Assert.Equal(20050, Assert.Single(await tor.GetCircuitsAsync()).ControlPort);
-        Assert.True(IsListening(19050));
+        Assert.True(ApiFixture.IsListening(19050));
 
         Assert.True(await tor.StopTorAsync());
         Assert.False((await tor.GetStatusAsync()).IsRunning);
-        Assert.False(IsListening(19050));
+        Assert.False(ApiFixture.IsListening(19050));
     }
 
     [Fact]
     public async Task A_settings_update_is_read_back()
     {
-        var tor = await this.fixture.SignInAsync("settings@example.test");
+        var tor = new TorClientService(await this.fixture.SignInAsync("settings@example.test"));
 
         await tor.UpdateSettingsAsync(new TorSettingsUpdateDto { MaxLatencyMs = 1234, VerboseLogging = true });
 
@@ -92,16 +70,16 @@ public sealed class TorJobsTests : IClassFixture<TorApiFixture>
     [Fact]
     public async Task Enabling_a_hidden_service_gives_the_onion_address_TorBond_made()
     {
-        var tor = await this.fixture.SignInAsync("onion@example.test");
+        var tor = new TorClientService(await this.fixture.SignInAsync("onion@example.test"));
         var host = new ProxyHost { DomainNames = ["onion.example.test"], ForwardHost = "127.0.0.1", ForwardPort = 8080 };
-        using (var scope = this.fixture.Factory.Services.CreateScope())
+        using (var scope = this.fixture.Services.CreateScope())
         {
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             db.ProxyHosts.Add(host);
             await db.SaveChangesAsync();
         }
 
-        var dir = this.fixture.Api.Dir;
+        var dir = this.fixture.Dir;
         using var torBond = Process.Start(Path.Combine(AppContext.BaseDirectory, "TorBond"),
             ["--config-dir", $"{dir}/torbond", "--data-dir", $"{dir}/tor-data", "--socks-port", "19150", "--control-port", "19160", "--count", "1"]);
         try

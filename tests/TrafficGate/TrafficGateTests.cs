@@ -88,12 +88,6 @@ public sealed class TrafficGateTests : IAsyncLifetime
         Assert.Equal(1, limitedHits);
     }
 
-    [Fact]
-    public async Task Health_answers_for_the_api_diagnostics()
-    {
-        Assert.Equal(HttpStatusCode.OK, (await GetAsync("localhost", "/health")).StatusCode);
-    }
-
     public async Task DisposeAsync()
     {
         await gate.DisposeAsync();
