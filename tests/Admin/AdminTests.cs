@@ -238,10 +238,11 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
     [Fact]
     public async Task Traffic_gate_health_reaches_the_gate_on_port_5002()
     {
-        using var gate = new WebApplicationFactory<GARVIRIO.NET.TrafficGate.Program>()
-            .WithWebHostBuilder(b => b.UseSetting("ConnectionStrings:DefaultConnection", $"Data Source={api.Dir}/api.db"));
-        gate.UseKestrel(5002);
-        gate.StartServer();
+        // The gate program as it is started, on the port the API's diagnostics call.
+        using var gate = new StandIn(
+            AppContext.BaseDirectory.Replace("/tests/bin/", "/006_GARVIRIONETTrafficGate/bin/") + "GARVIRIO.NET.TrafficGate.dll",
+            "http://localhost:5002",
+            $"--ConnectionStrings:DefaultConnection=\"Data Source={api.Dir}/api.db\"");
 
         var health = await api.CreateClient().GetFromJsonAsync<JsonElement>("/api/diagnostics/traffic-gate-health");
         Assert.True(health.GetProperty("connected").GetBoolean(), health.ToString());

@@ -201,9 +201,16 @@ public class StandIn : IDisposable
     private readonly Process process;
 
     public StandIn(string name, string args)
+        : this(AppContext.BaseDirectory.Replace("/tests/bin/", $"/stubs/{name}/bin/") + $"{name}.dll", $"http://127.0.0.1:{ApiFixture.FreePort()}", args)
     {
-        Url = $"http://127.0.0.1:{ApiFixture.FreePort()}";
-        var dll = AppContext.BaseDirectory.Replace("/tests/bin/", $"/stubs/{name}/bin/") + $"{name}.dll";
+    }
+
+    /// <summary>
+    /// Starts a built program of this repository at the given address and waits until it answers.
+    /// </summary>
+    public StandIn(string dll, string url, string args)
+    {
+        Url = url;
         process = Process.Start(new ProcessStartInfo("dotnet", $"{dll} --urls {Url} {args}") { RedirectStandardOutput = true })!;
         using var http = new HttpClient();
         for (var i = 0; i < 100 && !http.GetAsync(Url).ContinueWith(t => t.IsCompletedSuccessfully).Result; i++)
