@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.WebSockets;
 using GARVIRIO.NET.Core.Entities;
 using GARVIRIO.NET.Infrastructure.Data;
 using Microsoft.AspNetCore.Builder;
@@ -23,6 +24,14 @@ public sealed class TrafficGateTests : IAsyncLifetime
     {
         upstream = WebApplication.CreateBuilder().Build();
         upstream.Urls.Add("http://127.0.0.1:0");
+        upstream.UseWebSockets();
+        upstream.Map("/echo", async (HttpContext c) =>
+        {
+            using var socket = await c.WebSockets.AcceptWebSocketAsync();
+            var buffer = new byte[64];
+            var received = await socket.ReceiveAsync(buffer, default);
+            await socket.SendAsync(buffer.AsMemory(0, received.Count), WebSocketMessageType.Text, true, default);
+        });
         upstream.MapGet("/hello", (HttpRequest r) => $"upstream saw {r.Query["q"]}");
         upstream.MapGet("/limited", (HttpResponse r) =>
         {
@@ -56,6 +65,8 @@ public sealed class TrafficGateTests : IAsyncLifetime
         Enabled = true,
         TrafficGateEnabled = true,
         MaintenanceMode = maintenance,
+        MaintenanceMessage = maintenance ? "Back after the database upgrade" : null,
+        MaintenanceEstimatedEnd = maintenance ? new DateTime(2030, 1, 2, 15, 30, 0, DateTimeKind.Utc) : null,
     };
 
     private Task<HttpResponseMessage> GetAsync(string host, string path) =>
@@ -70,11 +81,24 @@ public sealed class TrafficGateTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task Maintenance_mode_answers_503_with_the_maintenance_page()
+    public async Task Maintenance_mode_answers_503_with_the_hosts_maintenance_message_and_end()
     {
         var response = await GetAsync("down.test", "/hello");
         Assert.Equal(HttpStatusCode.ServiceUnavailable, response.StatusCode);
-        Assert.Contains("Maintenance", await response.Content.ReadAsStringAsync());
+        var page = await response.Content.ReadAsStringAsync();
+        Assert.Contains("Back after the database upgrade", page);
+        Assert.Contains("2030-01-02 15:30", page);
+    }
+
+    [Fact]
+    public async Task A_websocket_opens_through_the_gate_and_carries_frames_both_ways()
+    {
+        var client = gate.Server.CreateWebSocketClient();
+        using var socket = await client.ConnectAsync(new Uri("ws://app.test/echo"), default);
+        await socket.SendAsync("ping"u8.ToArray(), WebSocketMessageType.Text, true, default);
+        var buffer = new byte[64];
+        var received = await socket.ReceiveAsync(buffer, default);
+        Assert.Equal("ping", System.Text.Encoding.UTF8.GetString(buffer, 0, received.Count));
     }
 
     [Fact]

@@ -24,6 +24,10 @@ public class TrafficGateMiddleware
         // as-is (no subprotocol transform), and echoing unrecognised subprotocol values to the upstream
         // causes the upstream's SignalR handshake to reject the connection (causing reconnect loops).
         "Sec-WebSocket-Protocol",
+        // The handshake's own key, version and extensions: ClientWebSocket sends its own to the upstream.
+        "Sec-WebSocket-Key",
+        "Sec-WebSocket-Version",
+        "Sec-WebSocket-Extensions",
     };
 
     private readonly RequestDelegate next;
@@ -80,7 +84,8 @@ public class TrafficGateMiddleware
         {
             context.Response.StatusCode = StatusCodes.Status503ServiceUnavailable;
             context.Response.ContentType = "text/html; charset=utf-8";
-            await context.Response.WriteAsync(TrafficGatePages.Maintenance(host));
+            var maintenance = await gateService.GetMaintenanceInfoAsync(host);
+            await context.Response.WriteAsync(TrafficGatePages.Maintenance(host, maintenance!));
             return;
         }
 

@@ -1,3 +1,5 @@
+using GARVIRIO.NET.TrafficGate.Services;
+
 namespace GARVIRIO.NET.TrafficGate.Middleware;
 
 /// <summary>
@@ -125,9 +127,12 @@ public static class TrafficGatePages
             """;
     }
 
-    public static string Maintenance(string host)
+    public static string Maintenance(string host, MaintenanceInfo info)
     {
         string js = "window.location.href=window.location.origin;";
+        string end = info.EstimatedEnd is DateTime estimatedEnd
+            ? $"<p>&#x2022; Expected back by {estimatedEnd:yyyy-MM-dd HH:mm} UTC</p>"
+            : string.Empty;
         return $"""
             <!DOCTYPE html>
             <html lang="en">
@@ -142,8 +147,9 @@ public static class TrafficGatePages
               <span class="icon">&#x1F6E0;</span>
               <h1>Scheduled Maintenance</h1>
               <div class="sub">We&#x2019;ll be back shortly</div>
-              <p class="msg">This service is currently undergoing scheduled maintenance to improve performance and reliability.</p>
+              <p class="msg">{System.Net.WebUtility.HtmlEncode(info.Message)}</p>
               <div class="box">
+                {end}
                 <p>&#x2022; The service will be temporarily unavailable</p>
                 <p>&#x2022; Your data is safe and will be available when we return</p>
                 <p>&#x2022; We appreciate your patience</p>
