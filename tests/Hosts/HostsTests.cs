@@ -211,6 +211,20 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     }
 
     [Fact]
+    public async Task A_disabled_redirection_host_no_longer_redirects()
+    {
+        var client = await api.SignInAsync("hosts@example.test");
+        var redirect = await Created<RedirectionHostDto>(client.PostAsJsonAsync("/api/redirectionhosts",
+            new CreateRedirectionHostDto(["off.hosts.test"], "https", "new.hosts.test", 302, true, false, "", null, false)));
+        Assert.Equal(HttpStatusCode.Found, (await ServeAsync($"redirection-host-{redirect.Id}.conf", "off.hosts.test", "/")).StatusCode);
+
+        var disable = await client.PutAsJsonAsync($"/api/redirectionhosts/{redirect.Id}", new UpdateRedirectionHostDto(["off.hosts.test"], "https", "new.hosts.test", null, null, null, null, false, null, null));
+
+        Assert.Equal(HttpStatusCode.NoContent, disable.StatusCode);
+        Assert.False(File.Exists(Conf($"redirection-host-{redirect.Id}.conf")));
+    }
+
+    [Fact]
     public async Task Dead_host_is_created_edited_listed_and_deleted()
     {
         var client = await api.SignInAsync("hosts@example.test");

@@ -624,6 +624,13 @@ public class NginxConfigService : INginxConfigService
         var config = new StringBuilder();
         var configFile = Path.Combine(configPath, $"redirection-host-{redirectionHost.Id}.conf");
 
+        // As for a proxy host, a disabled one gets no config; a stale one is removed.
+        if (!redirectionHost.Enabled)
+        {
+            DeleteConfigFile(configFile);
+            return;
+        }
+
         config.AppendLine("server {");
         config.AppendLine("    listen 80;");
         config.AppendLine($"    server_name {string.Join(" ", redirectionHost.DomainNames)};");
@@ -670,6 +677,13 @@ public class NginxConfigService : INginxConfigService
         var config = new StringBuilder();
         var configFile = Path.Combine(configPath, $"dead-host-{deadHost.Id}.conf");
 
+        // As for a proxy host, a disabled one gets no config; a stale one is removed.
+        if (!deadHost.Enabled)
+        {
+            DeleteConfigFile(configFile);
+            return;
+        }
+
         config.AppendLine("server {");
         config.AppendLine("    listen 80;");
         if (deadHost.CertificateId.HasValue)
@@ -709,6 +723,13 @@ public class NginxConfigService : INginxConfigService
 
         var config = new StringBuilder();
         var configFile = Path.Combine(configPath, $"stream-{stream.Id}.conf");
+
+        // As for a proxy host, a disabled one gets no config; a stale one is removed.
+        if (!stream.Enabled)
+        {
+            DeleteConfigFile(configFile);
+            return;
+        }
 
         config.AppendLine($"# Stream {stream.Id}");
         config.AppendLine($"upstream stream_backend_{stream.Id} {{");
