@@ -107,13 +107,14 @@ using (var scope = app.Services.CreateScope())
         healthState.SetDatabaseConnectionFailed(ex.Message);
     }
 
-    // Prune vhost files left without a row, write the catch-all server, and let nginx take it.
+    // Prune vhost files left without a row, write the catch-all server and the error pages, and let nginx take it.
     // A config nginx rejects is rolled back; the API starts either way.
     try
     {
         var nginxConfig = provider.GetRequiredService<INginxConfigService>();
         await nginxConfig.RemoveOrphanProxyHostConfigsAsync(await provider.GetRequiredService<ApplicationDbContext>().ProxyHosts.Select(p => p.Id).ToListAsync());
         await nginxConfig.GenerateDefaultServerConfigAsync();
+        await provider.GetRequiredService<ICustomPageService>().RegenerateAllPagesAsync();
         await nginxConfig.TestNginxConfigAsync();
         await nginxConfig.ReloadNginxAsync();
     }

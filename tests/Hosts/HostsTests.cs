@@ -84,12 +84,13 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     /// Serves one config the API wrote through a private nginx on a free port (its port 80 moved
     /// there) and answers one request to it.
     /// </summary>
-    private Task<HttpResponseMessage> ServeAsync(string file, string host, string path, AuthenticationHeaderValue? auth = null)
+    private Task<HttpResponseMessage> ServeAsync(string file, string host, string path, AuthenticationHeaderValue? auth = null, HostsFixture? on = null)
     {
+        on ??= api;
         var port = ApiFixture.FreePort();
-        var served = File.ReadAllText(Conf(file)).Replace("listen 80;", $"listen 127.0.0.1:{port};");
+        var served = File.ReadAllText(Path.Combine(on.Dir, "conf.d", file)).Replace("listen 80;", $"listen 127.0.0.1:{port};");
         var request = new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}{path}") { Headers = { Host = host, Authorization = auth } };
-        return api.ServeAsync($"access_log off;\n{served}", request);
+        return on.ServeAsync($"access_log off;\n{served}", request);
     }
 
     [Fact]
@@ -311,6 +312,19 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         Assert.DoesNotContain("Backend is napping", File.ReadAllText(Path.Combine(api.Dir, "error-pages", "502.html")));
         Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/custompages/regenerate", null)).StatusCode);
         Assert.True(File.Exists(Path.Combine(api.Dir, "error-pages", "default.html")));
+    }
+
+    [Fact]
+    public async Task A_new_APIs_dead_upstream_answers_the_502_page()
+    {
+        using var fresh = new HostsFixture();
+        var client = await fresh.SignInAsync("fresh@example.test");
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("fresh.hosts.test")));
+
+        var answer = await ServeAsync($"proxy-host-{host.Id}.conf", "fresh.hosts.test", "/", on: fresh);
+
+        Assert.Equal(HttpStatusCode.BadGateway, answer.StatusCode);
+        Assert.Contains("We could not connect to the upstream service.", await answer.Content.ReadAsStringAsync());
     }
 
     [Fact]
