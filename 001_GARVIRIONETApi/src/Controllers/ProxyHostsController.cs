@@ -131,6 +131,8 @@ public class ProxyHostsController : ControllerBase
         // The row is saved first so the config file can be named after its id.
         context.ProxyHosts.Add(host);
         await context.SaveChangesAsync();
+        // The config reads the access list's PassAuth.
+        await context.Entry(host).Reference(p => p.AccessList).LoadAsync();
 
         var configError = await NginxRejection.ApplyAsync(
             nginxConfig,
@@ -245,6 +247,7 @@ public class ProxyHostsController : ControllerBase
         if (dto.Locations != null) host.Locations = dto.Locations.Select(ToLocation).ToList();
         host.ModifiedAt = DateTime.UtcNow;
         await context.SaveChangesAsync();
+        await context.Entry(host).Reference(p => p.AccessList).LoadAsync();
 
         var configError = await NginxRejection.ApplyAsync(
             nginxConfig,
