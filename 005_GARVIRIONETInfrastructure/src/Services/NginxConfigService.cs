@@ -706,7 +706,15 @@ public class NginxConfigService : INginxConfigService
             config.AppendLine();
         }
 
-        config.AppendLine("    return 404;");
+        // The custom 404 page answers, as proxy hosts answer with their custom 5xx pages.
+        config.AppendLine("    error_page 404 /error-pages/404.html;");
+        config.AppendLine("    location ^~ /error-pages/ {");
+        config.AppendLine("        internal;");
+        config.AppendLine($"        alias {configuration["Nginx:ErrorPagesPath"] ?? "/etc/nginx/error-pages"}/;");
+        config.AppendLine("    }");
+        config.AppendLine("    location / {");
+        config.AppendLine("        return 404;");
+        config.AppendLine("    }");
         config.AppendLine("}");
 
         await WriteConfigFileAsync(configFile, config.ToString());
