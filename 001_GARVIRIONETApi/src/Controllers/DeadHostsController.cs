@@ -128,9 +128,10 @@ public class DeadHostsController : ControllerBase
             deadHost.DomainNames = dto.DomainNames;
         }
 
+        // As in update_dead_host: null leaves the certificate as it is, 0 removes it.
         if (dto.CertificateId.HasValue)
         {
-            deadHost.CertificateId = dto.CertificateId;
+            deadHost.CertificateId = dto.CertificateId == 0 ? null : dto.CertificateId;
         }
 
         if (dto.Enabled.HasValue)

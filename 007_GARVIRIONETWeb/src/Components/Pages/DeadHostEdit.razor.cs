@@ -706,13 +706,13 @@ namespace GARVIRIO.NET.Web.Components.Pages
                     return;
                 }
 
-                // An empty or null CertificateId is sent as null, meaning no certificate. The
+                // An empty or null CertificateId is sent as 0, which removes the certificate. The
                 // dropdown's AllowClear can set the value to null, which IsNullOrEmpty also
                 // covers. int.Parse throws on a non-numeric value, and the catch below turns that
                 // into errorMessage.
                 var dto = new UpdateDeadHostDto(
                     domainNames,
-                    !string.IsNullOrEmpty(model.CertificateId) ? int.Parse(model.CertificateId) : null,
+                    !string.IsNullOrEmpty(model.CertificateId) ? int.Parse(model.CertificateId) : 0,
                     model.Enabled
                 );
 

@@ -322,8 +322,8 @@ public partial class ProxyHostEdit
 
             // Arguments are positional, so their order must match the UpdateProxyHostDto
             // constructor exactly. Each optional group is sent only when its toggle is on and as
-            // null otherwise, so values left in hidden fields are not stored. An empty certificate
-            // or client CA choice is sent as null, but an empty access list choice is sent as 0.
+            // null otherwise, so values left in hidden fields are not stored. An empty certificate,
+            // client CA or access list choice is sent as 0, which removes it.
             var dto = new UpdateProxyHostDto(
                 domainNames,
                 model.ForwardScheme,
@@ -337,9 +337,9 @@ public partial class ProxyHostEdit
                 model.HstsSubdomains,
                 model.AdvancedConfig,
                 model.Enabled,
-                string.IsNullOrEmpty(model.CertificateId) ? null : int.Parse(model.CertificateId),
+                string.IsNullOrEmpty(model.CertificateId) ? 0 : int.Parse(model.CertificateId),
                 model.SslForced,
-                string.IsNullOrEmpty(model.ClientCaCertificateId) ? null : int.Parse(model.ClientCaCertificateId),
+                string.IsNullOrEmpty(model.ClientCaCertificateId) ? 0 : int.Parse(model.ClientCaCertificateId),
                 model.SslVerifyClient,
                 string.IsNullOrEmpty(model.AccessListId) ? 0 : int.Parse(model.AccessListId),
                 model.TrafficGateEnabled,
