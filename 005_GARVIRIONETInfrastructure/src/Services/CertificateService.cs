@@ -23,6 +23,7 @@ public class CertificateService : ICertificateService
     private readonly ILogger<CertificateService> logger;
     private readonly SignalRPeerManager peerManager;
     private readonly CertificateProviderFactory providerFactory;
+    private readonly INginxConfigService nginxConfig;
     private readonly string certPath;
     private readonly string instanceId;
 
@@ -32,12 +33,14 @@ public class CertificateService : ICertificateService
         ILogger<CertificateService> logger,
         IConfigurationSyncService syncService,
         SignalRPeerManager peerManager,
-        CertificateProviderFactory providerFactory)
+        CertificateProviderFactory providerFactory,
+        INginxConfigService nginxConfig)
     {
         this.context = context;
         this.logger = logger;
         this.peerManager = peerManager;
         this.providerFactory = providerFactory;
+        this.nginxConfig = nginxConfig;
         certPath = configuration["Nginx:CertPath"] ?? "/etc/letsencrypt/live";
         // Falls back from INSTANCE_ID to the machine name. A GUID is used only when both are null,
         // and it differs on every start, so OwnerNodeId would change across restarts.
@@ -375,6 +378,10 @@ public class CertificateService : ICertificateService
                 // Saving per certificate means one failure cannot discard renewals already
                 // completed in this loop.
                 await context.SaveChangesAsync();
+                // As a certificate update does: nginx reads the renewed files only after a reload.
+                await SaveCertificateFilesAsync(certificate);
+                await nginxConfig.TestNginxConfigAsync();
+                await nginxConfig.ReloadNginxAsync();
             }
             catch (Exception ex)
             {
