@@ -375,27 +375,20 @@ public class CertificatesController : ControllerBase
         {
             try
             {
-                var provider = providerFactory.GetProviderByType("valravik");
                 // Load the stored provider configuration so the provider can renew with it.
                 if (certificate.CertificateProviderConfigId.HasValue)
                 {
                     certificate.CertificateProviderConfig = await context.CertificateProviderConfigs.FindAsync(certificate.CertificateProviderConfigId.Value);
                 }
-                var result = await provider.RenewCertificateAsync(certificate);
-
-                if (!result.Success)
-                {
-                    return BadRequest(new { error = "Failed to renew ValraVik certificate", details = result.ErrorMessage });
-                }
-
-                certificate.CertificatePem = result.CertificatePem;
-                certificate.CertificateKeyPem = result.PrivateKeyPem;
-                certificate.IntermediatePem = result.IntermediatePem;
-                certificate.ExpiresAt = result.ExpiresAt;
+                // The certificate service sets the new PEMs, their stored copies, the expiry and the
+                // next renewal date; it throws when the CA refuses.
+                await certificateService.RenewCertificateAsync(certificate);
                 certificate.ModifiedAt = DateTime.UtcNow;
 
                 await context.SaveChangesAsync();
                 await certificateService.SaveCertificateFilesAsync(certificate);
+                await nginxConfig.TestNginxConfigAsync();
+                await nginxConfig.ReloadNginxAsync();
                 await syncService.SendNotifyAsync("Certificate", certificate.Id, GARVIRIO.NET.Core.Interfaces.ChangeOperation.Update);
                 await auditLog.LogEntityActionAsync("CertificateRenewed", "Certificate", certificate.Id, certificate.Name, "Renewed", this.GetCurrentUserId(), JsonSerializer.Serialize(new { certificate.Name, certificate.ExpiresAt, Type = "valravik" }), ipAddress: this.GetClientIpAddress());
 
@@ -454,6 +447,8 @@ public class CertificatesController : ControllerBase
         if (isPrimaryForRenew)
         {
             await certificateService.SaveCertificateFilesAsync(certificate);
+            await nginxConfig.TestNginxConfigAsync();
+            await nginxConfig.ReloadNginxAsync();
         }
         
         await syncService.SendNotifyAsync("Certificate", certificate.Id, GARVIRIO.NET.Core.Interfaces.ChangeOperation.Update);
