@@ -134,9 +134,9 @@ public class CertificateProviderConfigsController : ControllerBase
         config.IsActive = dto.IsActive;
         config.Priority = dto.Priority;
         config.ApiBaseUrl = dto.ApiBaseUrl;
-        // The stored key is replaced by the request's value exactly as sent, so a PUT with no
-        // ApiKey clears the key on record.
-        config.ApiKey = await EncryptApiKeyAsync(dto.ApiKey);
+        // A PUT with no ApiKey keeps the key on record (the providers page leaves the key blank
+        // unless it is retyped); a key that is sent replaces it.
+        config.ApiKey = await EncryptApiKeyAsync(dto.ApiKey) ?? config.ApiKey;
         config.AutoInstallRootCa = dto.AutoInstallRootCa;
         config.UseStaging = dto.UseStaging;
         config.AcmeEmail = dto.AcmeEmail;
@@ -366,7 +366,7 @@ public class UpdateCertificateProviderConfigDto
 {
     /// <summary>
     /// These have no create-style defaults, so a PUT that omits a field sets it to false, 0 or null
-    /// rather than keeping the stored value.
+    /// rather than keeping the stored value; only an omitted ApiKey keeps the stored key.
     /// </summary>
     public string Name { get; set; } = string.Empty;
     public bool IsActive { get; set; }
