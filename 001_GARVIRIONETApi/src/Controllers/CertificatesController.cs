@@ -293,7 +293,8 @@ public class CertificatesController : ControllerBase
                 }
 
                 // The certificate service asks the provider, records the ValraVik order on the
-                // certificate and installs the CA's root (RootCertificateInstaller); it throws on failure.
+                // certificate and, when the provider's AutoInstallRootCa is set, installs the CA's root
+                // (RootCertificateInstaller); it throws on failure.
                 certificate.CertificateProviderConfig = providerConfig;
                 certificate.CertificateProviderConfigId = providerConfig.Id;
                 certificate = await certificateService.RequestCertificateAsync(certificate, "valravik");

@@ -132,10 +132,12 @@ public class CertificateService : ICertificateService
             }
 
             // Install root CA if needed
-            if (provider.ProviderType == "valravik" && certificate.RequiresRootCaInstall && certificate.RootCaInstalledAt == null)
+            if (provider.ProviderType == "valravik" && certificate.RequiresRootCaInstall && certificate.RootCaInstalledAt == null
+                && certificate.CertificateProviderConfig?.AutoInstallRootCa == true)
             {
-                // Runs only until RootCaInstalledAt is set. Failures are logged inside and never
-                // stop the request, so a later request tries again.
+                // Runs only when the provider's AutoInstallRootCa is set, and only until
+                // RootCaInstalledAt is set. Failures are logged inside and never stop the request,
+                // so a later request tries again.
                 await HandleRootCaInstallationAsync(certificate);
             }
 
