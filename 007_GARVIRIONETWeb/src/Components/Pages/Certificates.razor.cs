@@ -80,7 +80,12 @@ namespace GARVIRIO.NET.Web.Components.Pages
 
             try
             {
-                await CertificateService.RenewAsync(cert.Id);
+                // RenewAsync answers null when the API refused or could not be reached.
+                if (await CertificateService.RenewAsync(cert.Id) == null)
+                {
+                    throw new InvalidOperationException($"Certificate '{cert.Name}' was not renewed");
+                }
+
                 NotificationService.Notify(new NotificationMessage
                 {
                     Severity = NotificationSeverity.Success,
