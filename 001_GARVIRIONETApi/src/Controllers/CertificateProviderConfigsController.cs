@@ -203,7 +203,10 @@ public class CertificateProviderConfigsController : ControllerBase
                 Name = "Test Connection",
                 ProviderType = dto.ProviderType,
                 ApiBaseUrl = dto.ApiBaseUrl,
-                ApiKey = await EncryptApiKeyAsync(dto.ApiKey),
+                // A saved configuration tested without a key (a row's Test on the providers page)
+                // is tested with the key on record.
+                ApiKey = await EncryptApiKeyAsync(dto.ApiKey)
+                    ?? (dto.Id is int id ? (await _context.CertificateProviderConfigs.FindAsync(id))?.ApiKey : null),
                 UseStaging = dto.UseStaging,
                 AcmeEmail = dto.AcmeEmail
             };
@@ -384,6 +387,10 @@ public class UpdateCertificateProviderConfigDto
 /// </summary>
 public class TestProviderDto
 {
+    /// <summary>
+    /// The saved configuration under test, if any; its stored key is used when ApiKey is null.
+    /// </summary>
+    public int? Id { get; set; }
     public string ProviderType { get; set; } = string.Empty;
     public string? ApiBaseUrl { get; set; }
     public string? ApiKey { get; set; }

@@ -318,11 +318,12 @@ public partial class CertificateProviders
 
         try
         {
+            // The listed key is only a mask, so the API is asked to use the saved provider's key.
             var dto = new TestProviderDto
             {
+                Id = provider.Id,
                 ProviderType = provider.ProviderType,
                 ApiBaseUrl = provider.ApiBaseUrl,
-                ApiKey = provider.ApiKey,
                 UseStaging = provider.UseStaging,
                 AcmeEmail = provider.AcmeEmail
             };
