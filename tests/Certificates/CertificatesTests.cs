@@ -4,8 +4,13 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using GARVIRIO.NET.Core.Interfaces;
+using GARVIRIO.NET.Infrastructure.Data;
 using GARVIRIO.NET.Shared.DTOs;
 using GARVIRIO.NET.Tests.Api;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+using ProviderConfig = Api::GARVIRIO.NET.Api.Controllers.CertificateProviderConfigDto;
 using TestResult = Api::GARVIRIO.NET.Api.Controllers.TestConnectionResultDto;
 
 namespace GARVIRIO.NET.Tests.Certificates;
@@ -24,7 +29,7 @@ public sealed class CertificatesTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task Lets_encrypt_certificate_from_pebble_is_written_for_nginx_and_renewed_with_a_later_expiry()
+    public async Task Lets_encrypt_certificate_from_pebble_is_written_for_nginx_and_renewed_by_hand_and_when_due()
     {
         ApiFixture.StartPebble();
         var client = await api.SignInAsync("le@example.test");
@@ -43,6 +48,19 @@ public sealed class CertificatesTests : IClassFixture<ApiFixture>
         var renewed = await (await client.PostAsync($"/api/certificates/{issued.Id}/renew", null)).Content.ReadFromJsonAsync<CertificateDto>();
         Assert.True(renewed!.ExpiresAt > issued.ExpiresAt);
         Assert.NotEqual(first, File.ReadAllText($"{dir}/cert.pem"));
+
+        // The auto-renewal path (CertificateRenewalBackgroundService) once the certificate falls due.
+        var renewedByHand = File.ReadAllText($"{dir}/fullchain.pem");
+        using (var scope = api.Services.CreateScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Certificates.Where(c => c.Id == issued.Id)
+                .ExecuteUpdateAsync(c => c.SetProperty(x => x.NextRenewalAt, DateTime.UtcNow.AddDays(-1)));
+            await scope.ServiceProvider.GetRequiredService<ICertificateService>().CheckAndRenewCertificatesAsync();
+        }
+
+        var export = (await client.GetFromJsonAsync<CertificateExportDto>($"/api/certificates/{issued.Id}/export"))!;
+        Assert.Equal(export.CertificatePem + "\n" + export.ChainPem, File.ReadAllText($"{dir}/fullchain.pem"));
+        Assert.NotEqual(renewedByHand, File.ReadAllText($"{dir}/fullchain.pem"));
     }
 
     [Fact]
@@ -73,11 +91,14 @@ public sealed class CertificatesTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task ValraVik_certificate_is_issued_stored_and_its_root_installed_in_the_system_trust_store()
+    public async Task ValraVik_certificate_is_issued_after_a_provider_edit_without_its_key_and_its_root_installed_in_the_system_trust_store()
     {
         using var ca = new StandIn("ValraVikCa", "--ApiKey vv-key");
         var client = await api.SignInAsync("vv@example.test");
-        await client.PostAsJsonAsync("/api/certificateproviderconfigs", new { name = "VV", providerType = "valravik", apiBaseUrl = ca.Url, apiKey = "vv-key" });
+        var created = await client.PostAsJsonAsync("/api/certificateproviderconfigs", new { name = "VV", providerType = "valravik", apiBaseUrl = ca.Url, apiKey = "vv-key" });
+        var config = (await created.Content.ReadFromJsonAsync<ProviderConfig>())!;
+        var edit = await client.PutAsJsonAsync($"/api/certificateproviderconfigs/{config.Id}", new { name = "VV renamed", isActive = true, apiBaseUrl = ca.Url, autoInstallRootCa = true });
+        Assert.Equal(HttpStatusCode.OK, edit.StatusCode);
 
         try
         {
