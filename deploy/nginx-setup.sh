@@ -49,6 +49,8 @@ proxy_cache_path /var/cache/nginx/garvirio levels=1:2 keys_zone=garvirio_cache:1
 # The access log in the format MetricsAggregationBackgroundService parses into per-host metrics.
 log_format garvirio '$remote_addr - - [$time_local] "$request" $status $body_bytes_sent "$http_referer" "$http_user_agent" "$http_host"';
 access_log /var/log/garvirio-net/nginx-access.log garvirio;
+# Room in the server_name hash for the hosts' 62-character onion addresses.
+server_names_hash_bucket_size 128;
 CONF
 
 nginx -t

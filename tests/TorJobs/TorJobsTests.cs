@@ -1,10 +1,8 @@
 using System.Diagnostics;
-using GARVIRIO.NET.Core.Entities;
-using GARVIRIO.NET.Infrastructure.Data;
+using System.Text.Json.Nodes;
 using GARVIRIO.NET.Tests.Api;
 using GARVIRIO.NET.Web.Services;
 using Microsoft.AspNetCore.Hosting;
-using Microsoft.Extensions.DependencyInjection;
 
 namespace GARVIRIO.NET.Tests.TorJobs;
 
@@ -68,16 +66,12 @@ public sealed class TorJobsTests : IClassFixture<TorApiFixture>
     }
 
     [Fact]
-    public async Task Enabling_a_hidden_service_gives_the_onion_address_TorBond_made()
+    public async Task A_hidden_service_enabled_on_the_Tor_page_is_the_proxy_hosts_one_until_it_is_deleted()
     {
-        var tor = new TorClientService(await this.fixture.SignInAsync("onion@example.test"));
-        var host = new ProxyHost { DomainNames = ["onion.example.test"], ForwardHost = "127.0.0.1", ForwardPort = 8080 };
-        using (var scope = this.fixture.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            db.ProxyHosts.Add(host);
-            await db.SaveChangesAsync();
-        }
+        var client = await this.fixture.SignInAsync("onion@example.test");
+        var tor = new TorClientService(client);
+        var hosts = new ProxyHostService(client);
+        var host = (await hosts.CreateAsync(ApiFixture.NewProxyHost("onion.example.test")))!;
 
         var dir = this.fixture.Dir;
         using var torBond = Process.Start(Path.Combine(AppContext.BaseDirectory, "TorBond"),
@@ -87,7 +81,11 @@ public sealed class TorJobsTests : IClassFixture<TorApiFixture>
             var onion = await tor.EnableHiddenServiceAsync(host.Id);
 
             Assert.Matches("^[a-z2-7]{56}\\.onion$", onion);
-            Assert.Equal(File.ReadAllText($"{dir}/tor-data/tor_19150/hs_host_{host.Id}/hostname").Trim(), onion);
+            Assert.Equal([onion], await hosts.GetOnionAddressesAsync(host.Id));
+            Assert.Contains($"server_name onion.example.test {onion};", File.ReadAllText($"{dir}/conf.d/proxy-host-{host.Id}.conf"));
+
+            Assert.True(await hosts.DeleteAsync(host.Id));
+            Assert.Empty(JsonNode.Parse(File.ReadAllText($"{dir}/torbond/torbond-config.json"))!["hiddenServices"]!.AsArray());
         }
         finally
         {

@@ -10,6 +10,7 @@ using GARVIRIO.NET.Infrastructure.Data;
 using GARVIRIO.NET.Shared;
 using GARVIRIO.NET.Shared.DTOs;
 using GARVIRIO.NET.Shared.Validation;
+using GARVIRIO.NET.Tor.Interfaces;
 
 namespace GARVIRIO.NET.Api.Controllers;
 
@@ -30,8 +31,9 @@ public class ProxyHostsController : ControllerBase
     private readonly ITorBondService torBond;
     private readonly IConfiguration configuration;
     private readonly IDnsIntegrationService dnsIntegration;
+    private readonly ITorService torService;
 
-    public ProxyHostsController(ApplicationDbContext context, INginxConfigService nginxConfig, IConfigurationSyncService syncService, IAuditLogService auditLog, ITorBondService torBond, IConfiguration configuration, IDnsIntegrationService dnsIntegration)
+    public ProxyHostsController(ApplicationDbContext context, INginxConfigService nginxConfig, IConfigurationSyncService syncService, IAuditLogService auditLog, ITorBondService torBond, IConfiguration configuration, IDnsIntegrationService dnsIntegration, ITorService torService)
     {
         this.context = context;
         this.nginxConfig = nginxConfig;
@@ -40,6 +42,7 @@ public class ProxyHostsController : ControllerBase
         this.torBond = torBond;
         this.configuration = configuration;
         this.dnsIntegration = dnsIntegration;
+        this.torService = torService;
     }
 
     [HttpGet]
@@ -317,7 +320,7 @@ public class ProxyHostsController : ControllerBase
 
         if (host.TorServiceName != null)
         {
-            await torBond.RemoveHiddenServiceAsync(host.TorServiceName);
+            await torService.DisableHiddenServiceAsync(id, host.TorServiceName);
         }
 
         // The host's DNS records go first: removing the row cascades to their tracking rows.
@@ -575,20 +578,30 @@ public class ProxyHostsController : ControllerBase
     }
 
     /// <summary>
-    /// Registers the host's hidden service with TorBond while it is enabled, and removes it otherwise.
+    /// Registers the host's hidden service with TorBond (through the Tor service, as the Tor pages
+    /// do) while it is enabled, storing its onion address, and removes it otherwise; a changed
+    /// address is written into the host's nginx config.
     /// </summary>
     private async Task ApplyTorBondAsync(ProxyHost host)
     {
+        var onionAddress = host.TorOnionAddress;
         if (host.TorHiddenServiceEnabled)
         {
             host.TorServiceName ??= torBond.GenerateServiceName(host.DomainNames.FirstOrDefault() ?? string.Empty);
-            var port = host.TorHiddenServicePort ?? 80;
-            await torBond.AddHiddenServiceAsync(host.TorServiceName, port, port);
-            await context.SaveChangesAsync();
+            host.TorOnionAddress = await torService.EnableHiddenServiceAsync(host.Id, host.TorServiceName, host.TorHiddenServicePort ?? 80);
         }
         else if (host.TorServiceName != null)
         {
-            await torBond.RemoveHiddenServiceAsync(host.TorServiceName);
+            await torService.DisableHiddenServiceAsync(host.Id, host.TorServiceName);
+            host.TorOnionAddress = null;
+        }
+
+        await context.SaveChangesAsync();
+        if (host.TorOnionAddress != onionAddress)
+        {
+            await nginxConfig.GenerateProxyHostConfigAsync(host);
+            await nginxConfig.TestNginxConfigAsync();
+            await nginxConfig.ReloadNginxAsync();
         }
     }
 

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using GARVIRIO.NET.Core.Entities;
+using GARVIRIO.NET.Core.Interfaces;
 using GARVIRIO.NET.Infrastructure.Data;
 using GARVIRIO.NET.Tor.Interfaces;
 
@@ -20,15 +21,21 @@ public class TorController : ControllerBase
     private readonly ITorService torService;
     private readonly ApplicationDbContext context;
     private readonly ILogger<TorController> logger;
+    private readonly ITorBondService torBond;
+    private readonly INginxConfigService nginxConfig;
 
     public TorController(
         ITorService torService,
         ApplicationDbContext context,
-        ILogger<TorController> logger)
+        ILogger<TorController> logger,
+        ITorBondService torBond,
+        INginxConfigService nginxConfig)
     {
         this.torService = torService;
         this.context = context;
         this.logger = logger;
+        this.torBond = torBond;
+        this.nginxConfig = nginxConfig;
     }
 
     /// <summary>
@@ -291,11 +298,12 @@ public class TorController : ControllerBase
             // The service is changed first, and the row is written only after it returns an
             // address. A throw from the service leaves the row untouched. TorHiddenServicePort is
             // not set here.
-            var onionAddress = await torService.EnableHiddenServiceAsync(proxyHostId);
+            var onionAddress = await torService.EnableHiddenServiceAsync(proxyHostId, ServiceName(proxyHost), proxyHost.TorHiddenServicePort ?? 80);
 
             proxyHost.TorHiddenServiceEnabled = true;
             proxyHost.TorOnionAddress = onionAddress;
             await context.SaveChangesAsync();
+            await WriteNginxConfigAsync(proxyHostId);
 
             logger.LogInformation("Enabled hidden service for proxy host {ProxyHostId}: {OnionAddress}", proxyHostId, onionAddress);
             return Ok(new { message = "Hidden service enabled", proxyHostId, onionAddress });
@@ -323,12 +331,13 @@ public class TorController : ControllerBase
 
             // As with enabling, the service call comes before the row update. Onion address and
             // port are cleared together so the row holds no stale values.
-            await torService.DisableHiddenServiceAsync(proxyHostId);
+            await torService.DisableHiddenServiceAsync(proxyHostId, ServiceName(proxyHost));
 
             proxyHost.TorHiddenServiceEnabled = false;
             proxyHost.TorOnionAddress = null;
             proxyHost.TorHiddenServicePort = null;
             await context.SaveChangesAsync();
+            await WriteNginxConfigAsync(proxyHostId);
 
             logger.LogInformation("Disabled hidden service for proxy host {ProxyHostId}", proxyHostId);
             return Ok(new { message = "Hidden service disabled", proxyHostId });
@@ -361,11 +370,12 @@ public class TorController : ControllerBase
                 return BadRequest(new { error = "Hidden service not enabled for this proxy host" });
             }
 
-            var newOnionAddress = await torService.RegenerateOnionAddressAsync(proxyHostId);
+            var newOnionAddress = await torService.RegenerateOnionAddressAsync(proxyHostId, ServiceName(proxyHost), proxyHost.TorHiddenServicePort ?? 80);
 
             // Only the address changes; the enabled flag and port keep their stored values.
             proxyHost.TorOnionAddress = newOnionAddress;
             await context.SaveChangesAsync();
+            await WriteNginxConfigAsync(proxyHostId);
 
             logger.LogInformation("Regenerated onion address for proxy host {ProxyHostId}: {OnionAddress}", proxyHostId, newOnionAddress);
             return Ok(new { message = "Onion address regenerated", proxyHostId, onionAddress = newOnionAddress });
@@ -489,5 +499,26 @@ public class TorController : ControllerBase
             logger.LogError(ex, "Failed to get outbound routing hosts");
             return StatusCode(500, new { error = "Failed to get outbound routing hosts", message = ex.Message });
         }
+    }
+
+    /// <summary>
+    /// The host's TorBond service name, the one the proxy host endpoints use: the stored
+    /// TorServiceName, or one made from its first domain and stored with the row.
+    /// </summary>
+    private string ServiceName(ProxyHost proxyHost) =>
+        proxyHost.TorServiceName ??= torBond.GenerateServiceName(proxyHost.DomainNames.FirstOrDefault() ?? string.Empty);
+
+    /// <summary>
+    /// Rewrites the host's nginx config, whose server_name carries its onion address, and reloads nginx.
+    /// </summary>
+    private async Task WriteNginxConfigAsync(int proxyHostId)
+    {
+        var proxyHost = await context.ProxyHosts.AsNoTracking()
+            .Include(p => p.AccessList)
+            .Include(p => p.Locations)
+            .FirstAsync(p => p.Id == proxyHostId);
+        await nginxConfig.GenerateProxyHostConfigAsync(proxyHost);
+        await nginxConfig.TestNginxConfigAsync();
+        await nginxConfig.ReloadNginxAsync();
     }
 }

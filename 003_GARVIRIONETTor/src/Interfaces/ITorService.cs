@@ -87,10 +87,10 @@ public interface ITorService
     Task<TorCircuit?> CreateNewCircuitAsync();
     Task CloseCircuitAsync(string circuitId);
     /// <summary>
-    /// Unlike CreateHiddenServiceAsync this takes no local port, and it may also yield a null
-    /// address.
+    /// The hidden service is registered under serviceName, the host's TorServiceName, forwarding
+    /// port to nginx; it may also yield a null address.
     /// </summary>
-    Task<string?> EnableHiddenServiceAsync(int proxyHostId);
-    Task DisableHiddenServiceAsync(int proxyHostId);
-    Task<string?> RegenerateOnionAddressAsync(int proxyHostId);
+    Task<string?> EnableHiddenServiceAsync(int proxyHostId, string serviceName, int port = 80);
+    Task DisableHiddenServiceAsync(int proxyHostId, string serviceName);
+    Task<string?> RegenerateOnionAddressAsync(int proxyHostId, string serviceName, int port = 80);
 }

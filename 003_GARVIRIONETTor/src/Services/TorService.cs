@@ -583,7 +583,7 @@ public class TorService : ITorService
         }
     }
 
-    public async Task<string> EnableHiddenServiceAsync(int proxyHostId)
+    public async Task<string> EnableHiddenServiceAsync(int proxyHostId, string serviceName, int port = 80)
     {
         var settings = await GetSettingsWithDatabaseOverridesAsync();
         var hiddenServicesPath = Path.Combine(settings.DataDirectory, "hidden_services", $"host_{proxyHostId}");
@@ -601,7 +601,7 @@ public class TorService : ITorService
 
         // TorBond's tor makes the real address; without TorBond a placeholder is generated. Either is saved.
         var placeholderOnion = _torBond != null
-            ? await SetTorBondHiddenServiceAsync(proxyHostId, enabled: true, settings.BootstrapTimeoutSeconds)
+            ? await SetTorBondHiddenServiceAsync(serviceName, enabled: true, settings.BootstrapTimeoutSeconds, port)
             : GeneratePlaceholderOnionAddress();
         await File.WriteAllTextAsync(hostnameFile, placeholderOnion);
 
@@ -611,7 +611,7 @@ public class TorService : ITorService
         return placeholderOnion;
     }
 
-    public async Task DisableHiddenServiceAsync(int proxyHostId)
+    public async Task DisableHiddenServiceAsync(int proxyHostId, string serviceName)
     {
         var settings = await GetSettingsWithDatabaseOverridesAsync();
         var hiddenServicePath = Path.Combine(settings.DataDirectory, "hidden_services", $"host_{proxyHostId}");
@@ -625,31 +625,30 @@ public class TorService : ITorService
 
         if (_torBond != null)
         {
-            await SetTorBondHiddenServiceAsync(proxyHostId, enabled: false, settings.BootstrapTimeoutSeconds);
+            await SetTorBondHiddenServiceAsync(serviceName, enabled: false, settings.BootstrapTimeoutSeconds);
         }
 
         _hiddenServices.Remove(proxyHostId);
         _logger.LogInformation("Disabled hidden service for proxy host {ProxyHostId}", proxyHostId);
     }
 
-    public async Task<string> RegenerateOnionAddressAsync(int proxyHostId)
+    public async Task<string> RegenerateOnionAddressAsync(int proxyHostId, string serviceName, int port = 80)
     {
         // The disable must come first: it deletes the stored hostname file, which forces
         // EnableHiddenServiceAsync to create a new address instead of reading the old one.
-        await DisableHiddenServiceAsync(proxyHostId);
+        await DisableHiddenServiceAsync(proxyHostId, serviceName);
         await Task.Delay(500);
-        return await EnableHiddenServiceAsync(proxyHostId);
+        return await EnableHiddenServiceAsync(proxyHostId, serviceName, port);
     }
 
     /// <summary>
-    /// Adds (enabled) or removes the hidden service "host_{id}" (port 80 to nginx) in TorBond's config,
+    /// Adds (enabled) or removes the hidden service serviceName (port to nginx) in TorBond's config,
     /// then waits until TorBond's tor has written its hostname file, or has removed it, so a regenerate
     /// gets fresh keys. Returns the first address; throws when none appeared in time.
     /// </summary>
-    private async Task<string> SetTorBondHiddenServiceAsync(int proxyHostId, bool enabled, int timeoutSeconds)
+    private async Task<string> SetTorBondHiddenServiceAsync(string serviceName, bool enabled, int timeoutSeconds, int port = 80)
     {
-        var serviceName = $"host_{proxyHostId}";
-        await (enabled ? _torBond!.AddHiddenServiceAsync(serviceName, 80, 80) : _torBond!.RemoveHiddenServiceAsync(serviceName));
+        await (enabled ? _torBond!.AddHiddenServiceAsync(serviceName, port, port) : _torBond!.RemoveHiddenServiceAsync(serviceName));
         for (var deadline = DateTime.UtcNow.AddSeconds(timeoutSeconds); DateTime.UtcNow < deadline; await Task.Delay(500))
         {
             var addresses = await _torBond.GetOnionAddressesAsync(serviceName);

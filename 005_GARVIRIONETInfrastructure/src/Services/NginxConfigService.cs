@@ -76,7 +76,8 @@ public class NginxConfigService : INginxConfigService
         config.AppendLine("# HTTP Server");
         config.AppendLine("server {");
         config.AppendLine("    listen 80;");
-        config.AppendLine($"    server_name {string.Join(" ", proxyHost.DomainNames)};");
+        // Tor forwards the host's hidden service here with its onion address as Host.
+        config.AppendLine($"    server_name {string.Join(" ", proxyHost.DomainNames.Append(proxyHost.TorOnionAddress).OfType<string>())};");
         config.AppendLine();
         // The ACME HTTP-01 challenge location precedes the SSL redirect so that
         // the verifier can fetch the token over plain HTTP (garvirio-net#1).
