@@ -93,4 +93,19 @@ public sealed class TorJobsTests : IClassFixture<TorApiFixture>
             torBond.WaitForExit();
         }
     }
+
+    [Fact]
+    public async Task The_gateway_page_reads_the_gateway_status_the_API_sends()
+    {
+        var tor = new TorClientService(await this.fixture.SignInAsync("gateway@example.test"));
+
+        await tor.SetGatewayModeAsync(true);
+        var status = (await tor.GetGatewayStatusAsync())!;
+        await tor.SetGatewayModeAsync(false);
+
+        Assert.True(status.GatewayEnabled);
+        Assert.Equal("0.0.0.0", status.BindAddress);
+        Assert.Equal(19050, status.PrimaryPort);
+        Assert.Equal($"socks5://{status.Hostname}:19050", status.ConnectionString);
+    }
 }

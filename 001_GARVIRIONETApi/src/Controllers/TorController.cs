@@ -403,25 +403,26 @@ public class TorController : ControllerBase
             var torStatus = await torService.GetStatusAsync();
 
             // The value is whatever HOSTNAME holds, not necessarily an IP address. When HOSTNAME
-            // is unset, "garvirio-net" goes into proxyUrl.
+            // is unset, "garvirio-net" goes into connectionString.
             var hostIpAddress = Environment.GetEnvironmentVariable("HOSTNAME") ?? "garvirio-net";
             // The first active circuit's port is the default; with none active, StartingSocksPort
             // is used. For example, active circuits on 9052 and 9053 give 9052.
             var defaultSocksPort = circuits.FirstOrDefault(c => c.IsActive)?.SocksPort ?? settings.StartingSocksPort;
 
+            // The names are those of the web UI's TorGatewayStatusDto.
             return Ok(new
             {
-                gatewayModeEnabled = settings.GatewayModeEnabled,
-                socksBindAddress = settings.GatewayModeEnabled ? "0.0.0.0" : settings.SocksBindAddress,
-                hostIpAddress,
-                activePorts = circuits.Where(c => c.IsActive).Select(c => c.SocksPort).ToList(),
-                defaultSocksPort,
-                proxyUrl = settings.GatewayModeEnabled
+                gatewayEnabled = settings.GatewayModeEnabled,
+                bindAddress = settings.GatewayModeEnabled ? "0.0.0.0" : settings.SocksBindAddress,
+                hostname = hostIpAddress,
+                ports = circuits.Where(c => c.IsActive).Select(c => c.SocksPort).ToList(),
+                primaryPort = defaultSocksPort,
+                connectionString = settings.GatewayModeEnabled
                     ? $"socks5://{hostIpAddress}:{defaultSocksPort}"
                     : $"socks5://127.0.0.1:{defaultSocksPort}",
                 // Report actual Tor service status
                 isRunning = torStatus?.IsRunning ?? false,
-                totalCircuits = circuits.Count(c => c.IsActive),
+                activeCircuits = circuits.Count(c => c.IsActive),
                 busyCircuits = circuits.Count(c => c.Status == Tor.Models.TorCircuitStatus.Busy)
             });
         }

@@ -73,6 +73,11 @@ public class TorCircuit
     public TimeSpan LastLatency { get; set; }
 
     /// <summary>
+    /// LastLatency in milliseconds, the name the web UI's circuit list reads
+    /// </summary>
+    public double LastLatencyMs => LastLatency.TotalMilliseconds;
+
+    /// <summary>
     /// Number of consecutive failures
     /// </summary>
     public int FailureCount { get; set; }
