@@ -16,6 +16,7 @@ public class TorService : ITorService
     private readonly IOptionsMonitor<Models.TorSettings> _settingsMonitor;
     private readonly ITorStateRepository? _stateRepository;
     private readonly ITorBondService? _torBond;
+    private readonly ITorEventBroadcaster? _eventBroadcaster;
     
     /// <summary>
     /// Keyed by proxy host id. The value is that host's onion address.
@@ -36,7 +37,8 @@ public class TorService : ITorService
         ITorLoadBalancer loadBalancer,
         IOptionsMonitor<Models.TorSettings> settingsMonitor,
         ITorStateRepository? stateRepository = null,
-        ITorBondService? torBond = null)
+        ITorBondService? torBond = null,
+        ITorEventBroadcaster? eventBroadcaster = null)
     {
         _logger = logger;
         _circuitManager = circuitManager;
@@ -44,6 +46,7 @@ public class TorService : ITorService
         _settingsMonitor = settingsMonitor;
         _stateRepository = stateRepository;
         _torBond = torBond;
+        _eventBroadcaster = eventBroadcaster;
     }
 
     public async Task<Models.TorStatus> GetStatusAsync()
@@ -190,6 +193,7 @@ public class TorService : ITorService
 
             _logger.LogInformation("Tor service started with {ActiveCount}/{TotalCount} circuits ({StartedCount} started here, {AdoptedCount} already running)",
                 activeCount, settings.DefaultCircuitCount, startedCount, claimedSocksPorts.Count);
+            await BroadcastStatusAsync();
 
             return true;
         }
@@ -230,6 +234,7 @@ public class TorService : ITorService
             }
 
             _logger.LogInformation("Tor service stopped");
+            await BroadcastStatusAsync();
             return true;
         }
         catch (Exception ex)
@@ -661,6 +666,21 @@ public class TorService : ITorService
         return enabled
             ? throw new InvalidOperationException($"TorBond wrote no onion address for {serviceName} within {timeoutSeconds}s; is TorBond running?")
             : string.Empty;
+    }
+
+    /// <summary>
+    /// Sends the current status to the clients of /hubs/tor (ReceiveServiceStatusChanged).
+    /// </summary>
+    private async Task BroadcastStatusAsync()
+    {
+        if (_eventBroadcaster == null)
+        {
+            return;
+        }
+
+        var status = await GetStatusAsync();
+        await _eventBroadcaster.BroadcastServiceStatusAsync(status.Enabled, status.IsRunning, status.ActiveCircuits,
+            status.HealthyCircuits, status.HiddenServices, status.AverageLatencyMs, status.Uptime);
     }
 
     /// <summary>
