@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using GARVIRIO.NET.Core.Interfaces;
@@ -15,7 +16,8 @@ namespace GARVIRIO.NET.Tor.Services;
 /// <summary>
 /// Runs one tor process per circuit, each with its own torrc in the circuit's DataDirectory, and
 /// follows it through tor's log on stdout: the SOCKS listener opening makes the circuit active,
-/// "Bootstrapped N%" lines give its progress, and an unexpected exit marks it failed.
+/// "Bootstrapped N%" lines give its progress, and an unexpected exit marks it failed. Every
+/// HealthCheckIntervalSeconds the latency of each active circuit is tested.
 /// </summary>
 public class TorCircuitManager : ITorCircuitManager, IDisposable
 {
@@ -30,15 +32,21 @@ public class TorCircuitManager : ITorCircuitManager, IDisposable
     private readonly IOptionsMonitor<TorSettings> _settingsMonitor;
     private readonly ITorEventBroadcaster? _eventBroadcaster;
     private readonly ConcurrentDictionary<string, TorCircuit> _circuits = new();
+    private readonly IHostApplicationLifetime? _lifetime;
+    private readonly Timer _healthCheckTimer;
 
     public TorCircuitManager(
         ILogger<TorCircuitManager> logger,
         IOptionsMonitor<TorSettings> settingsMonitor,
-        ITorEventBroadcaster? eventBroadcaster = null)
+        ITorEventBroadcaster? eventBroadcaster = null,
+        IHostApplicationLifetime? lifetime = null)
     {
         _logger = logger;
         _settingsMonitor = settingsMonitor;
         _eventBroadcaster = eventBroadcaster;
+        _lifetime = lifetime;
+        var interval = TimeSpan.FromSeconds(settingsMonitor.CurrentValue.HealthCheckIntervalSeconds);
+        _healthCheckTimer = new Timer(_ => _ = TestActiveCircuitsAsync(), null, interval, interval);
     }
 
     /// <summary>
@@ -269,6 +277,7 @@ public class TorCircuitManager : ITorCircuitManager, IDisposable
     /// </summary>
     public void Dispose()
     {
+        _healthCheckTimer.Dispose();
         foreach (var circuit in _circuits.Values)
         {
             circuit.IsActive = false;
@@ -310,7 +319,8 @@ public class TorCircuitManager : ITorCircuitManager, IDisposable
 
     /// <summary>
     /// Handles a tor process that exits while its circuit is active (a stop clears IsActive first),
-    /// restarting it when AutoRestartOnFailure is set and MaxFailures is not yet reached.
+    /// restarting it when AutoRestartOnFailure is set and MaxFailures is not yet reached, unless
+    /// the host is stopping or the circuit is being stopped (no longer listed).
     /// </summary>
     private void OnTorExited(TorCircuit circuit, Process process)
     {
@@ -329,10 +339,19 @@ public class TorCircuitManager : ITorCircuitManager, IDisposable
             circuit.LastLatency.TotalMilliseconds, circuit.FailureCount, circuit.TotalRequests,
             circuit.TotalBytesTransferred, circuit.LastHealthCheck);
 
-        if (settings.AutoRestartOnFailure && circuit.FailureCount < settings.MaxFailures)
+        if (settings.AutoRestartOnFailure && circuit.FailureCount < settings.MaxFailures
+            && _lifetime?.ApplicationStopping.IsCancellationRequested != true && _circuits.ContainsKey(circuit.Id))
         {
             _ = StartCircuitAsync(circuit);
         }
+    }
+
+    /// <summary>
+    /// The health check: tests the latency of every active circuit at once.
+    /// </summary>
+    private async Task TestActiveCircuitsAsync()
+    {
+        await Task.WhenAll((await GetActiveCircuitsAsync()).Select(c => TestCircuitLatencyAsync(c.Id)));
     }
 
     private static async Task StopProcessAsync(TorCircuit circuit)
