@@ -7,8 +7,8 @@ public record UpdateAccessListDto(
   string Name,
   bool? SatisfyAny,
   bool? PassAuth,
-  List<CreateAccessListAuthDto> Authorizations,
-  List<CreateAccessListClientDto> Clients,
+  List<CreateAccessListAuthDto>? Authorizations,
+  List<CreateAccessListClientDto>? Clients,
   string? ExternalRef = null
 );
 

@@ -265,6 +265,17 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     }
 
     [Fact]
+    public async Task Access_list_with_rules_and_no_users_is_created_as_the_form_posts_it()
+    {
+        var client = await api.SignInAsync("hosts@example.test");
+
+        var list = await Created<AccessListDto>(client.PostAsJsonAsync("/api/accesslists", new CreateAccessListDto("Office", false, false, null, [new("allow", "10.1.0.0/16")])));
+
+        Assert.Empty(list.Authorizations);
+        Assert.Contains("allow 10.1.0.0/16;", File.ReadAllText(Path.Combine(api.Dir, "access-lists", $"access-list-{list.Id}.conf")));
+    }
+
+    [Fact]
     public async Task Client_ca_is_uploaded_listed_and_deleted_with_its_pem()
     {
         var client = await api.SignInAsync("hosts@example.test");

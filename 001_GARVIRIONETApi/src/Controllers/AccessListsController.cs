@@ -191,10 +191,16 @@ public class AccessListsController : ControllerBase
 
             foreach (var auth in dto.Authorizations)
             {
+                // A blank password keeps the user's stored password; a new user without one is left out.
+                var passwordHash = string.IsNullOrEmpty(auth.Password)
+                    ? originalAuthorizations.FirstOrDefault(a => a.Username == auth.Username)?.PasswordHash
+                    : authService.HashPassword(auth.Password);
+                if (passwordHash == null) continue;
+
                 accessList.Authorizations.Add(new AccessListAuth
                 {
                     Username = auth.Username,
-                    PasswordHash = authService.HashPassword(auth.Password),
+                    PasswordHash = passwordHash,
                     CreatedAt = DateTime.UtcNow
                 });
             }
