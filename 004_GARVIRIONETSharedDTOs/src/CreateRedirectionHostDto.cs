@@ -19,7 +19,7 @@ public record CreateRedirectionHostDto(
     int ForwardHttpCode,
     bool PreservePath,
     bool BlockExploits,
-    string AdvancedConfig,
+    string? AdvancedConfig,
     int? CertificateId,
     bool SslForced
 );
