@@ -110,6 +110,24 @@ public class WebUiTests : BunitContext
         Assert.Contains("app.example.com", page.Markup);
     }
 
+    [Fact]
+    public void ProxyHostCreateShowsTheErrorWhenTheServiceAnswersNull()
+    {
+        var proxyHosts = Substitute.For<IProxyHostService>();
+        proxyHosts.CreateAsync(Arg.Any<CreateProxyHostDto>()).Returns((ProxyHostDto?)null);
+        this.Services.AddSingleton(proxyHosts);
+        this.Services.AddSingleton(Substitute.For<IUserClientService>());
+        this.Services.AddSingleton(Substitute.For<IAccessListClientService>());
+        this.Services.AddSingleton(Substitute.For<IClientCaCertificateClientService>());
+        var page = this.Render<ProxyHostCreate>();
+        page.Find("#domains").Change("taken.example.com");
+
+        ClickButton(page, "Create Proxy Host");
+
+        page.WaitForAssertion(() => Assert.Contains("Failed to create proxy host", page.Markup));
+        Assert.DoesNotContain("created successfully", page.Markup);
+    }
+
     private static void ClickButton(IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> page, string text) =>
         page.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
 }

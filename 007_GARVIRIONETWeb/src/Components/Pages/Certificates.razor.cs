@@ -138,17 +138,17 @@ namespace GARVIRIO.NET.Web.Components.Pages
         {
             try
             {
-                await CertificateService.DeleteAsync(cert.Id);
+                var deleted = await CertificateService.DeleteAsync(cert.Id);
                 NotificationService.Notify(new NotificationMessage
                 {
-                    Severity = NotificationSeverity.Success,
-                    Summary = "Deleted",
-                    Detail = "Certificate deleted successfully",
+                    Severity = deleted ? NotificationSeverity.Success : NotificationSeverity.Error,
+                    Summary = deleted ? "Deleted" : "Error",
+                    Detail = deleted ? "Certificate deleted successfully" : "Failed to delete: the API returned an error",
                     Duration = 3000
                 });
                 // The list is reloaded only on success. On failure it stays unchanged and only the
                 // notification reports the error.
-                await LoadCertificates();
+                if (deleted) await LoadCertificates();
             }
             catch (Exception ex)
             {

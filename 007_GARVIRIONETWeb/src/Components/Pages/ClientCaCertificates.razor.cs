@@ -177,15 +177,15 @@ public partial class ClientCaCertificates
         // On failure the list is not reloaded, and the exception message is shown to the user.
         try
         {
-            await CaService.DeleteAsync(ca.Id);
+            var deleted = await CaService.DeleteAsync(ca.Id);
             NotificationService.Notify(new NotificationMessage
             {
-                Severity = NotificationSeverity.Success,
-                Summary = "Deleted",
-                Detail = "Client CA certificate deleted successfully",
+                Severity = deleted ? NotificationSeverity.Success : NotificationSeverity.Error,
+                Summary = deleted ? "Deleted" : "Error",
+                Detail = deleted ? "Client CA certificate deleted successfully" : "Failed to delete: the API returned an error",
                 Duration = 3000
             });
-            await LoadCas();
+            if (deleted) await LoadCas();
         }
         catch (Exception ex)
         {

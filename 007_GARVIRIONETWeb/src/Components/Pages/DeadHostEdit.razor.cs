@@ -716,7 +716,11 @@ namespace GARVIRIO.NET.Web.Components.Pages
                     model.Enabled
                 );
 
-                await DeadHostService.UpdateAsync(Id, dto);
+                if (!await DeadHostService.UpdateAsync(Id, dto))
+                {
+                    errorMessage = "Failed to update 404 host: the API returned an error. Check the API logs.";
+                    return;
+                }
 
                 NotificationService.Notify(new NotificationMessage
                 {

@@ -287,9 +287,13 @@ public partial class ProxyHostCreate : ComponentBase
                 TorCircuitCount: model.TorCircuitCount
             );
 
-            // Any exception here skips the notification and navigation and is shown through the
-            // catch below.
-            await ProxyHostService.CreateAsync(dto);
+            // CreateAsync answers null when the API refuses the host (a domain another host serves,
+            // for example); that skips the notification and navigation, as an exception does.
+            if (await ProxyHostService.CreateAsync(dto) == null)
+            {
+                errorMessage = "Failed to create proxy host: the API returned an error. Check the API logs.";
+                return;
+            }
             
             NotificationService.Notify(new NotificationMessage
             {

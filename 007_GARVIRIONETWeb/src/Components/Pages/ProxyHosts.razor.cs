@@ -139,17 +139,17 @@ namespace GARVIRIO.NET.Web.Components.Pages
         {
             try
             {
-                await ProxyHostService.DeleteAsync(host.Id);
+                var deleted = await ProxyHostService.DeleteAsync(host.Id);
                 NotificationService.Notify(new NotificationMessage
                 {
-                    Severity = NotificationSeverity.Success,
-                    Summary = "Deleted",
-                    Detail = "Proxy host deleted successfully",
+                    Severity = deleted ? NotificationSeverity.Success : NotificationSeverity.Error,
+                    Summary = deleted ? "Deleted" : "Error",
+                    Detail = deleted ? "Proxy host deleted successfully" : "Failed to delete: the API returned an error",
                     Duration = 3000
                 });
                 // Reloaded only after a successful delete; on failure the current list stays
                 // shown.
-                await LoadProxyHosts();
+                if (deleted) await LoadProxyHosts();
             }
             catch (Exception ex)
             {

@@ -136,7 +136,11 @@ public partial class SniRouteEdit
                 Enabled: model.Enabled
             );
 
-            await HaProxyService.UpdateRouteAsync(Id, dto);
+            if (!await HaProxyService.UpdateRouteAsync(Id, dto))
+            {
+                errorMessage = "Failed to update route: the API returned an error. Check the API logs.";
+                return;
+            }
 
             NotificationService.Notify(new NotificationMessage
             {

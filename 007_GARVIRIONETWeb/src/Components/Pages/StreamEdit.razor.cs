@@ -108,7 +108,11 @@ public partial class StreamEdit
                 Enabled: model.Enabled
             );
 
-            await StreamService.UpdateAsync(Id, updateData);
+            if (!await StreamService.UpdateAsync(Id, updateData))
+            {
+                errorMessage = "Failed to update stream: the API returned an error. Check the API logs.";
+                return;
+            }
 
             NotificationService.Notify(new NotificationMessage
             {
