@@ -202,14 +202,14 @@ public class CertificatesController : ControllerBase
     [HttpGet]
     public async Task<ActionResult<IEnumerable<CertificateDto>>> GetCertificates()
     {
-        var certificates = await context.Certificates.ToListAsync();
+        var certificates = await context.Certificates.Include(c => c.CertificateProviderConfig).ToListAsync();
         return Ok(certificates.Select(MapToDto));
     }
 
     [HttpGet("{id}")]
     public async Task<ActionResult<CertificateDto>> GetCertificate(int id)
     {
-        var certificate = await context.Certificates.FindAsync(id);
+        var certificate = await context.Certificates.Include(c => c.CertificateProviderConfig).FirstOrDefaultAsync(c => c.Id == id);
 
         if (certificate == null)
         {
@@ -321,6 +321,7 @@ public class CertificatesController : ControllerBase
             // custom: store the PEM provided inline
             certificate.CertificateProviderConfig = await GetOrCreateCustomProviderConfigAsync();
             certificate.CertificateProviderConfigId = certificate.CertificateProviderConfig.Id;
+            certificate.ProviderMetadata = "{\"provider\":\"custom\"}";
             certificate.CertificatePem = dto.CertificatePem;
             certificate.CertificateKeyPem = dto.CertificateKeyPem;
             certificate.IntermediatePem = dto.IntermediatePem;
