@@ -128,6 +128,18 @@ public class WebUiTests : BunitContext
         Assert.DoesNotContain("created successfully", page.Markup);
     }
 
+    [Fact]
+    public void ClientCaPageOpensItsForm()
+    {
+        this.Services.AddSingleton(Substitute.For<IClientCaCertificateClientService>());
+        var page = this.Render<ClientCaCertificates>();
+
+        ClickButton(page, "Add Client CA");
+
+        Assert.Contains("Add Client CA Certificate", page.Markup);
+        Assert.NotNull(page.Find("input[type=file]"));
+    }
+
     private static void ClickButton(IRenderedComponent<Microsoft.AspNetCore.Components.IComponent> page, string text) =>
         page.FindAll("button").First(b => b.TextContent.Contains(text)).Click();
 }
