@@ -71,7 +71,16 @@ public class AuditLogClientService : IAuditLogClientService
         }
     }
 
+    public async Task<string> CleanupOldLogsAsync(int retentionDays)
+    {
+        var response = await httpClient.PostAsync($"/api/auditlogs/cleanup?retentionDays={retentionDays}", null);
+        response.EnsureSuccessStatusCode();
+        return (await response.Content.ReadFromJsonAsync<CleanupResult>())!.Message;
+    }
+
     private sealed record AuditLogPage(List<AuditLogEntry> Logs);
+
+    private sealed record CleanupResult(string Message);
 
     private sealed record EventTypeList(List<string> EventTypes);
 }

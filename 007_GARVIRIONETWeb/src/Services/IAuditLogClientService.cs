@@ -16,4 +16,10 @@ public interface IAuditLogClientService
         DateTime? endDate = null,
         int limit = 100);
     Task<List<string>?> GetEventTypesAsync();
+
+    /// <summary>
+    /// Deletes the audit entries older than retentionDays (POST /api/auditlogs/cleanup) and answers
+    /// the API's message. A failed status throws.
+    /// </summary>
+    Task<string> CleanupOldLogsAsync(int retentionDays);
 }

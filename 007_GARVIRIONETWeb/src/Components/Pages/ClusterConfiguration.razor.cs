@@ -14,6 +14,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
         [Inject] private NotificationService NotificationService { get; set; } = null!;
         [Inject] private NavigationManager Navigation { get; set; } = null!;
         [Inject] private IClusterClientService ClusterService { get; set; } = null!;
+        [Inject] private IAuditLogClientService AuditLogService { get; set; } = null!;
 
         /// <summary>
         /// Starts true so the spinner shows before the first await returns.
@@ -269,14 +270,13 @@ namespace GARVIRIO.NET.Web.Components.Pages
                 // Keeps the button disabled while the cleanup runs.
                 isCleaning = true;
 
-                // Simulate cleanup
-                await Task.Delay(1000);
+                var message = await AuditLogService.CleanupOldLogsAsync(manualCleanupDays);
 
                 NotificationService.Notify(new NotificationMessage
                 {
                     Severity = NotificationSeverity.Success,
                     Summary = "Cleanup Complete",
-                    Detail = $"Deleted logs older than {manualCleanupDays} days.",
+                    Detail = message,
                     Duration = 4000
                 });
             }
