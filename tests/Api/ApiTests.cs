@@ -157,7 +157,17 @@ public class ApiFixture : WebApplicationFactory<Api::Program>
     /// Runs a private nginx (pid and error log in Dir) with the given http block, sends it the request and quits it
     /// gracefully: once its pid file is gone it has also written the request's log line.
     /// </summary>
-    public async Task<HttpResponseMessage> ServeAsync(string http, HttpRequestMessage request)
+    public Task<HttpResponseMessage> ServeAsync(string http, HttpRequestMessage request) =>
+        ServeAsync(http, async () =>
+        {
+            using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+            return await client.SendAsync(request);
+        });
+
+    /// <summary>
+    /// Runs a private nginx as above while send runs, then quits it gracefully.
+    /// </summary>
+    public async Task<T> ServeAsync<T>(string http, Func<Task<T>> send)
     {
         var conf = Path.Combine(Dir, "serve.conf");
         File.WriteAllText(conf, $"user root; pid {Dir}/serve.pid; error_log {Dir}/serve.log; events {{}}\nhttp {{ {http}\n}}\n");
@@ -165,14 +175,37 @@ public class ApiFixture : WebApplicationFactory<Api::Program>
         Assert.True(start.ExitCode == 0, start.Output);
         try
         {
-            using var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-            return await client.SendAsync(request);
+            return await send();
         }
         finally
         {
             Run("nginx", $"-c {conf} -s quit");
             SpinWait.SpinUntil(() => !File.Exists($"{Dir}/serve.pid"), 5000);
         }
+    }
+
+    /// <summary>
+    /// Sends count GETs for the host to the 127.0.0.1 port from the given loopback address; answers their statuses.
+    /// </summary>
+    public static async Task<HttpStatusCode[]> GetFromAsync(string address, int port, string host, int count)
+    {
+        using var client = new HttpClient(new SocketsHttpHandler
+        {
+            ConnectCallback = async (context, token) =>
+            {
+                var socket = new Socket(SocketType.Stream, ProtocolType.Tcp);
+                socket.Bind(new IPEndPoint(IPAddress.Parse(address), 0));
+                await socket.ConnectAsync(context.DnsEndPoint, token);
+                return new NetworkStream(socket, true);
+            }
+        });
+        var statuses = new HttpStatusCode[count];
+        for (var i = 0; i < count; i++)
+        {
+            statuses[i] = (await client.SendAsync(new HttpRequestMessage(HttpMethod.Get, $"http://127.0.0.1:{port}/") { Headers = { Host = host } })).StatusCode;
+        }
+
+        return statuses;
     }
 
     protected override void Dispose(bool disposing)

@@ -323,4 +323,26 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         Assert.DoesNotContain(await client.GetFromJsonAsync<ProxyHostDto[]>("/api/proxyhosts"), h => h.DomainNames.Contains("bad.hosts.test"));
         Assert.DoesNotContain(Directory.GetFiles(Path.Combine(api.Dir, "conf.d"), "proxy-host-*.conf"), f => File.ReadAllText(f).Contains("bad.hosts.test"));
     }
+
+    [Fact]
+    public async Task Switching_the_global_rate_limit_reaches_the_hosts_and_its_whitelisted_address_is_never_limited()
+    {
+        var client = await api.SignInAsync("hosts@example.test");
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/custompages/regenerate", null)).StatusCode);
+        var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("limited.hosts.test")));
+        var settings = new RateLimitSettingsDto { IsEnabled = true, DefaultRequestsPerMinute = 1, DefaultWindowSizeSeconds = 60, WhitelistIps = "127.0.0.2" };
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync("/api/ratelimit/settings", settings)).StatusCode);
+
+        // The zones and the host's config served by a private nginx; burst 10 lets 11 requests a minute through.
+        var port = ApiFixture.FreePort();
+        var served = File.ReadAllText(Conf("rate-limit-zones.conf")) + File.ReadAllText(Conf($"proxy-host-{host.Id}.conf")).Replace("listen 80;", $"listen 127.0.0.1:{port};");
+        var (whitelisted, other) = await api.ServeAsync($"access_log off;\n{served}", async () =>
+            (await ApiFixture.GetFromAsync("127.0.0.2", port, "limited.hosts.test", 12), await ApiFixture.GetFromAsync("127.0.0.3", port, "limited.hosts.test", 12)));
+        settings.IsEnabled = false;
+        Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync("/api/ratelimit/settings", settings)).StatusCode);
+
+        Assert.DoesNotContain(HttpStatusCode.TooManyRequests, whitelisted);
+        Assert.Equal(11, Array.IndexOf(other, HttpStatusCode.TooManyRequests));
+        Assert.DoesNotContain("limit_req ", File.ReadAllText(Conf($"proxy-host-{host.Id}.conf")));
+    }
 }

@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using GARVIRIO.NET.Api.Extensions;
+using GARVIRIO.NET.Api.Filters;
 using GARVIRIO.NET.Core.Entities;
 using GARVIRIO.NET.Core.Interfaces;
 using GARVIRIO.NET.Infrastructure.Data;
@@ -100,16 +101,52 @@ public class RateLimitController : ControllerBase
                 })
                 : null;
 
+            // Snapshot taken before the write, which changes the tracked row in place.
+            var previousValues = existing != null ? MapToDto(existing) : null;
+
             var entity = MapToEntity(dto);
             var updated = await rateLimitService.UpdateSettingsAsync(entity);
 
-            // Regenerate NGINX config
+            // Regenerate NGINX config: the zones and the host configs that use them, tested
+            // together. A rejection restores the previous settings (or removes the new row).
             try
             {
-                var hosts = await context.ProxyHosts.ToListAsync();
-                await nginxConfigService.GenerateRateLimitZonesConfigAsync(hosts);
-                await nginxConfigService.TestNginxConfigAsync();
-                await nginxConfigService.ReloadNginxAsync();
+                var hosts = await context.ProxyHosts
+                    .Include(p => p.AccessList)
+                    .Include(p => p.Locations)
+                    .Where(p => p.Enabled)
+                    .ToListAsync();
+
+                var rejection = await NginxRejection.ApplyAsync(
+                    nginxConfigService,
+                    async () =>
+                    {
+                        await nginxConfigService.GenerateRateLimitZonesConfigAsync(hosts);
+                        foreach (var host in hosts)
+                        {
+                            await nginxConfigService.GenerateProxyHostConfigAsync(host);
+                        }
+
+                        await nginxConfigService.TestNginxConfigAsync();
+                        await nginxConfigService.ReloadNginxAsync();
+                    },
+                    async () =>
+                    {
+                        if (previousValues != null)
+                        {
+                            await rateLimitService.UpdateSettingsAsync(MapToEntity(previousValues));
+                        }
+                        else
+                        {
+                            context.RateLimitSettings.Remove(updated);
+                            await context.SaveChangesAsync();
+                        }
+                    });
+
+                if (rejection != null)
+                {
+                    return NginxRejection.Result(rejection);
+                }
             }
             catch (Exception configEx)
             {

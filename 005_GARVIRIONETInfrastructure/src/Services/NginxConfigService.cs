@@ -195,9 +195,9 @@ public class NginxConfigService : INginxConfigService
                 geo.AppendLine("}");
                 if (!config.ToString().Contains(geo.ToString())) config.Insert(0, geo.AppendLine().ToString());
                 config.AppendLine();
-                config.AppendLine("    # Only apply rate limit if not whitelisted");
-                config.AppendLine($"    if ($ratelimit_bypass_{proxyHost.Id}) {{");
-                config.AppendLine($"        set $limit_{proxyHost.Id} $binary_remote_addr;"); // Use binary_remote_addr (matches zone key)
+                config.AppendLine("    # Only apply rate limit if not whitelisted (an empty zone key is never limited)");
+                config.AppendLine($"    if ($ratelimit_bypass_{proxyHost.Id} = 0) {{");
+                config.AppendLine("        set $ratelimit_key \"\";"); // The key the zones in rate-limit-zones.conf read
                 config.AppendLine("    }");
             }
             
@@ -741,12 +741,16 @@ public class NginxConfigService : INginxConfigService
         config.AppendLine("# Auto-generated - Do not edit manually");
         config.AppendLine();
 
+        // The key of every zone: the client address, which a host's whitelist sets empty
+        config.AppendLine("map $binary_remote_addr $ratelimit_key { default $binary_remote_addr; }");
+        config.AppendLine();
+
         // Define rate limit zones (http context)
         if (rateLimitSettings?.IsEnabled == true)
         {
             var globalRate = rateLimitSettings.DefaultRequestsPerMinute;
             config.AppendLine("# Global rate limit zone");
-            config.AppendLine($"limit_req_zone $binary_remote_addr zone=garvirio_global_ratelimit:10m rate={globalRate}r/m;");
+            config.AppendLine($"limit_req_zone $ratelimit_key zone=garvirio_global_ratelimit:10m rate={globalRate}r/m;");
             config.AppendLine();
         }
 
@@ -760,7 +764,7 @@ public class NginxConfigService : INginxConfigService
                 var rate = host.CustomRequestsPerMinute!.Value;
                 var zoneName = $"garvirio_ratelimit_host_{host.Id}";
                 config.AppendLine($"# {string.Join(", ", host.DomainNames)} - {rate}rpm");
-                config.AppendLine($"limit_req_zone $binary_remote_addr zone={zoneName}:10m rate={rate}r/m;");
+                config.AppendLine($"limit_req_zone $ratelimit_key zone={zoneName}:10m rate={rate}r/m;");
             }
             config.AppendLine();
         }
