@@ -73,27 +73,21 @@ public class RateLimitService : IRateLimitService
     {
         try
         {
+            // No settings row yet (or DB not available) means the defaults: 100 requests per 60
+            // seconds with no whitelist. Keep these in step with the catch block below.
             var settings = await GetSettingsAsync();
-
-            // Fallback if no settings exist or DB not available
-            if (settings == null)
-            {
-                // Defaults of 100 requests per 60 seconds with no whitelist. Keep these in step
-                // with the catch block below.
-                return (100, 60, Array.Empty<string>());
-            }
 
             // Find proxy host matching this domain
             var proxyHost = (await context.ProxyHosts.ToListAsync())
                 .FirstOrDefault(p => p.DomainNames.Contains(domain));
 
             // Start with global defaults
-            var requestsPerMinute = settings.DefaultRequestsPerMinute;
-            var windowSeconds = settings.DefaultWindowSizeSeconds;
+            var requestsPerMinute = settings?.DefaultRequestsPerMinute ?? 100;
+            var windowSeconds = settings?.DefaultWindowSizeSeconds ?? 60;
             var whitelistIps = new List<string>();
 
             // Parse global whitelist
-            if (!string.IsNullOrEmpty(settings.WhitelistIps))
+            if (!string.IsNullOrEmpty(settings?.WhitelistIps))
             {
                 whitelistIps.AddRange(settings.WhitelistIps.Split(',', StringSplitOptions.RemoveEmptyEntries)
                     .Select(ip => ip.Trim()));
@@ -140,13 +134,11 @@ public class RateLimitService : IRateLimitService
             if (string.IsNullOrWhiteSpace(ipAddress))
                 return false;
 
+            // No settings row yet means an empty global whitelist; the host's own still applies.
             var settings = await GetSettingsAsync();
 
-            if (settings == null)
-                return false;
-
             // Check global whitelist
-            if (!string.IsNullOrEmpty(settings.WhitelistIps))
+            if (!string.IsNullOrEmpty(settings?.WhitelistIps))
             {
                 var globalWhitelist = settings.WhitelistIps.Split(',', StringSplitOptions.RemoveEmptyEntries)
                     .Select(ip => ip.Trim());
