@@ -77,24 +77,31 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
-    public async Task Rate_limit_metrics_summarise_rank_and_split_by_domain_and_cleanup_drops_old_rows()
+    public async Task A_429_through_nginx_reaches_the_rate_limit_metrics_and_cleanup_drops_old_rows()
     {
         var client = await api.SignInAsync("rlmetrics@example.test");
+        var domain = (await AddProxyHostAsync("rl")).DomainNames[0];
         using (var scope = api.Services.CreateScope())
         {
-            var metrics = scope.ServiceProvider.GetRequiredService<IRateLimitMetricsService>();
-            await metrics.RecordBlockedRequestAsync("203.0.113.9", "rl.example.test");
-            await metrics.RecordBlockedRequestAsync("203.0.113.9", "rl.example.test");
-            await metrics.RecordAllowedRequestAsync("198.51.100.1", "rl.example.test");
             var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
             db.RateLimitMetrics.Add(new RateLimitMetrics { IpAddress = "192.0.2.1", Domain = "old.example.test", RequestsBlocked = 1, CreatedAt = DateTime.UtcNow.AddDays(-40) });
             await db.SaveChangesAsync();
         }
 
+        // A private nginx with the access log deploy/nginx-setup.sh writes, limiting its second request with 429.
+        var port = ApiFixture.FreePort();
+        var statuses = await api.ServeAsync(
+            $"include /etc/nginx/conf.d/garvirio-http.conf; limit_req_zone $binary_remote_addr zone=rl:1m rate=1r/m; " +
+            $"server {{ listen 127.0.0.1:{port}; location / {{ limit_req zone=rl; limit_req_status 429; try_files $uri =204; }} }}",
+            () => ApiFixture.GetFromAsync("127.0.0.1", port, domain, 2));
+        Assert.Equal([HttpStatusCode.NoContent, HttpStatusCode.TooManyRequests], statuses);
+        await AggregateMetricsAsync();
+
         var web = new RateLimitClientService(client);
-        Assert.Equal(2, (await web.GetMetricsSummaryAsync())!.TotalBlocked);
-        Assert.Equal(2, Assert.Single(await web.GetTopBlockedIpsAsync(), ip => ip.IpAddress == "203.0.113.9").BlockCount);
-        Assert.Equal(1, Assert.Single(await web.GetMetricsByDomainAsync(), d => d.Domain == "rl.example.test").Allowed);
+        Assert.Equal(1, (await web.GetMetricsSummaryAsync())!.TotalBlocked);
+        Assert.Equal(1, Assert.Single(await web.GetTopBlockedIpsAsync(), ip => ip.IpAddress == "127.0.0.1").BlockCount);
+        var byDomain = Assert.Single(await web.GetMetricsByDomainAsync(), d => d.Domain == domain);
+        Assert.Equal((1, 1), (byDomain.Blocked, byDomain.Allowed));
 
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync("/api/ratelimitmetrics/cleanup?daysToKeep=30")).StatusCode);
         Assert.DoesNotContain(await web.GetMetricsByDomainAsync(), d => d.Domain == "old.example.test");
@@ -251,16 +258,8 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
     [Fact]
     public async Task Nginx_access_log_fills_the_dashboard_per_host_and_time_series_metrics()
     {
-        var domain = $"metrics-{Guid.NewGuid():N}.test";
-        int hostId;
-        using (var scope = api.Services.CreateScope())
-        {
-            var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-            var host = new ProxyHost { DomainNames = [domain], ForwardScheme = "http", ForwardHost = "127.0.0.1", ForwardPort = 1, Enabled = true };
-            db.ProxyHosts.Add(host);
-            await db.SaveChangesAsync();
-            hostId = host.Id;
-        }
+        var host = await AddProxyHostAsync("metrics");
+        var domain = host.DomainNames[0];
 
         // A private nginx with the http-level settings deploy/nginx-setup.sh writes, which include the access log.
         var port = ApiFixture.FreePort();
@@ -268,12 +267,13 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         var answer = await api.ServeAsync($"include /etc/nginx/conf.d/garvirio-http.conf; server {{ listen 127.0.0.1:{port}; return 204; }}", request);
         Assert.Equal(HttpStatusCode.NoContent, answer.StatusCode);
 
-        var aggregation = api.Services.GetServices<IHostedService>().OfType<MetricsAggregationBackgroundService>().Single();
-        await (Task)typeof(MetricsAggregationBackgroundService).GetMethod("AggregateMetricsAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(aggregation, null)!;
+        // Two passes over the same log count its line once.
+        await AggregateMetricsAsync();
+        await AggregateMetricsAsync();
 
         var client = await api.SignInAsync("metrics@example.test");
-        var perHost = await client.GetFromJsonAsync<JsonElement>($"/api/metrics/proxyhosts/{hostId}");
-        Assert.True(perHost.GetProperty("totals").GetProperty("statusCodes").GetProperty("status2xx").GetInt32() >= 1);
+        var perHost = await client.GetFromJsonAsync<JsonElement>($"/api/metrics/proxyhosts/{host.Id}");
+        Assert.Equal(1, perHost.GetProperty("totals").GetProperty("statusCodes").GetProperty("status2xx").GetInt32());
         var dashboard = (await new MetricsClientService(client).GetDashboardStatsAsync())!.Value;
         Assert.True(dashboard.GetProperty("last24h").GetProperty("totalRequests").GetInt64() >= 1);
         Assert.NotEmpty((await client.GetFromJsonAsync<JsonElement>("/api/metrics/timeseries")).GetProperty("metrics").EnumerateArray());
@@ -289,6 +289,29 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         Assert.NotEmpty(logs.GetProperty("instance").GetString()!);
         Assert.NotEmpty(logs.GetProperty("lines").EnumerateArray());
         Assert.All(logs.GetProperty("logFiles").EnumerateArray(), f => Assert.StartsWith("api-", f.GetString()));
+    }
+
+    /// <summary>
+    /// A proxy host row for a new domain starting with the prefix.
+    /// </summary>
+    private async Task<ProxyHost> AddProxyHostAsync(string prefix)
+    {
+        using var scope = api.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var host = new ProxyHost { DomainNames = [$"{prefix}-{Guid.NewGuid():N}.test"], ForwardScheme = "http", ForwardHost = "127.0.0.1", ForwardPort = 1, Enabled = true };
+        db.ProxyHosts.Add(host);
+        await db.SaveChangesAsync();
+        return host;
+    }
+
+    /// <summary>
+    /// One pass of the API's metrics service, under the lock its own passes take.
+    /// </summary>
+    private async Task AggregateMetricsAsync()
+    {
+        await using var handle = await api.Services.GetRequiredService<IDistributedLockService>().AcquireLockAsync("metrics-aggregation", TimeSpan.FromMinutes(1));
+        var aggregation = api.Services.GetServices<IHostedService>().OfType<MetricsAggregationBackgroundService>().Single();
+        await (Task)typeof(MetricsAggregationBackgroundService).GetMethod("AggregateMetricsAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(aggregation, null)!;
     }
 
     private async Task AddAuditLogAsync(string eventType, int days)

@@ -20,6 +20,9 @@ public class MetricsAggregationBackgroundService : BackgroundService
     private readonly TimeSpan checkInterval = TimeSpan.FromMinutes(15);
     private readonly string nginxLogPath = "/var/log/garvirio-net/nginx-access.log";
 
+    // Where the previous pass stopped reading the log, so that each line is counted once.
+    private long logPosition;
+
     // Nginx extended combined log format:
     // $remote_addr - $remote_user [$time_local] "$request" $status $body_bytes_sent "$http_referer" "$http_user_agent" "$http_host"
     private static readonly Regex LogPattern = new(
@@ -106,6 +109,8 @@ public class MetricsAggregationBackgroundService : BackgroundService
         // This scope is separate from the loop's scope, so the DbContext lives for one cycle only.
         using var scope = serviceProvider.CreateScope();
         var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        var rateLimitService = scope.ServiceProvider.GetRequiredService<IRateLimitService>();
+        var rateLimitMetrics = scope.ServiceProvider.GetRequiredService<IRateLimitMetricsService>();
 
         // Load hosts with their domain names as a simple projection
         var proxyHosts = await dbContext.ProxyHosts.AsNoTracking()
@@ -143,7 +148,10 @@ public class MetricsAggregationBackgroundService : BackgroundService
 
         try
         {
-            using var reader = new StreamReader(nginxLogPath);
+            using var stream = File.OpenRead(nginxLogPath);
+            // A log shorter than where the previous pass stopped was rotated: read it from its start.
+            stream.Position = stream.Length < logPosition ? 0 : logPosition;
+            using var reader = new StreamReader(stream);
             string? line;
             while ((line = await reader.ReadLineAsync()) != null)
             {
@@ -203,6 +211,21 @@ public class MetricsAggregationBackgroundService : BackgroundService
                     bytesSent = 0;
                 }
 
+                // Rate-limit metrics: nginx answers 429 when a limit blocks the request.
+                var remoteAddr = match.Groups["remoteAddr"].Value;
+                if (status == 429)
+                {
+                    await rateLimitMetrics.RecordBlockedRequestAsync(remoteAddr, httpHost);
+                }
+                else if (await rateLimitService.IsIpWhitelistedAsync(remoteAddr, httpHost))
+                {
+                    await rateLimitMetrics.RecordWhitelistedBypassAsync(remoteAddr, httpHost);
+                }
+                else
+                {
+                    await rateLimitMetrics.RecordAllowedRequestAsync(remoteAddr, httpHost);
+                }
+
                 var key = (hostId, periodStart);
 
                 if (!aggregated.TryGetValue(key, out var metric))
@@ -237,6 +260,8 @@ public class MetricsAggregationBackgroundService : BackgroundService
                     metric.Status5xx++;
                 }
             }
+
+            logPosition = stream.Position;
         }
         catch (IOException ex)
         {
@@ -257,8 +282,8 @@ public class MetricsAggregationBackgroundService : BackgroundService
             // Use upsert: for each bucket, merge into existing row or insert new
             foreach (var metric in aggregated.Values)
             {
-                // A row already stored for the same host and hour is added to, not replaced. The
-                // log file is read from its start on every cycle.
+                // A row already stored for the same host and hour is added to, not replaced. Each
+                // cycle reads only the log lines written since the previous one.
                 var existing = await dbContext.ProxyHostMetrics
                     .FirstOrDefaultAsync(m =>
                         m.ProxyHostId == metric.ProxyHostId &&
