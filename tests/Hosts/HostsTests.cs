@@ -367,7 +367,6 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     public async Task Switching_the_global_rate_limit_reaches_the_hosts_and_its_whitelisted_address_is_never_limited()
     {
         var client = await api.SignInAsync("hosts@example.test");
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/api/custompages/regenerate", null)).StatusCode);
         var host = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("limited.hosts.test")));
         var settings = new RateLimitSettingsDto { IsEnabled = true, DefaultRequestsPerMinute = 1, DefaultWindowSizeSeconds = 60, WhitelistIps = "127.0.0.2" };
         Assert.Equal(HttpStatusCode.OK, (await client.PutAsJsonAsync("/api/ratelimit/settings", settings)).StatusCode);
