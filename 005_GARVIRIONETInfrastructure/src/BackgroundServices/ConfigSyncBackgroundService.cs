@@ -257,10 +257,18 @@ public class ConfigSyncBackgroundService : BackgroundService
 
                 // Apply update (entity = record state, not log of changes)
                 var isInsert = localProxyHost == null;
+
+                // Location ids are the source node's; the locations are inserted afresh here.
+                foreach (var location in incomingProxyHost.Locations)
+                {
+                    location.Id = 0;
+                }
                 
                 if (isInsert)
                 {
-                    // Insert new ProxyHost
+                    // Insert new ProxyHost; the navigations came with the change data, their ids stay.
+                    incomingProxyHost.Certificate = null;
+                    incomingProxyHost.AccessList = null;
                     dbContext.ProxyHosts.Add(incomingProxyHost!);
                     logger.LogInformation(
                         "Inserted new ProxyHost#{Id} for {Domains}",

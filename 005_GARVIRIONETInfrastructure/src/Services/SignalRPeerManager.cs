@@ -556,6 +556,13 @@ public class SignalRPeerManager : IDisposable
 
                             var isInsert = localProxyHost == null;
 
+                            // Clear child entity IDs to force their cascade inserts
+                            foreach (var location in incomingProxyHost.Locations)
+                            {
+                                location.Id = 0;
+                                location.ProxyHostId = 0; // Will be set by EF Core
+                            }
+
                             if (isInsert)
                             {
                                 // For INSERT: clear navigation properties and foreign keys to avoid SQLite CASCADE issues
@@ -563,13 +570,6 @@ public class SignalRPeerManager : IDisposable
                                 incomingProxyHost.CertificateId = null;
                                 incomingProxyHost.AccessList = null;
                                 incomingProxyHost.AccessListId = null;
-
-                                // Clear child entity IDs to force their cascade inserts
-                                foreach (var location in incomingProxyHost.Locations)
-                                {
-                                    location.Id = 0;
-                                    location.ProxyHostId = 0; // Will be set by EF Core
-                                }
 
                                 // Add new entity
                                 dbContext.ProxyHosts.Add(incomingProxyHost);
