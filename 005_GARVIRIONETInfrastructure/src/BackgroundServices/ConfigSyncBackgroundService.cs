@@ -99,6 +99,9 @@ public class ConfigSyncBackgroundService : BackgroundService
             var nginxConfig = scope.ServiceProvider.GetRequiredService<INginxConfigService>();
             var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
 
+            // Applied rows keep the peer's timestamps and node id, as a full-sync import does.
+            dbContext.SetPreserveTimestamps(true);
+
             // Handle different entity types
             switch (changeEvent.EntityType.ToLower())
             {
@@ -729,9 +732,12 @@ public class ConfigSyncBackgroundService : BackgroundService
                         Name = incoming.Name,
                         SatisfyAny = incoming.SatisfyAny,
                         PassAuth = incoming.PassAuth,
+                        ExternalRef = incoming.ExternalRef,
                         UserId = incoming.UserId,
                         CreatedAt = incoming.CreatedAt,
-                        ModifiedAt = incoming.ModifiedAt
+                        ModifiedAt = incoming.ModifiedAt,
+                        LastModifiedTimestamp = incoming.LastModifiedTimestamp,
+                        LastModifiedByNode = incoming.LastModifiedByNode
                     };
                     dbContext.AccessLists.Add(local);
                     logger.LogInformation("Inserted AccessList#{Id} '{Name}' from {Source}",
@@ -743,8 +749,11 @@ public class ConfigSyncBackgroundService : BackgroundService
                     local.Name = incoming.Name;
                     local.SatisfyAny = incoming.SatisfyAny;
                     local.PassAuth = incoming.PassAuth;
+                    local.ExternalRef = incoming.ExternalRef;
                     local.UserId = incoming.UserId;
                     local.ModifiedAt = incoming.ModifiedAt;
+                    local.LastModifiedTimestamp = incoming.LastModifiedTimestamp;
+                    local.LastModifiedByNode = incoming.LastModifiedByNode;
 
                     // Remove old children explicitly
                     dbContext.AccessListAuths.RemoveRange(local.Authorizations);
