@@ -26,6 +26,11 @@ public interface IConfigurationSyncService
     /// Increment the global configuration serial number
     /// </summary>
     Task<long> IncrementSerialNumberAsync();
+
+    /// <summary>
+    /// Raise the global configuration serial number to one applied from a peer
+    /// </summary>
+    Task RaiseSerialNumberAsync(long serialNumber);
     
     /// <summary>
     /// Request a full configuration sync from the primary node

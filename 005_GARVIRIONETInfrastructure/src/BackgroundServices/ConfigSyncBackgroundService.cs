@@ -1279,11 +1279,14 @@ public class ConfigSyncBackgroundService : BackgroundService
     {
         try
         {
+            // This node's own serial, the one its heartbeat reports, is raised to the change's.
+            await syncService.RaiseSerialNumberAsync(serialNumber);
+
             using var scope = scopeFactory.CreateScope();
             var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
 
-            // Looked up by this node's instanceId. If no ClusterInstances row matches, the serial
-            // is not stored and nothing is reported.
+            // Looked up by this node's instanceId. If no ClusterInstances row matches, only the
+            // serial above is stored.
             var instance = await dbContext.ClusterInstances
                 .FirstOrDefaultAsync(i => i.InstanceId == instanceId);
 

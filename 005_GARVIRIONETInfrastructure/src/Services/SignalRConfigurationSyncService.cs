@@ -159,6 +159,26 @@ public class SignalRConfigurationSyncService : IConfigurationSyncService, IDispo
     }
 
     /// <summary>
+    /// Raises the serial number to a peer's whose changes were applied here; a lower one changes
+    /// nothing.
+    /// </summary>
+    public async Task RaiseSerialNumberAsync(long serialNumber)
+    {
+        using var scope = scopeFactory.CreateScope();
+        var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+
+        // The row IncrementSerialNumberAsync updates in place; with none yet, a new one.
+        var configVersion = await dbContext.ConfigVersions.OrderByDescending(cv => cv.Id).FirstOrDefaultAsync()
+            ?? dbContext.ConfigVersions.Add(new ConfigVersion { MasterInstance = instanceId }).Entity;
+        if (configVersion.SerialNumber < serialNumber)
+        {
+            configVersion.SerialNumber = serialNumber;
+            configVersion.LastModified = DateTime.UtcNow;
+            await dbContext.SaveChangesAsync();
+        }
+    }
+
+    /// <summary>
     /// Broadcasts a request for full configuration synchronization.
     /// </summary>
     public async Task<bool> RequestFullSyncAsync()

@@ -876,6 +876,7 @@ public class SignalRPeerManager : IDisposable
                     "Updating serial number...");
 
                 // Update local serial number to match the peer we synced from
+                await _syncService.RaiseSerialNumberAsync(sourceSerial);
                 var localInstance = await dbContext.ClusterInstances
                     .FirstOrDefaultAsync(i => i.InstanceId == _instanceId);
 
