@@ -30,6 +30,11 @@ public class ClusterHeartbeatService : BackgroundService
     private readonly ILogger<ClusterHeartbeatService> logger;
     private readonly string instanceId = Environment.GetEnvironmentVariable("INSTANCE_ID") ?? Environment.MachineName;
 
+    /// <summary>
+    /// When this node started; every node stores it as this node's JoinedAt, the uptime its leader score counts.
+    /// </summary>
+    private readonly DateTime startedAt = DateTime.UtcNow;
+
     public ClusterHeartbeatService(
         IServiceScopeFactory scopeFactory,
         IConfiguration configuration,
@@ -85,6 +90,7 @@ public class ClusterHeartbeatService : BackgroundService
                     IpAddress = address.Host,
                     ApiPort = address.Port,
                     LastHeartbeat = DateTime.UtcNow,
+                    JoinedAt = startedAt,
                     IsHealthy = true,
                     Version = Assembly.GetEntryAssembly()?.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "unknown",
                     ConfigCount = await dbContext.ProxyHosts.CountAsync(stoppingToken) + await dbContext.Streams.CountAsync(stoppingToken)

@@ -996,7 +996,9 @@ public class SignalRPeerManager : IDisposable
                     ConfigCount = nodeInfoObj.ContainsKey("ConfigCount")
                         ? nodeInfoObj["ConfigCount"].GetInt32()
                         : 0,
-                    JoinedAt = DateTime.UtcNow, // Set when first heartbeat received
+                    JoinedAt = nodeInfoObj.ContainsKey("JoinedAt")
+                        ? nodeInfoObj["JoinedAt"].GetDateTime()
+                        : DateTime.UtcNow,
                     IsSignalRConnected = true,
                     LastSignalRHeartbeat = DateTime.UtcNow
                 };
@@ -1017,6 +1019,8 @@ public class SignalRPeerManager : IDisposable
                     remoteInstance.ApiPort = nodeInfoObj["ApiPort"].GetInt32();
                 if (nodeInfoObj.ContainsKey("LastHeartbeat"))
                     remoteInstance.LastHeartbeat = nodeInfoObj["LastHeartbeat"].GetDateTime();
+                if (nodeInfoObj.ContainsKey("JoinedAt"))
+                    remoteInstance.JoinedAt = nodeInfoObj["JoinedAt"].GetDateTime();
 
                 remoteInstance.ConfigSerialNumber = serialNumber;
                 remoteInstance.IsHealthy = nodeInfoObj.ContainsKey("IsHealthy") &&
