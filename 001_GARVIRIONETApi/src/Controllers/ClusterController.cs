@@ -827,26 +827,24 @@ public class ClusterController : ControllerBase
     {
         try
         {
-            // The primary node setting is removed as the ClusterConfigurations row keyed
-            // "PrimaryNodeId". No row gives 200 with nothing changed.
+            // The primary node is cleared through the conflict-resolution service, as it is set,
+            // so its cache reads the empty id at once. No primary gives 200 with nothing changed.
             var setting = await _context.ClusterConfigurations
                 .FirstOrDefaultAsync(c => c.Key == "PrimaryNodeId");
 
-            if (setting == null)
+            if (string.IsNullOrEmpty(setting?.Value))
             {
                 return Ok(new { Message = "No primary node was configured", HadPrimary = false });
             }
 
-            _context.ClusterConfigurations.Remove(setting);
-            await _context.SaveChangesAsync();
-
             var userName = User.Identity?.Name ?? "system";
+            await _conflictResolution.SetPrimaryNodeIdAsync(string.Empty, userName);
             _logger.LogInformation("Primary node configuration cleared by user {User}", userName);
 
             return Ok(new
             {
                 Message = "Primary node configuration cleared. Cluster will now use timestamp-based conflict resolution.",
-                HadPrimary = false,
+                HadPrimary = true,
                 ClearedBy = userName,
                 ClearedAt = DateTime.UtcNow
             });

@@ -12,6 +12,6 @@ public static class ClusterPrimaryHelper
         }
 
         var primaryNodeId = await conflictResolution.GetPrimaryNodeIdAsync();
-        return primaryNodeId is null || primaryNodeId == instanceId;
+        return string.IsNullOrEmpty(primaryNodeId) || primaryNodeId == instanceId;
     }
 }
