@@ -58,10 +58,18 @@ public sealed class ClusterNode : IDisposable
     /// </summary>
     public Task<HttpClient> SignInAsync() => ApiFixture.SignInAsync(new HttpClient { BaseAddress = new Uri(Url) }, $"admin@{Id}.test");
 
-    public void Dispose()
+    /// <summary>
+    /// Ends the node's process; its folder and database stay for the next start.
+    /// </summary>
+    public void Stop()
     {
         process?.Kill(true);
         process?.WaitForExit();
+    }
+
+    public void Dispose()
+    {
+        Stop();
         Directory.Delete(Dir, true);
     }
 }
@@ -82,6 +90,14 @@ public sealed class ClusterFixture : IAsyncLifetime
     {
         await A.StartAsync(B.Url);
         await B.StartAsync(A.Url);
+        await AConnectedToBAsync();
+    }
+
+    /// <summary>
+    /// Waits until A's connection to B's hub is up (B reaches A's hub as it starts).
+    /// </summary>
+    public async Task AConnectedToBAsync()
+    {
         var a = await A.SignInAsync();
         Assert.True(await ApiFixture.Until(
             async () => (await a.GetFromJsonAsync<JsonElement>("/api/cluster/diagnostic")).GetProperty("thisInstance").GetProperty("signalR").GetProperty("peerConnections").GetInt32() == 1,
@@ -130,6 +146,24 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
     }
 
     [Fact]
+    public async Task An_access_listed_proxy_host_with_a_location_reaches_the_other_node_with_its_access_list_and_location()
+    {
+        var b = await cluster.B.SignInAsync();
+        var a = await cluster.A.SignInAsync();
+        var list = await a.PostAsJsonAsync("/api/accesslists", new CreateAccessListDto("team", false, false, [new("u1", "p1")], [], "sd:team"));
+        var listId = (await list.Content.ReadFromJsonAsync<AccessListDto>())!.Id;
+        var host = ApiFixture.NewProxyHost("listed.example.test") with { AccessListId = listId, Locations = [new("/api", "http", "127.0.0.1", 18700, "")] };
+        var id = (await (await a.PostAsJsonAsync("/api/proxyhosts", host)).Content.ReadFromJsonAsync<ProxyHostDto>())!.Id;
+        var update = await a.PutAsJsonAsync($"/api/proxyhosts/{id}", new { Locations = new[] { new CreateProxyHostLocationDto("/api", "http", "127.0.0.1", 18701, "") } });
+        Assert.Equal(HttpStatusCode.NoContent, update.StatusCode);
+
+        Assert.True(await ApiFixture.Until(async () => (await b.GetFromJsonAsync<ProxyHostDto>($"/api/proxyhosts/{id}"))!.Locations.SingleOrDefault()?.ForwardPort == 18701));
+        Assert.Equal(listId, (await b.GetFromJsonAsync<ProxyHostDto>($"/api/proxyhosts/{id}"))!.AccessListId);
+        Assert.Equal("sd:team", (await b.GetFromJsonAsync<AccessListDto>($"/api/accesslists/{listId}"))!.ExternalRef);
+        Assert.Contains($"access-list-{listId}.conf;", File.ReadAllText(Path.Combine(cluster.B.Dir, "conf.d", $"proxy-host-{id}.conf")));
+    }
+
+    [Fact]
     public async Task The_cluster_status_page_data_shows_both_nodes_healthy_after_their_heartbeats()
     {
         var web = new ClusterClientService(await cluster.A.SignInAsync());
@@ -144,7 +178,11 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
     [Fact]
     public async Task A_full_sync_requested_by_the_node_behind_imports_the_peers_data_into_its_sync_history()
     {
+        // B is behind when it was down while A changed.
+        cluster.B.Stop();
         await CreateProxyHostAsync(await cluster.A.SignInAsync(), "full.example.test");
+        await cluster.B.StartAsync(cluster.A.Url);
+        await cluster.AConnectedToBAsync();
         var web = new ClusterClientService(await cluster.B.SignInAsync());
 
         Assert.True(await web.RequestFullSyncAsync());
@@ -161,8 +199,24 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
         Assert.True(await ApiFixture.Until(() => web.SetPrimaryNodeAsync("node-b")));
         Assert.Equal("node-b", (await web.GetPrimaryNodeAsync())!.PrimaryNodeId);
 
-        // GET /primary goes through ConflictResolutionService's 60 s cache; the leader view reads the row.
         Assert.True(await web.ClearPrimaryNodeAsync());
-        Assert.False((await web.GetLeaderInfoAsync())!.HasLeader);
+        Assert.False((await web.GetPrimaryNodeAsync())!.HasPrimaryNode);
+    }
+
+    [Fact]
+    public async Task Both_nodes_name_the_same_leader_once_they_have_heard_each_other()
+    {
+        var nodes = new[] { new ClusterClientService(await cluster.A.SignInAsync()), new ClusterClientService(await cluster.B.SignInAsync()) };
+
+        foreach (var node in nodes)
+        {
+            // Both heartbeats in, serials alike; each node elected itself alone at its start, so
+            // the election asked for here waits out the 60 s cooldown.
+            Assert.True(await ApiFixture.Until(async () => (await node.GetClusterStatusAsync())!.Instances.Count(i => i.IsHealthy && i.IsUpToDate) == 2, 60));
+            Assert.True(await ApiFixture.Until(async () => (await node.TriggerElectionAsync())?.Message?.StartsWith("Election completed") == true, 90));
+        }
+
+        Assert.Equal("node-a", (await nodes[0].GetLeaderInfoAsync())!.LeaderNodeId);
+        Assert.Equal("node-a", (await nodes[1].GetLeaderInfoAsync())!.LeaderNodeId);
     }
 }
