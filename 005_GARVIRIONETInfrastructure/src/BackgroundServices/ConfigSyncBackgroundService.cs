@@ -99,6 +99,9 @@ public class ConfigSyncBackgroundService : BackgroundService
             var nginxConfig = scope.ServiceProvider.GetRequiredService<INginxConfigService>();
             var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
 
+            // Applied rows keep the peer's timestamps and node id, as a full-sync import does.
+            dbContext.SetPreserveTimestamps(true);
+
             // Handle different entity types
             switch (changeEvent.EntityType.ToLower())
             {
@@ -257,10 +260,18 @@ public class ConfigSyncBackgroundService : BackgroundService
 
                 // Apply update (entity = record state, not log of changes)
                 var isInsert = localProxyHost == null;
+
+                // Location ids are the source node's; the locations are inserted afresh here.
+                foreach (var location in incomingProxyHost.Locations)
+                {
+                    location.Id = 0;
+                }
                 
                 if (isInsert)
                 {
-                    // Insert new ProxyHost
+                    // Insert new ProxyHost; the navigations came with the change data, their ids stay.
+                    incomingProxyHost.Certificate = null;
+                    incomingProxyHost.AccessList = null;
                     dbContext.ProxyHosts.Add(incomingProxyHost!);
                     logger.LogInformation(
                         "Inserted new ProxyHost#{Id} for {Domains}",
@@ -721,9 +732,12 @@ public class ConfigSyncBackgroundService : BackgroundService
                         Name = incoming.Name,
                         SatisfyAny = incoming.SatisfyAny,
                         PassAuth = incoming.PassAuth,
+                        ExternalRef = incoming.ExternalRef,
                         UserId = incoming.UserId,
                         CreatedAt = incoming.CreatedAt,
-                        ModifiedAt = incoming.ModifiedAt
+                        ModifiedAt = incoming.ModifiedAt,
+                        LastModifiedTimestamp = incoming.LastModifiedTimestamp,
+                        LastModifiedByNode = incoming.LastModifiedByNode
                     };
                     dbContext.AccessLists.Add(local);
                     logger.LogInformation("Inserted AccessList#{Id} '{Name}' from {Source}",
@@ -735,8 +749,11 @@ public class ConfigSyncBackgroundService : BackgroundService
                     local.Name = incoming.Name;
                     local.SatisfyAny = incoming.SatisfyAny;
                     local.PassAuth = incoming.PassAuth;
+                    local.ExternalRef = incoming.ExternalRef;
                     local.UserId = incoming.UserId;
                     local.ModifiedAt = incoming.ModifiedAt;
+                    local.LastModifiedTimestamp = incoming.LastModifiedTimestamp;
+                    local.LastModifiedByNode = incoming.LastModifiedByNode;
 
                     // Remove old children explicitly
                     dbContext.AccessListAuths.RemoveRange(local.Authorizations);
@@ -1262,11 +1279,14 @@ public class ConfigSyncBackgroundService : BackgroundService
     {
         try
         {
+            // This node's own serial, the one its heartbeat reports, is raised to the change's.
+            await syncService.RaiseSerialNumberAsync(serialNumber);
+
             using var scope = scopeFactory.CreateScope();
             var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
 
-            // Looked up by this node's instanceId. If no ClusterInstances row matches, the serial
-            // is not stored and nothing is reported.
+            // Looked up by this node's instanceId. If no ClusterInstances row matches, only the
+            // serial above is stored.
             var instance = await dbContext.ClusterInstances
                 .FirstOrDefaultAsync(i => i.InstanceId == instanceId);
 

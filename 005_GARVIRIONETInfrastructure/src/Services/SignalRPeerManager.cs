@@ -556,6 +556,13 @@ public class SignalRPeerManager : IDisposable
 
                             var isInsert = localProxyHost == null;
 
+                            // Clear child entity IDs to force their cascade inserts
+                            foreach (var location in incomingProxyHost.Locations)
+                            {
+                                location.Id = 0;
+                                location.ProxyHostId = 0; // Will be set by EF Core
+                            }
+
                             if (isInsert)
                             {
                                 // For INSERT: clear navigation properties and foreign keys to avoid SQLite CASCADE issues
@@ -563,13 +570,6 @@ public class SignalRPeerManager : IDisposable
                                 incomingProxyHost.CertificateId = null;
                                 incomingProxyHost.AccessList = null;
                                 incomingProxyHost.AccessListId = null;
-
-                                // Clear child entity IDs to force their cascade inserts
-                                foreach (var location in incomingProxyHost.Locations)
-                                {
-                                    location.Id = 0;
-                                    location.ProxyHostId = 0; // Will be set by EF Core
-                                }
 
                                 // Add new entity
                                 dbContext.ProxyHosts.Add(incomingProxyHost);
@@ -876,6 +876,7 @@ public class SignalRPeerManager : IDisposable
                     "Updating serial number...");
 
                 // Update local serial number to match the peer we synced from
+                await _syncService.RaiseSerialNumberAsync(sourceSerial);
                 var localInstance = await dbContext.ClusterInstances
                     .FirstOrDefaultAsync(i => i.InstanceId == _instanceId);
 
@@ -995,7 +996,9 @@ public class SignalRPeerManager : IDisposable
                     ConfigCount = nodeInfoObj.ContainsKey("ConfigCount")
                         ? nodeInfoObj["ConfigCount"].GetInt32()
                         : 0,
-                    JoinedAt = DateTime.UtcNow, // Set when first heartbeat received
+                    JoinedAt = nodeInfoObj.ContainsKey("JoinedAt")
+                        ? nodeInfoObj["JoinedAt"].GetDateTime()
+                        : DateTime.UtcNow,
                     IsSignalRConnected = true,
                     LastSignalRHeartbeat = DateTime.UtcNow
                 };
@@ -1016,6 +1019,8 @@ public class SignalRPeerManager : IDisposable
                     remoteInstance.ApiPort = nodeInfoObj["ApiPort"].GetInt32();
                 if (nodeInfoObj.ContainsKey("LastHeartbeat"))
                     remoteInstance.LastHeartbeat = nodeInfoObj["LastHeartbeat"].GetDateTime();
+                if (nodeInfoObj.ContainsKey("JoinedAt"))
+                    remoteInstance.JoinedAt = nodeInfoObj["JoinedAt"].GetDateTime();
 
                 remoteInstance.ConfigSerialNumber = serialNumber;
                 remoteInstance.IsHealthy = nodeInfoObj.ContainsKey("IsHealthy") &&
