@@ -29,7 +29,6 @@ public class CertificatesController : ControllerBase
     private readonly IConflictResolutionService conflictResolution;
     private readonly IClusterHttpClientService clusterHttpClient;
     private readonly INginxConfigService nginxConfig;
-    private readonly CertificateProviderFactory providerFactory;
     private readonly ILogger<CertificatesController> logger;
     private readonly IConfiguration configuration;
     private readonly string instanceId;
@@ -42,7 +41,6 @@ public class CertificatesController : ControllerBase
         IConflictResolutionService conflictResolution,
         IClusterHttpClientService clusterHttpClient,
         INginxConfigService nginxConfig,
-        CertificateProviderFactory providerFactory,
         ILogger<CertificatesController> logger,
         IConfiguration configuration)
     {
@@ -53,7 +51,6 @@ public class CertificatesController : ControllerBase
         this.conflictResolution = conflictResolution;
         this.clusterHttpClient = clusterHttpClient;
         this.nginxConfig = nginxConfig;
-        this.providerFactory = providerFactory;
         this.logger = logger;
         this.configuration = configuration;
         // The node identity comes from the INSTANCE_ID environment variable, then the machine
