@@ -81,6 +81,18 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     }
 
     /// <summary>
+    /// Imports a self-signed certificate for {name}.hosts.test as a custom certificate.
+    /// </summary>
+    private static async Task<CertificateDto> ImportedAsync(HttpClient client, string name)
+    {
+        using var key = RSA.Create(2048);
+        using var cert = new CertificateRequest($"CN={name}.hosts.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
+        return await Created<CertificateDto>(client.PostAsJsonAsync("/api/certificates/import",
+            new ImportCertificateDto($"sd:cert:{name}", name, [$"{name}.hosts.test"], cert.ExportCertificatePem(), null, key.ExportPkcs8PrivateKeyPem())));
+    }
+
+    /// <summary>
     /// Serves one config the API wrote through a private nginx on a free port (its port 80 moved
     /// there) and answers one request to it.
     /// </summary>
@@ -97,11 +109,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
     public async Task Proxy_host_with_locations_access_list_client_ca_rate_limit_and_timeouts_is_written_and_listed()
     {
         var client = await api.SignInAsync("hosts@example.test");
-        using var key = RSA.Create(2048);
-        using var cert = new CertificateRequest("CN=app.hosts.test", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
-        var certificate = await Created<CertificateDto>(client.PostAsJsonAsync("/api/certificates/import",
-            new ImportCertificateDto("sd:cert:app", "app", ["app.hosts.test"], cert.ExportCertificatePem(), null, key.ExportPkcs8PrivateKeyPem())));
+        var certificate = await ImportedAsync(client, "app");
         var ca = await Created<ClientCaCertificateDto>(client.PostAsJsonAsync("/api/clientcacertificates", new CreateClientCaCertificateDto("Clients", null, CaPem("Clients CA"))));
         var list = await Created<AccessListDto>(client.PostAsJsonAsync("/api/accesslists", new CreateAccessListDto("Staff", false, false, [new("alice", "wonder")], [new("allow", "127.0.0.1")])));
 
@@ -209,6 +217,21 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         Assert.Contains(await client.GetFromJsonAsync<RedirectionHostDto[]>("/api/redirectionhosts"), r => r.Id == redirect.Id);
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/redirectionhosts/{redirect.Id}")).StatusCode);
         Assert.False(File.Exists(Conf(file)));
+    }
+
+    [Fact]
+    public async Task A_redirection_hosts_certificate_sent_as_zero_is_removed()
+    {
+        var client = await api.SignInAsync("hosts@example.test");
+        var certificate = await ImportedAsync(client, "tls");
+        var redirect = await Created<RedirectionHostDto>(client.PostAsJsonAsync("/api/redirectionhosts",
+            new CreateRedirectionHostDto(["tls.hosts.test"], "https", "new.hosts.test", 301, true, false, "", certificate.Id, false)));
+        Assert.Equal(certificate.Id, redirect.CertificateId);
+
+        var clear = await client.PutAsJsonAsync($"/api/redirectionhosts/{redirect.Id}", new UpdateRedirectionHostDto(["tls.hosts.test"], "https", "new.hosts.test", null, null, null, null, null, 0, null));
+
+        Assert.Equal(HttpStatusCode.NoContent, clear.StatusCode);
+        Assert.Null((await client.GetFromJsonAsync<RedirectionHostDto>($"/api/redirectionhosts/{redirect.Id}"))!.CertificateId);
     }
 
     [Fact]

@@ -129,6 +129,21 @@ public class WebUiTests : BunitContext
     }
 
     [Fact]
+    public void RedirectionHostEditSendsNoCertificateAsZeroAndShowsARefusedSave()
+    {
+        var redirections = Substitute.For<IRedirectionHostClientService>();
+        redirections.GetByIdAsync(4).Returns(new RedirectionHostDto(4, ["old.example.com"], "https", "new.example.com", 301, true, false, "", true, null, null, false, DateTime.UtcNow, null));
+        redirections.UpdateAsync(4, Arg.Any<UpdateRedirectionHostDto>()).Returns(false);
+        this.Services.AddSingleton(redirections);
+        var page = this.Render<RedirectionHostEdit>(p => p.Add(c => c.Id, 4));
+
+        ClickButton(page, "Save Changes");
+
+        page.WaitForAssertion(() => Assert.Contains("Failed to update redirection host", page.Markup));
+        redirections.Received().UpdateAsync(4, Arg.Is<UpdateRedirectionHostDto>(d => d.CertificateId == 0));
+    }
+
+    [Fact]
     public void ClientCaPageOpensItsForm()
     {
         this.Services.AddSingleton(Substitute.For<IClientCaCertificateClientService>());

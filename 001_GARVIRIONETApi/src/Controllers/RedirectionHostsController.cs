@@ -125,7 +125,7 @@ public class RedirectionHostsController : ControllerBase
         if (dto.BlockExploits.HasValue) redirectionHost.BlockExploits = dto.BlockExploits.Value;
         if (dto.AdvancedConfig != null) redirectionHost.AdvancedConfig = dto.AdvancedConfig;
         if (dto.Enabled.HasValue) redirectionHost.Enabled = dto.Enabled.Value;
-        if (dto.CertificateId.HasValue) redirectionHost.CertificateId = dto.CertificateId;
+        if (dto.CertificateId.HasValue) redirectionHost.CertificateId = dto.CertificateId == 0 ? null : dto.CertificateId;
         if (dto.SslForced.HasValue) redirectionHost.SslForced = dto.SslForced.Value;
 
         redirectionHost.ModifiedAt = DateTime.UtcNow;

@@ -881,12 +881,16 @@ public class RedirectionHostEdit : ComponentBase
                 BlockExploits: model.BlockExploits,
                 AdvancedConfig: model.AdvancedConfig,
                 Enabled: model.Enabled,
-                CertificateId: !string.IsNullOrEmpty(model.CertificateId) ? int.Parse(model.CertificateId) : null,
+                CertificateId: !string.IsNullOrEmpty(model.CertificateId) ? int.Parse(model.CertificateId) : 0,
                 SslForced: model.SslForced);
 
             // The id comes from the route, not from the form, so the record being edited cannot
             // change on this page.
-            await RedirectionHostService.UpdateAsync(Id, dto);
+            if (!await RedirectionHostService.UpdateAsync(Id, dto))
+            {
+                errorMessage = "Failed to update redirection host: the API returned an error. Check the API logs.";
+                return;
+            }
 
             NotificationService.Notify(new NotificationMessage
             {
@@ -896,7 +900,7 @@ public class RedirectionHostEdit : ComponentBase
                 Duration = 3000
             });
 
-            // Reached only when UpdateAsync completes without throwing. On failure the user stays
+            // Reached only when UpdateAsync answers true. On failure the user stays
             // on the form, keeps the edits, and sees the message in the actions card.
             Navigation.NavigateTo("/redirection-hosts");
         }
