@@ -143,7 +143,7 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         await AddAuditLogAsync("LongAgo", -100);
         var audit = new AuditLogClientService(client);
 
-        dynamic row = Assert.Single((await audit.GetAuditLogsAsync(eventType: "UserRegistered", entityType: "User"))!, r => ((AuditLogEntry)r).EntityName == "audit@example.test");
+        dynamic row = Assert.Single((await audit.GetAuditLogsAsync(eventType: "UserRegistered", entityType: "User"))!, r => ((AuditLogEntry)r).EntityName == "first-admin@example.test");
         Assert.Equal("Created", (string)row.Action);
         var entity = await client.GetFromJsonAsync<JsonElement>($"/api/auditlogs/entity/User/{(int)row.EntityId}");
         Assert.Contains(entity.GetProperty("logs").EnumerateArray(), l => l.GetProperty("eventType").GetString() == "UserRegistered");

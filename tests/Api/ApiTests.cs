@@ -124,11 +124,14 @@ public class ApiFixture : WebApplicationFactory<Api::Program>
     public Task<HttpClient> SignInAsync(string email) => SignInAsync(CreateClient(), email);
 
     /// <summary>
-    /// Registers a user through the API the client reaches and gives the client the JWT its login answered with.
+    /// Makes an administrator on the API the client reaches and gives the client the JWT its login answered with: the
+    /// server's first account, which registers with its roles, makes the user through /api/users.
     /// </summary>
     public static async Task<HttpClient> SignInAsync(HttpClient client, string email)
     {
-        await client.PostAsJsonAsync("/api/auth/register", new CreateUserDto(email, "Admin", "s3cret-pass", ["admin"]));
+        await client.PostAsJsonAsync("/api/auth/register", new CreateUserDto("first-admin@example.test", "Admin", "s3cret-pass", ["admin"]));
+        await LoginAsync(client, "first-admin@example.test", "s3cret-pass");
+        await client.PostAsJsonAsync("/api/users", new CreateUserDto(email, "Admin", "s3cret-pass", ["admin"]));
         return await LoginAsync(client, email, "s3cret-pass");
     }
 

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using GARVIRIO.NET.Core.Entities;
@@ -60,7 +61,8 @@ public class AuthController : ControllerBase
             Email = createUserDto.Email,
             Name = createUserDto.Name,
             PasswordHash = authService.HashPassword(createUserDto.Password),
-            Roles = createUserDto.Roles,
+            // Only the first account chooses its roles: it is the administrator that the start makes.
+            Roles = await context.Users.AnyAsync() ? new User().Roles : createUserDto.Roles,
             CreatedAt = DateTime.UtcNow
         };
 
@@ -80,6 +82,7 @@ public class AuthController : ControllerBase
         return CreatedAtAction(nameof(GetUser), new { id = user.Id }, MapToUserDto(user));
     }
 
+    [Authorize]
     [HttpGet("{id}")]
     public async Task<ActionResult<UserDto>> GetUser(int id)
     {
