@@ -274,10 +274,10 @@ public class DiagnosticsController : ControllerBase
 
     // Mask password if present
     string maskedConnectionString = connectionString;
-    if (connectionString.Contains("Password=", StringComparison.OrdinalIgnoreCase))
+    string[] parts = connectionString.Split(';');
+    if (parts.Any(IsPasswordPart))
     {
-      string[] parts = connectionString.Split(';');
-      maskedConnectionString = string.Join(";", parts.Where(p => !p.Trim().StartsWith("Password=", StringComparison.OrdinalIgnoreCase)));
+      maskedConnectionString = string.Join(";", parts.Where(p => !IsPasswordPart(p)));
     }
 
     return this.Ok(new
@@ -767,6 +767,20 @@ public class DiagnosticsController : ControllerBase
         message = ex.Message
       });
     }
+  }
+
+  private static bool IsPasswordPart(string part)
+  {
+    int separator = part.IndexOf('=');
+    if (separator < 0)
+    {
+      return false;
+    }
+
+    string key = string.Concat(part.Substring(0, separator).Where(c => !char.IsWhiteSpace(c)));
+    return key.Equals("password", StringComparison.OrdinalIgnoreCase)
+      || key.Equals("pwd", StringComparison.OrdinalIgnoreCase)
+      || key.Equals("psw", StringComparison.OrdinalIgnoreCase);
   }
 
   private static string GetNginxDiagnosticMessage(bool isRunning, bool pidFileExists, int? pgrepPid, int? pid)
