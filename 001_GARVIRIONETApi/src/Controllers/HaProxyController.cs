@@ -355,6 +355,10 @@ public class HaProxyController : ControllerBase
         if (existing == null)
             return NotFound();
 
+        var currentUserId = int.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "0");
+        if (!User.IsInRole("admin") && existing.UserId != currentUserId)
+            return Forbid();
+
         var previousState = JsonSerializer.Serialize(new
         {
             existing.SniHostname,
@@ -428,6 +432,10 @@ public class HaProxyController : ControllerBase
         var route = await _settingsService.GetRouteByIdAsync(id);
         if (route == null)
             return NotFound();
+
+        var currentUserId = int.Parse(User.FindFirst(System.Security.Claims.ClaimTypes.NameIdentifier)?.Value ?? "0");
+        if (!User.IsInRole("admin") && route.UserId != currentUserId)
+            return Forbid();
 
         var routeName = $"{route.SniHostname}:{route.ListenPort}";
 
