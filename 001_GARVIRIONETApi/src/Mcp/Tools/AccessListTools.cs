@@ -135,6 +135,11 @@ public static class AccessListTools
     {
         try
         {
+            var clientItems = string.IsNullOrWhiteSpace(clients) ? null
+                : JsonSerializer.Deserialize<List<ClientItem>>(clients, McpToolDefaults.JsonOptions);
+            var authItems = string.IsNullOrWhiteSpace(authorizations) ? null
+                : JsonSerializer.Deserialize<List<AuthItem>>(authorizations, McpToolDefaults.JsonOptions);
+
             var list = new AccessList
             {
                 Name = name,
@@ -153,7 +158,7 @@ public static class AccessListTools
             {
                 // The JSON literal null deserializes to null, and the fallback turns it into an
                 // empty list, so no rules are added.
-                var items = JsonSerializer.Deserialize<List<ClientItem>>(clients, McpToolDefaults.JsonOptions) ?? new();
+                var items = clientItems ?? new();
                 foreach (var c in items)
                 {
                     db.Set<AccessListClient>().Add(new AccessListClient
@@ -169,7 +174,7 @@ public static class AccessListTools
 
             if (!string.IsNullOrWhiteSpace(authorizations))
             {
-                var auths = JsonSerializer.Deserialize<List<AuthItem>>(authorizations, McpToolDefaults.JsonOptions) ?? new();
+                var auths = authItems ?? new();
                 foreach (var a in auths)
                 {
                     db.Set<AccessListAuth>().Add(new AccessListAuth
