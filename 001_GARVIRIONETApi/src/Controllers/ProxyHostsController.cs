@@ -183,11 +183,12 @@ public class ProxyHostsController : ControllerBase
             return NotFound();
         }
 
-        // As in update_proxy_host: null leaves a field as it is, 0 removes a reference, and
-        // domain names are not checked against other hosts.
+        // As in update_proxy_host: null leaves a field as it is, 0 removes a reference, and a
+        // domain the host does not have yet is checked against the other hosts.
         var certificateId = dto.CertificateId.HasValue ? (dto.CertificateId == 0 ? null : dto.CertificateId) : host.CertificateId;
         var clientCaCertificateId = dto.ClientCaCertificateId.HasValue ? (dto.ClientCaCertificateId == 0 ? null : dto.ClientCaCertificateId) : host.ClientCaCertificateId;
-        var error = await ValidateAsync(Array.Empty<string>(), dto.SslVerifyClient ?? "off", clientCaCertificateId, certificateId, dto.ExternalRef);
+        var newDomains = (dto.DomainNames ?? Array.Empty<string>()).Except(host.DomainNames, StringComparer.OrdinalIgnoreCase).ToArray();
+        var error = await ValidateAsync(newDomains, dto.SslVerifyClient ?? host.SslVerifyClient, clientCaCertificateId, certificateId, dto.ExternalRef);
         if (error != null)
         {
             return BadRequest(new { error });

@@ -313,7 +313,16 @@ public static class ProxyHostTools
             // explicit disabled-to-enabled change.
             var wasEnabled = host.Enabled;
 
-            if (domainNames is not null) host.DomainNames = domainNames;
+            if (domainNames is not null)
+            {
+                var otherHosts = await db.ProxyHosts.AsNoTracking().Where(p => p.Id != id).ToListAsync(cancellationToken);
+                foreach (var domain in domainNames)
+                {
+                    if (otherHosts.Any(p => p.DomainNames.Contains(domain, StringComparer.OrdinalIgnoreCase)))
+                        return $"{{\"error\": \"Domain '{domain}' is already assigned to another proxy host\"}}";
+                }
+                host.DomainNames = domainNames;
+            }
             if (forwardScheme is not null) host.ForwardScheme = forwardScheme;
             if (forwardHost is not null) host.ForwardHost = forwardHost;
             if (forwardPort.HasValue) host.ForwardPort = forwardPort.Value;
@@ -355,6 +364,12 @@ public static class ProxyHostTools
                 }
 
                 host.SslVerifyClient = sslVerifyClient;
+            }
+            else if ((certificateId.HasValue || clientCaCertificateId.HasValue)
+                && !string.Equals(host.SslVerifyClient ?? "off", "off", StringComparison.OrdinalIgnoreCase)
+                && (!host.ClientCaCertificateId.HasValue || !host.CertificateId.HasValue))
+            {
+                return "{\"error\": \"clientCaCertificateId and a leaf SSL certificate (certificateId) are required when sslVerifyClient is not 'off'\"}";
             }
 
             host.ModifiedAt = DateTime.UtcNow;
