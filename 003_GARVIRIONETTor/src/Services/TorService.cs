@@ -514,7 +514,10 @@ public class TorService : ITorService
                 settings.Enabled = request.Enabled.Value;
 
             if (request.GatewayModeEnabled.HasValue)
+            {
                 settings.GatewayModeEnabled = request.GatewayModeEnabled.Value;
+                settings.SocksBindAddress = settings.GatewayModeEnabled ? "0.0.0.0" : "127.0.0.1";
+            }
 
             if (request.DefaultCircuitCount.HasValue)
                 settings.DefaultCircuitCount = request.DefaultCircuitCount.Value;
