@@ -184,9 +184,10 @@ public class DatabaseSchemaUpdater
                 }
                 catch (Exception ex)
                 {
-                    // If the copy fails, the new table stays empty. Step 6 still drops the backup,
-                    // so the legacy rows do not survive the failure.
+                    // If the copy fails, the new table stays empty. Step 6 is skipped, so the
+                    // legacy rows remain in AuditLogs_backup.
                     _logger.LogWarning(ex, "Could not migrate old audit log data - continuing with fresh table");
+                    return;
                 }
             }
 
