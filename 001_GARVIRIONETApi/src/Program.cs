@@ -34,7 +34,7 @@ services.AddAuthentication(JwtBearerDefaults.AuthenticationScheme).AddJwtBearer(
     {
         ValidIssuer = configuration["Jwt:Issuer"] ?? "GARVIRIO.NET",
         ValidAudience = configuration["Jwt:Audience"] ?? "GARVIRIO.NET",
-        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["Jwt:Key"] ?? "your-super-secret-key-at-least-32-characters-long"))
+        IssuerSigningKey = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(configuration["Jwt:Key"] ?? throw new InvalidOperationException("Jwt:Key is not configured.")))
     });
 services.AddAuthorization();
 

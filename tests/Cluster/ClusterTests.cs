@@ -33,7 +33,8 @@ public sealed class ClusterNode : IDisposable
 
     public async Task StartAsync(string peerUrl)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        // The API's folder, as with dotnet run --project: its appsettings.json holds the settings a start needs.
+        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.Combine(AppContext.BaseDirectory, "../../../../001_GARVIRIONETApi") };
         start.Environment["INSTANCE_ID"] = Id;
         foreach (var arg in new[]
         {

@@ -55,9 +55,9 @@ public class AuthService : IAuthService
             claims.Add(new Claim(ClaimTypes.Role, role));
         }
 
-        // Issuer, audience and key each fall back to built-in defaults when the configuration
-        // entry is missing.
-        var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(this.configuration["Jwt:Key"] ?? "your-super-secret-key-at-least-32-characters-long"));
+        // Issuer and audience fall back to built-in defaults when the configuration entry is
+        // missing. The key must be configured.
+        var key = new SymmetricSecurityKey(Encoding.UTF8.GetBytes(this.configuration["Jwt:Key"] ?? throw new InvalidOperationException("Jwt:Key is not configured.")));
         var creds = new SigningCredentials(key, SecurityAlgorithms.HmacSha256);
 
         var token = new JwtSecurityToken(
