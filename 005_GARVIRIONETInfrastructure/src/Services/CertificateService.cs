@@ -397,6 +397,10 @@ public class CertificateService : ICertificateService
         // Create directory for certificate
         var certDir = Path.Combine(certPath, $"garvirio-{certificate.Id}");
         Directory.CreateDirectory(certDir);
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(certDir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        }
 
         // PEM fields are restored from the blobs only when empty, so entities loaded with just the
         // blobs still produce files.
@@ -425,6 +429,10 @@ public class CertificateService : ICertificateService
         await File.WriteAllTextAsync(
             Path.Combine(certDir, "privkey.pem"),
             certificate.CertificateKeyPem);
+        if (!OperatingSystem.IsWindows())
+        {
+            File.SetUnixFileMode(Path.Combine(certDir, "privkey.pem"), UnixFileMode.UserRead | UnixFileMode.UserWrite);
+        }
 
         // Each write replaces any existing file of that name.
         await File.WriteAllTextAsync(
