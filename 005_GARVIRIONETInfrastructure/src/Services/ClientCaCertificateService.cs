@@ -34,7 +34,7 @@ public class ClientCaCertificateService : Core.Interfaces.IClientCaCertificateSe
 
         var filePath = Path.Combine(cacertsDir, $"ca-{ca.Id}.pem");
         // Overwrites any earlier file for this Id.
-        await File.WriteAllTextAsync(filePath, ca.CaCertificatePem, Encoding.UTF8);
+        await File.WriteAllTextAsync(filePath, ca.CaCertificatePem, new UTF8Encoding(false));
 
         logger.LogInformation("Client CA certificate files saved to {FilePath}", filePath);
 
@@ -115,7 +115,7 @@ public class ClientCaCertificateService : Core.Interfaces.IClientCaCertificateSe
                 return;
             }
 
-            await File.WriteAllTextAsync(bundlePath, bundle, Encoding.UTF8);
+            await File.WriteAllTextAsync(bundlePath, bundle, new UTF8Encoding(false));
 
             // The count includes files skipped as blank. Three files with one empty logs 3.
             logger.LogInformation("Rebuilt legacy Client CA bundle {BundlePath} from {Count} CA file(s)",
