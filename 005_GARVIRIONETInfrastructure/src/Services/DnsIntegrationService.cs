@@ -592,6 +592,10 @@ public class DnsIntegrationService : IDnsIntegrationService
                             SyncStatus = "Synced",
                             LastSyncedAt = DateTime.UtcNow
                         };
+                        dbContext.DnsRecords.RemoveRange(await dbContext.DnsRecords
+                            .Where(r => r.ProxyHostId == proxyHost.Id && r.DnsProviderConfigId == providerConfig.Id
+                                && r.Hostname == domain && r.RecordType == "AAAA")
+                            .ToListAsync());
                         dbContext.DnsRecords.Add(aaaaRecord);
                     }
                 }
@@ -620,6 +624,10 @@ public class DnsIntegrationService : IDnsIntegrationService
                 SyncStatus = "Synced",
                 LastSyncedAt = DateTime.UtcNow
             };
+            dbContext.DnsRecords.RemoveRange(await dbContext.DnsRecords
+                .Where(r => r.ProxyHostId == proxyHost.Id && r.DnsProviderConfigId == providerConfig.Id
+                    && r.Hostname == domain && r.RecordType == recordType)
+                .ToListAsync());
             dbContext.DnsRecords.Add(dnsRecord);
 
             await dbContext.SaveChangesAsync();
@@ -643,7 +651,7 @@ public class DnsIntegrationService : IDnsIntegrationService
         string domain)
     {
         // Same path as create: the provider calls are create-or-update, so the remote record takes
-        // the current config values, and a further tracking row is added for the domain.
+        // the current config values, and the domain's tracking row for this config is replaced.
         return await CreateDnsRecordAsync(proxyHost, providerConfig, provider, domain);
     }
 
@@ -661,14 +669,23 @@ public class DnsIntegrationService : IDnsIntegrationService
             // Find the local record
             var localRecords = await dbContext.DnsRecords
                 .Where(r => r.ProxyHostId == proxyHostId && r.Hostname == domain)
+                .Include(r => r.DnsProviderConfig)
                 .ToListAsync();
 
-            // Every local row for this host and hostname is deleted through the passed active
-            // config; with no tracked row for the domain no provider call is made and Ok is still
-            // returned.
+            // Every local row for this host and hostname is deleted through the provider config it
+            // was created with; with no tracked row for the domain no provider call is made and Ok
+            // is still returned.
             foreach (var record in localRecords)
             {
-                var result = await provider.DeleteRecordAsync(providerConfig, domain, record.RecordType);
+                var recordProvider = GetProvider(record.DnsProviderConfig.ProviderType);
+                if (recordProvider == null)
+                {
+                    record.SyncStatus = "Failed";
+                    record.LastError = $"Unknown provider type: {record.DnsProviderConfig.ProviderType}";
+                    continue;
+                }
+
+                var result = await recordProvider.DeleteRecordAsync(record.DnsProviderConfig, domain, record.RecordType);
                 if (result.Success)
                 {
                     dbContext.DnsRecords.Remove(record);
