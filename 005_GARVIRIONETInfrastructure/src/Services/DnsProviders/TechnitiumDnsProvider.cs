@@ -192,8 +192,19 @@ public class TechnitiumDnsProvider : IDnsProvider
             var getResponse = await client.GetAsync(getUrl);
             var getContent = await getResponse.Content.ReadAsStringAsync();
             
-            var records = JsonSerializer.Deserialize<TechnitiumRecordsResponse>(getContent, JsonOptions)
-                ?.Response?.Records
+            if (!getResponse.IsSuccessStatusCode)
+            {
+                return DnsOperationResult.Fail($"HTTP {(int)getResponse.StatusCode}");
+            }
+            
+            var getResult = JsonSerializer.Deserialize<TechnitiumRecordsResponse>(getContent, JsonOptions);
+            
+            if (getResult?.Status != "ok")
+            {
+                return DnsOperationResult.Fail(getResult?.ErrorMessage ?? "Unknown error");
+            }
+            
+            var records = getResult.Response?.Records
                 ?.Where(r => r.Type?.Equals(recordType, StringComparison.OrdinalIgnoreCase) == true &&
                             r.Name?.Equals(hostname, StringComparison.OrdinalIgnoreCase) == true)
                 .ToList();
@@ -219,6 +230,7 @@ public class TechnitiumDnsProvider : IDnsProvider
                 {
                     _logger.LogWarning("Failed to delete {Type} record {Hostname}: {Error}", 
                         recordType, hostname, result?.ErrorMessage);
+                    return DnsOperationResult.Fail(result?.ErrorMessage ?? "Unknown error");
                 }
             }
             
