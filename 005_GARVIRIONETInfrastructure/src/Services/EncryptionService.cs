@@ -48,8 +48,8 @@ public class EncryptionService : IEncryptionService
             }
             catch (Exception ex)
             {
-                logger.LogError(ex, "Invalid encryption key format, generating a temporary key");
-                key = RandomNumberGenerator.GetBytes(32);
+                logger.LogError(ex, "Invalid encryption key format");
+                throw new InvalidOperationException("Invalid encryption key format", ex);
             }
         }
     }
