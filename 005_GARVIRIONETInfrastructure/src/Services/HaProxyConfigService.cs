@@ -133,7 +133,9 @@ public class HaProxyConfigService : IHaProxyConfigService
             config.AppendLine("    # Wait for TLS ClientHello to inspect SNI");
             // Waits up to 5 seconds for a TLS ClientHello, so the SNI rules below can read it.
             config.AppendLine("    tcp-request inspect-delay 5s");
-            config.AppendLine("    tcp-request content accept if { req_ssl_hello_type 1 }");
+            config.AppendLine(settings.RejectUnmatchedSni
+                ? "    tcp-request content accept if { req_ssl_hello_type 1 } { req.ssl_sni -m found }"
+                : "    tcp-request content accept if { req_ssl_hello_type 1 }");
             config.AppendLine();
             
             // Privacy: Optional - reject connections without SNI
@@ -362,14 +364,16 @@ public class HaProxyConfigService : IHaProxyConfigService
                     {
                         // Two plain strings bind to the single-string overload, so "-USR2 {pid}"
                         // is split into arguments by the runtime.
-                        await RunCommandAsync("kill", $"-USR2 {pid}");
+                        var (killExit, _, killError) = await RunCommandAsync("kill", $"-USR2 {pid}");
+                        if (killExit != 0) throw new InvalidOperationException(killError);
                         logger.LogInformation("Sent USR2 signal to HAProxy (PID: {Pid}) for hitless reload", pid);
                     }
                 }
                 else
                 {
                     // Systemd supports reload natively
-                    await RunCommandAsync("systemctl", "reload haproxy");
+                    var (reloadExit, _, reloadError) = await RunCommandAsync("systemctl", "reload haproxy");
+                    if (reloadExit != 0) throw new InvalidOperationException(reloadError);
                     logger.LogInformation("Reloaded HAProxy via systemctl");
                 }
             }
