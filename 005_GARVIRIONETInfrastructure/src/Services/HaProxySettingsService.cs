@@ -230,7 +230,7 @@ public class HaProxySettingsService : IHaProxySettingsService
         }
 
         // If marking as default, clear default flag from other routes on this port
-        if (route.IsDefault && !existing.IsDefault)
+        if (route.IsDefault)
         {
             var currentDefault = await _context.SniRoutes
                 .FirstOrDefaultAsync(r => r.Id != route.Id &&
