@@ -584,6 +584,7 @@ public class SignalRPeerManager : IDisposable
                                 localProxyHost!.Locations.Clear();
                                 foreach (var location in incomingProxyHost.Locations)
                                 {
+                                    location.Id = 0;
                                     localProxyHost.Locations.Add(location);
                                 }
                             }
