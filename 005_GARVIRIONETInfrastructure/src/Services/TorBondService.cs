@@ -148,8 +148,8 @@ public partial class TorBondService : ITorBondService
             throw new ArgumentException("Service name cannot be empty", nameof(serviceName));
         }
 
-        // A missing or unparseable config file yields defaults. Saving below then replaces that
-        // file with the defaults plus this service.
+        // A missing config file yields defaults. Saving below then writes the defaults plus this
+        // service. An unreadable or unparseable file throws, leaving the file untouched.
         var config = await LoadConfigAsync();
         
         // Check if already exists
@@ -343,8 +343,10 @@ public partial class TorBondService : ITorBondService
             }
             catch (Exception ex)
             {
-                // Parse failures fall through to the settings-based defaults below.
-                logger.LogWarning(ex, "Failed to parse TorBond config, using defaults");
+                // Read or parse failures are raised so that an existing file is never replaced by
+                // defaults.
+                logger.LogError(ex, "Failed to read or parse TorBond config at {Path}", configPath);
+                throw new InvalidOperationException($"Failed to read TorBond config from {configPath}", ex);
             }
         }
 
