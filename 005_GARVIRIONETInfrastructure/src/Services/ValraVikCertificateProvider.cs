@@ -107,9 +107,13 @@ public class ValraVikCertificateProvider : ICertificateProvider
             var rootCertPem = await EnsureRootCertificateAsync(client, config);
 
             // Request certificate from CA
+            if (request.Domains.Skip(1).Any())
+            {
+                return CertificateRequestResult.Failed("ValraVik CA issues certificates for a single domain only");
+            }
+
             var mainDomain = request.Domains[0];
-            // Only the first domain goes into the payload. Any further names in request.Domains
-            // are not sent.
+            // The payload carries a single domain; requests with more names are refused above.
             var requestPayload = new
             {
                 domain = mainDomain
