@@ -101,23 +101,25 @@ public class TrafficGateMiddleware
         }
 
         // Blazor Server circuit-disconnect notifications are best-effort beacons fired during page
-        // unload. Forward them without waiting and answer 204 right away; failures are only logged
+        // unload. Forward them and answer 204 regardless of outcome; failures are only logged
         // at debug level so every browser close doesn't flood the log.
         if (IsBlazorDisconnect(context.Request))
         {
-            _ = ProxyToUpstreamAsync(context, upstreamTarget, route)
-                .ContinueWith(t =>
-                {
-                    if (t.IsFaulted)
-                        logger.LogDebug(t.Exception, "Best-effort /_blazor/disconnect forward failed");
-                }, TaskContinuationOptions.None);
+            try
+            {
+                using var disconnectResponse = await ProxyToUpstreamAsync(context, upstreamTarget, route);
+            }
+            catch (Exception ex)
+            {
+                logger.LogDebug(ex, "Best-effort /_blazor/disconnect forward failed");
+            }
             context.Response.StatusCode = StatusCodes.Status204NoContent;
             return;
         }
 
         try
         {
-            var upstreamResponse = await ProxyToUpstreamAsync(context, upstreamTarget, route);
+            using var upstreamResponse = await ProxyToUpstreamAsync(context, upstreamTarget, route);
 
             // HttpClient/SocketsHttpHandler follows 3xx automatically; if upstream still
             // returns a redirect to us (e.g. auth redirect), return 401 so the Blazor
