@@ -44,6 +44,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     /// </summary>
     private HealthStatus? _healthStatus;
     private System.Threading.Timer? _healthCheckTimer;
+    private bool _disposed;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
@@ -170,13 +171,24 @@ public class MainLayout : LayoutComponentBase, IDisposable
         // The first check is awaited, so the first render after init can already show a status.
         // The timer then fires at 30s, 60s and so on.
         await CheckHealth();
+        if (_disposed)
+        {
+            return;
+        }
         // Check health every 30 seconds
         _healthCheckTimer = new System.Threading.Timer(async _ =>
         {
             await CheckHealth();
             // Timer callbacks run on the thread pool, and InvokeAsync moves the re-render onto the
             // component's dispatcher.
-            await InvokeAsync(StateHasChanged);
+            try
+            {
+                await InvokeAsync(StateHasChanged);
+            }
+            catch (ObjectDisposedException)
+            {
+                // The layout or circuit went away while this tick was running.
+            }
         }, null, TimeSpan.FromSeconds(30), TimeSpan.FromSeconds(30));
     }
 
@@ -212,6 +224,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
     public void Dispose()
     {
         // This stops further ticks. A callback already running is not waited for.
+        _disposed = true;
         _healthCheckTimer?.Dispose();
     }
 
