@@ -196,24 +196,26 @@ public partial class ClusterStatus : IDisposable
         // component's dispatcher.
         refreshTimer = new System.Threading.Timer(async _ =>
         {
-            nextRefreshIn--;
-            if (nextRefreshIn <= 0)
+            await InvokeAsync(async () =>
             {
-                await InvokeAsync(async () =>
+                if (isLoading)
+                    return;
+                nextRefreshIn--;
+                if (nextRefreshIn <= 0)
                 {
                     await LoadClusterStatus();
                     StateHasChanged();
-                });
-                // LoadClusterStatus has already reset the countdown; this sets it again after the
-                // reload completes.
-                nextRefreshIn = autoRefreshSeconds;
-            }
-            else
-            {
-                // Re-renders on every non-reload tick so the "Next refresh in" text visibly counts
-                // down.
-                await InvokeAsync(StateHasChanged);
-            }
+                    // LoadClusterStatus has already reset the countdown; this sets it again after the
+                    // reload completes.
+                    nextRefreshIn = autoRefreshSeconds;
+                }
+                else
+                {
+                    // Re-renders on every non-reload tick so the "Next refresh in" text visibly counts
+                    // down.
+                    StateHasChanged();
+                }
+            });
         }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
 
