@@ -136,7 +136,7 @@ public class Diagnostics : ComponentBase
 
     private void BuildHealthCard(RenderTreeBuilder builder)
     {
-        var isDegraded = _healthStatus?.IsDegraded ?? false;
+        var isDegraded = _healthStatus?.IsDegraded ?? true;
 
         builder.OpenComponent<RadzenCard>(23);
         builder.AddComponentParameter(24, "class", "health-status-card " + (isDegraded ? "degraded" : "healthy"));
@@ -147,12 +147,12 @@ public class Diagnostics : ComponentBase
             card.OpenElement(26, "div");
             card.AddAttribute(27, "class", "health-header");
             card.OpenComponent<RadzenIcon>(28);
-            card.AddComponentParameter(29, "Icon", (_healthStatus?.IsDegraded ?? false) ? "warning" : "check_circle");
+            card.AddComponentParameter(29, "Icon", (_healthStatus?.IsDegraded ?? true) ? "warning" : "check_circle");
             card.CloseComponent();
             card.AddMarkupContent(30, "\n");
             card.OpenElement(31, "h3");
             card.AddContent(32, "System Status: ");
-            card.AddContent(33, (_healthStatus?.IsDegraded ?? false) ? "DEGRADED" : "HEALTHY");
+            card.AddContent(33, (_healthStatus?.IsDegraded ?? true) ? "DEGRADED" : "HEALTHY");
             card.CloseElement();
             card.CloseElement();
             card.AddMarkupContent(34, "\n");
@@ -648,8 +648,8 @@ public class Diagnostics : ComponentBase
             else
             {
                 // On a non-success status the previous _healthStatus is kept. After a failed first
-                // load it stays null, and every card falls back to false, which reads as "HEALTHY"
-                // with "Disconnected" badges.
+                // load it stays null, so the health card reads as "DEGRADED" and the service cards
+                // show "Disconnected" badges.
                 NotificationService.Notify(new NotificationMessage
                 {
                     Severity = NotificationSeverity.Error,
