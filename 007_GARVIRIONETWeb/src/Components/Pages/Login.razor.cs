@@ -231,7 +231,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
             card.AddComponentParameter(27, "Name", "email");
             card.AddComponentParameter(28, "Placeholder", "admin@example.com");
             card.AddComponentParameter(29, "Style", "width: 100%;");
-            card.AddComponentParameter(30, "Value", "admin@example.com");
+            card.AddComponentParameter(30, "Value", string.Empty);
             // Lets browsers and password managers offer the saved account name for this field.
             card.AddComponentParameter(31, "autocomplete", "username");
             card.CloseComponent();
@@ -277,7 +277,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
             card.AddComponentParameter(57, "TextStyle", TextStyle.Caption);
             card.AddComponentParameter(58, "class", "text-muted");
             card.AddAttribute(59, "ChildContent", (RenderFragment)(footer =>
-                footer.AddMarkupContent(60, "\r\n                Default: admin@example.com / changeme\r\n            ")));
+                footer.AddMarkupContent(60, "\r\n                Contact your administrator for access.\r\n            ")));
             card.CloseComponent();
             card.CloseElement();
         }
