@@ -27,6 +27,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
         private int missingFiles;
         private List<NginxConfigFileEntry> allFileEntries = new();
         private bool isLoadingList = true;
+        private bool queryApplied;
 
         protected override async Task OnInitializedAsync()
         {
@@ -35,8 +36,9 @@ namespace GARVIRIO.NET.Web.Components.Pages
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
-            if (firstRender)
+            if (!isLoadingList && !queryApplied)
             {
+                queryApplied = true;
                 var uri = new Uri(Navigation.Uri);
                 var query = System.Web.HttpUtility.ParseQueryString(uri.Query);
                 var fileParam = query["file"];
@@ -47,6 +49,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
                 if (!string.IsNullOrEmpty(fileParam) && allFileEntries.Any(e => e.FileName == fileParam))
                 {
                     selectedFileName = fileParam;
+                    selectedEntry = allFileEntries.FirstOrDefault(e => e.FileName == fileParam);
                     // Re-render first so the dropdown shows the chosen file while its contents
                     // load.
                     StateHasChanged();
