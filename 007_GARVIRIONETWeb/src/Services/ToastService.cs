@@ -67,9 +67,9 @@ public class ToastMessage
     public string Message { get; set; } = string.Empty;
     public int Duration { get; set; } = 5000;
     /// <summary>
-    /// Local time, fixed when the message is created.
+    /// UTC time, fixed when the message is created.
     /// </summary>
-    public DateTime Timestamp { get; set; } = DateTime.Now;
+    public DateTime Timestamp { get; set; } = DateTime.UtcNow;
     /// <summary>
     /// Each message gets a new Guid, so two toasts with the same text still differ.
     /// </summary>

@@ -19,21 +19,27 @@ public partial class ToastContainer : ComponentBase, IDisposable
         // InvokeAsync.
         _timer = new System.Threading.Timer(_ => 
         {
-            CleanupExpiredToasts();
-            InvokeAsync(StateHasChanged);
+            InvokeAsync(() =>
+            {
+                CleanupExpiredToasts();
+                StateHasChanged();
+            });
         }, null, TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1));
     }
     
     private void HandleToastShow(ToastMessage toast)
     {
-        _toasts.Add(toast);
-        InvokeAsync(StateHasChanged);
+        InvokeAsync(() =>
+        {
+            _toasts.Add(toast);
+            StateHasChanged();
+        });
         
         // Auto-remove after duration
         _ = Task.Delay(toast.Duration).ContinueWith(_ =>
         {
             // Removes by Id, so a toast already closed by hand is simply not found.
-            RemoveToast(toast.Id);
+            InvokeAsync(() => RemoveToast(toast.Id));
         });
     }
     
@@ -45,7 +51,7 @@ public partial class ToastContainer : ComponentBase, IDisposable
     
     private void CleanupExpiredToasts()
     {
-        var now = DateTime.Now;
+        var now = DateTime.UtcNow;
         // Backstop for the delayed removal, with 500 ms of grace: a 3000 ms toast is swept once it
         // is older than 3500 ms.
         _toasts.RemoveAll(t => (now - t.Timestamp).TotalMilliseconds > t.Duration + 500);
