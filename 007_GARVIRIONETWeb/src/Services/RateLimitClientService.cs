@@ -86,9 +86,9 @@ public class RateLimitClientService : IRateLimitClientService
             {
                 var queryParams = new List<string>();
                 if (from.HasValue)
-                    queryParams.Add($"from={from.Value:O}");
+                    queryParams.Add($"from={Uri.EscapeDataString(from.Value.ToString("O"))}");
                 if (to.HasValue)
-                    queryParams.Add($"to={to.Value:O}");
+                    queryParams.Add($"to={Uri.EscapeDataString(to.Value.ToString("O"))}");
                 url += "?" + string.Join("&", queryParams);
             }
             return await httpClient.GetFromJsonAsync<RateLimitMetricsSummaryDto>(url);
