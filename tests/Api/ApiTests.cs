@@ -285,6 +285,12 @@ public sealed class ApiTests : IClassFixture<ApiFixture>
 
         var wrong = await client.PostAsJsonAsync("/api/auth/login", new LoginDto("first@example.test", "wrong-pass"));
         Assert.Equal(HttpStatusCode.Unauthorized, wrong.StatusCode);
+
+        // A later account registers without the roles it names.
+        var later = await client.PostAsJsonAsync("/api/auth/register", new CreateUserDto("later@example.test", "Later", "right-pass", ["admin"]));
+        Assert.Equal(HttpStatusCode.Created, later.StatusCode);
+        await ApiFixture.LoginAsync(client, "later@example.test", "right-pass");
+        Assert.Equal(HttpStatusCode.Forbidden, (await client.GetAsync("/api/users")).StatusCode);
     }
 
     [Fact]

@@ -131,6 +131,7 @@ public sealed class CertificatesTests : IClassFixture<ApiFixture>
 
         var export = await client.GetFromJsonAsync<CertificateExportDto>($"/api/certificates/{id}/export");
         Assert.Equal((cert.ExportCertificatePem(), key.ExportPkcs8PrivateKeyPem()), (export!.CertificatePem, export.PrivateKeyPem));
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(Path.Combine(api.Dir, "certs", $"garvirio-{id}", "privkey.pem")));
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/certificates/{id}")).StatusCode);
         Assert.False(Directory.Exists(Path.Combine(api.Dir, "certs", $"garvirio-{id}")));

@@ -84,6 +84,7 @@ public sealed class DnsTests : IClassFixture<ApiFixture>, IClassFixture<Techniti
         await client.PutAsJsonAsync($"/api/dns/providers/{provider.Id}", new { targetIpAddress = "10.0.0.2" });
         await client.PostAsync($"/api/dns/sync/{host.Id}", null);
         Assert.Equal(["A 10.0.0.2"], await dns.RecordsAsync("app.example.test"));
+        Assert.Single(await client.GetFromJsonAsync<DnsRecordDto[]>($"/api/dns/records?proxyHostId={host.Id}") ?? []);
 
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/proxyhosts/{host.Id}")).StatusCode);
         Assert.Empty(await dns.RecordsAsync("app.example.test"));

@@ -72,6 +72,18 @@ public sealed class HaProxyTests : IClassFixture<ApiFixture>
     }
 
     [Fact]
+    public async Task A_plain_user_may_not_edit_or_delete_another_users_route()
+    {
+        var admin = await EnableAsync("owner@example.test");
+        var route = await (await admin.PostAsJsonAsync("/api/haproxy/routes", new CreateSniRouteDto(18484, "owned.example.test", "127.0.0.1", 18494))).Content.ReadFromJsonAsync<SniRouteDto>();
+        await admin.PostAsJsonAsync("/api/users", new CreateUserDto("plain@example.test", "Plain", "s3cret-pass", ["user"]));
+        var plain = await ApiFixture.LoginAsync(api.CreateClient(), "plain@example.test", "s3cret-pass");
+
+        Assert.Equal(HttpStatusCode.Forbidden, (await plain.PutAsJsonAsync($"/api/haproxy/routes/{route!.Id}", new { backendPort = 18495 })).StatusCode);
+        Assert.Equal(HttpStatusCode.Forbidden, (await plain.DeleteAsync($"/api/haproxy/routes/{route.Id}")).StatusCode);
+    }
+
+    [Fact]
     public async Task A_port_used_by_an_nginx_stream_is_refused()
     {
         var client = await api.SignInAsync("port@example.test");

@@ -320,7 +320,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         var ca = await Created<ClientCaCertificateDto>(client.PostAsJsonAsync("/api/clientcacertificates", new CreateClientCaCertificateDto("Partners", "mTLS", CaPem("Partners CA"))));
         var pem = Path.Combine(api.Dir, "certs", "cacerts", $"ca-{ca.Id}.pem");
         Assert.Equal("CN=Partners CA", ca.Subject);
-        Assert.True(File.Exists(pem));
+        Assert.StartsWith("-----BEGIN CERTIFICATE-----", Encoding.ASCII.GetString(File.ReadAllBytes(pem)));
 
         Assert.Contains(await client.GetFromJsonAsync<ClientCaCertificateDto[]>("/api/clientcacertificates"), c => c.Id == ca.Id);
         Assert.Equal(HttpStatusCode.NoContent, (await client.DeleteAsync($"/api/clientcacertificates/{ca.Id}")).StatusCode);
@@ -371,6 +371,10 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
 
         Assert.Equal(HttpStatusCode.BadRequest, again.StatusCode);
         Assert.Contains("already assigned", await again.Content.ReadAsStringAsync());
+
+        var other = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("other.hosts.test")));
+        var edited = await client.PutAsJsonAsync($"/api/proxyhosts/{other.Id}", new { domainNames = new[] { "other.hosts.test", "Twice.hosts.test" } });
+        Assert.Equal(HttpStatusCode.BadRequest, edited.StatusCode);
     }
 
     [Fact]

@@ -100,5 +100,6 @@ public sealed class McpToolTests : IClassFixture<ApiFixture>
     {
         var answer = await CallAsync("create_access_list", new() { ["name"] = "bad", ["clients"] = "not json" });
         Assert.StartsWith("create_access_list failed:", answer.GetProperty("error").GetString());
+        Assert.DoesNotContain("\"bad\"", (await CallAsync("list_access_lists")).GetRawText());
     }
 }
