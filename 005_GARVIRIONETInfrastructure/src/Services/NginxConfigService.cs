@@ -41,7 +41,7 @@ public class NginxConfigService : INginxConfigService
 
     public async Task GenerateProxyHostConfigAsync(ProxyHost proxyHost)
     {
-        // garvirio-net#8: refuse to (re)generate the config of a quarantined host;
+        // Refuse to (re)generate the config of a quarantined host;
         // its config stays set aside until the quarantine marker is removed.
         var quarantineMarker = Path.Combine(configPath, $"proxy-host-{proxyHost.Id}.conf.quarantined");
         if (File.Exists(quarantineMarker))
@@ -60,7 +60,7 @@ public class NginxConfigService : INginxConfigService
         var config = new StringBuilder();
         var configFile = Path.Combine(configPath, $"proxy-host-{proxyHost.Id}.conf");
 
-        // garvirio-net#25: a disabled host gets no config; remove a stale one
+        // A disabled host gets no config; remove a stale one
         // rather than leaving it serving traffic.
         if (!proxyHost.Enabled)
         {
@@ -80,8 +80,8 @@ public class NginxConfigService : INginxConfigService
         config.AppendLine($"    server_name {string.Join(" ", proxyHost.DomainNames.Append(proxyHost.TorOnionAddress).OfType<string>())};");
         config.AppendLine();
         // The ACME HTTP-01 challenge location precedes the SSL redirect so that
-        // the verifier can fetch the token over plain HTTP (garvirio-net#1).
-        // garvirio-net#24: `allow all;` and `auth_basic off;` keep an access list on
+        // the verifier can fetch the token over plain HTTP.
+        // `allow all;` and `auth_basic off;` keep an access list on
         // this host from blocking certificate issuance and renewal.
         config.AppendLine("    # Let's Encrypt ACME challenge (takes priority over SSL redirect)");
         config.AppendLine("    location ^~ /.well-known/acme-challenge/ {");
@@ -126,7 +126,7 @@ public class NginxConfigService : INginxConfigService
             config.AppendLine($"    ssl_certificate_key {certPath}/garvirio-{proxyHost.CertificateId}/privkey.pem;");
             config.AppendLine();
 
-            // mTLS (garvirio-net#29/#31): verify client certificates against the configured CA.
+            // mTLS: verify client certificates against the configured CA.
             if (proxyHost.ClientCaCertificateId.HasValue
                 && !string.Equals(proxyHost.SslVerifyClient, "off", StringComparison.OrdinalIgnoreCase))
             {
@@ -537,7 +537,7 @@ public class NginxConfigService : INginxConfigService
         }
     }
 
-    // garvirio#24: Strip Authorization header when PassAuth is off
+    // Strip Authorization header when PassAuth is off
     private static void AppendAuthorizationStrip(StringBuilder config, ProxyHost proxyHost)
     {
         if (proxyHost.AccessList is { PassAuth: false })
@@ -837,7 +837,7 @@ public class NginxConfigService : INginxConfigService
             && !Path.IsPathRooted(relative);
     }
 
-    // garvirio-net#24: Access list config generation.
+    // Access list config generation.
     public async Task GenerateAccessListConfigAsync(AccessList accessList)
     {
         await using var lockHandle = await lockService.AcquireLockAsync(
@@ -958,7 +958,7 @@ public class NginxConfigService : INginxConfigService
 
     public async Task ReloadNginxAsync()
     {
-        // garvirio-net#8: validate pending config changes before signalling nginx;
+        // Validate pending config changes before signalling nginx;
         // a failed test rolls them back and throws.
         if (HasPendingChanges)
         {
@@ -972,7 +972,7 @@ public class NginxConfigService : INginxConfigService
             return;
         }
 
-        // garvirio-net#8: warn when the proxy plane is wedged (an earlier config test
+        // Warn when the proxy plane is wedged (an earlier config test
         // failed) or still booting, since the reload may not take effect.
         var controlPlaneStatus = new SolmeRexStartupStatus(configuration).Read();
         if (controlPlaneStatus.IsWedged)
@@ -1337,7 +1337,7 @@ public class NginxConfigService : INginxConfigService
         config.AppendLine("    }");
         config.AppendLine();
 
-        // garvirio-net#8 ask 4: an unconfigured domain answers 404 with the
+        // An unconfigured domain answers 404 with the
         // landing page as its body, never 200.
         config.AppendLine("    # garvirio-net#8 ask 4: an unconfigured domain must NOT answer 200 —");
         config.AppendLine("    # probes could not tell a live site from a torn-down one. Serve the");
@@ -1392,7 +1392,7 @@ public class NginxConfigService : INginxConfigService
         => TestAndSettlePendingChangesAsync(rollbackOnFailure: true);
 
     /// <summary>
-    /// garvirio-net#8: quarantine-specific test that does NOT undo the journal.
+    /// Quarantine-specific test that does NOT undo the journal.
     /// Rolling back here would restore the content being quarantined. The
     /// caller must call RollbackPendingChangesAsync() itself if the quarantine
     /// pass cannot finish cleanly.
@@ -1401,7 +1401,7 @@ public class NginxConfigService : INginxConfigService
         => TestAndSettlePendingChangesAsync(rollbackOnFailure: false);
 
     /// <summary>
-    /// garvirio-net#8: undo every config-file write made since the last successful
+    /// Undo every config-file write made since the last successful
     /// TestNginxConfigAsync(), restoring each file's prior content (or its
     /// absence, for a brand-new file). The journal is cleared before restoring.
     /// A file that cannot be restored is logged and skipped; once all files
@@ -1533,7 +1533,7 @@ public class NginxConfigService : INginxConfigService
         }
     }
 
-    // garvirio-net#8: nginx config file writes and deletes go through these two,
+    // nginx config file writes and deletes go through these two,
     // so the pending-change journal records each file's prior content.
     private async Task WriteConfigFileAsync(string path, string content)
     {
@@ -1661,7 +1661,7 @@ public class NginxConfigService : INginxConfigService
         var quarantinedPath = Path.Combine(configPath, $"proxy-host-{proxyHostId}.conf.quarantined");
         if (File.Exists(quarantinedPath))
         {
-            // garvirio-net#8: route through the journal so a later failing
+            // Route through the journal so a later failing
             // `nginx -t` rolls this marker deletion back too.
             DeleteConfigFile(quarantinedPath);
             logger.LogInformation("cleared quarantine marker proxy-host-{Id}.conf.quarantined — host explicitly re-enabled, regeneration will proceed (#8)", proxyHostId);
