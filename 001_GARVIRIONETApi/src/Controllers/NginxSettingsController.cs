@@ -309,15 +309,15 @@ public partial class NginxSettingsController : ControllerBase
                 .OrderBy(r => r.Id)
                 .Select(r => new { r.Id, r.DomainNames })
                 .ToListAsync();
-            foreach (var redirectionHostFile in redirectionHosts)
+            foreach (var redirectionHost in redirectionHosts)
             {
-                var fileName = $"redirection-host-{redirectionHostFile.Id}.conf";
+                var fileName = $"redirection-host-{redirectionHost.Id}.conf";
                 var path = Path.Combine(configPath, fileName);
                 var exists = onDiskHash.Contains(fileName);
-                var suffix = string.Join(", ", redirectionHostFile.DomainNames.Take(2));
-                if (redirectionHostFile.DomainNames.Length > 2)
+                var suffix = string.Join(", ", redirectionHost.DomainNames.Take(2));
+                if (redirectionHost.DomainNames.Length > 2)
                 {
-                    suffix += $" +{redirectionHostFile.DomainNames.Length - 2}";
+                    suffix += $" +{redirectionHost.DomainNames.Length - 2}";
                 }
 
                 response.RedirectionHosts.Add(new NginxConfigFileEntry
@@ -325,7 +325,7 @@ public partial class NginxSettingsController : ControllerBase
                     FileName = fileName,
                     DisplayName = $"{fileName} ({suffix})",
                     Category = "RedirectionHost",
-                    EntityId = redirectionHostFile.Id,
+                    EntityId = redirectionHost.Id,
                     ExistsOnDisk = exists,
                     LastModifiedUtc = exists && System.IO.File.Exists(path) ? System.IO.File.GetLastWriteTimeUtc(path) : null
                 });
@@ -335,15 +335,15 @@ public partial class NginxSettingsController : ControllerBase
                 .OrderBy(d => d.Id)
                 .Select(d => new { d.Id, d.DomainNames })
                 .ToListAsync();
-            foreach (var deadHostFile in deadHosts)
+            foreach (var deadHost in deadHosts)
             {
-                var fileName = $"dead-host-{deadHostFile.Id}.conf";
+                var fileName = $"dead-host-{deadHost.Id}.conf";
                 var path = Path.Combine(configPath, fileName);
                 var exists = onDiskHash.Contains(fileName);
-                var suffix = string.Join(", ", deadHostFile.DomainNames.Take(2));
-                if (deadHostFile.DomainNames.Length > 2)
+                var suffix = string.Join(", ", deadHost.DomainNames.Take(2));
+                if (deadHost.DomainNames.Length > 2)
                 {
-                    suffix += $" +{deadHostFile.DomainNames.Length - 2}";
+                    suffix += $" +{deadHost.DomainNames.Length - 2}";
                 }
 
                 response.DeadHosts.Add(new NginxConfigFileEntry
@@ -351,7 +351,7 @@ public partial class NginxSettingsController : ControllerBase
                     FileName = fileName,
                     DisplayName = $"{fileName} ({suffix})",
                     Category = "DeadHost",
-                    EntityId = deadHostFile.Id,
+                    EntityId = deadHost.Id,
                     ExistsOnDisk = exists,
                     LastModifiedUtc = exists && System.IO.File.Exists(path) ? System.IO.File.GetLastWriteTimeUtc(path) : null
                 });

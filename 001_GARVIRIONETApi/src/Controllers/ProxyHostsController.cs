@@ -588,7 +588,7 @@ public class ProxyHostsController : ControllerBase
     /// </summary>
     private async Task ApplyTorBondAsync(ProxyHost host)
     {
-        var onionAddress = host.TorOnionAddress;
+        var previousOnionAddress = host.TorOnionAddress;
         if (host.TorHiddenServiceEnabled)
         {
             host.TorServiceName ??= torBond.GenerateServiceName(host.DomainNames.FirstOrDefault() ?? string.Empty);
@@ -601,7 +601,7 @@ public class ProxyHostsController : ControllerBase
         }
 
         await context.SaveChangesAsync();
-        if (host.TorOnionAddress != onionAddress)
+        if (host.TorOnionAddress != previousOnionAddress)
         {
             await nginxConfig.GenerateProxyHostConfigAsync(host);
             await nginxConfig.TestNginxConfigAsync();

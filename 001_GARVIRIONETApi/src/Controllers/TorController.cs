@@ -404,7 +404,7 @@ public class TorController : ControllerBase
 
             // The value is whatever HOSTNAME holds, not necessarily an IP address. When HOSTNAME
             // is unset, "garvirio-net" goes into connectionString.
-            var hostIpAddress = Environment.GetEnvironmentVariable("HOSTNAME") ?? "garvirio-net";
+            var hostName = Environment.GetEnvironmentVariable("HOSTNAME") ?? "garvirio-net";
             // The first active circuit's port is the default; with none active, StartingSocksPort
             // is used. For example, active circuits on 9052 and 9053 give 9052.
             var defaultSocksPort = circuits.FirstOrDefault(c => c.IsActive)?.SocksPort ?? settings.StartingSocksPort;
@@ -414,11 +414,11 @@ public class TorController : ControllerBase
             {
                 gatewayEnabled = settings.GatewayModeEnabled,
                 bindAddress = settings.GatewayModeEnabled ? "0.0.0.0" : settings.SocksBindAddress,
-                hostname = hostIpAddress,
+                hostname = hostName,
                 ports = circuits.Where(c => c.IsActive).Select(c => c.SocksPort).ToList(),
                 primaryPort = defaultSocksPort,
                 connectionString = settings.GatewayModeEnabled
-                    ? $"socks5://{hostIpAddress}:{defaultSocksPort}"
+                    ? $"socks5://{hostName}:{defaultSocksPort}"
                     : $"socks5://127.0.0.1:{defaultSocksPort}",
                 // Report actual Tor service status
                 isRunning = torStatus?.IsRunning ?? false,

@@ -522,10 +522,10 @@ namespace GARVIRIO.NET.Api.Controllers
         /// </summary>
         private async Task<int> OtherActiveAdminCountAsync(int id)
         {
-            var userWithAdmin = await context.Users
+            var otherEnabledUsers = await context.Users
                 .Where(u => !u.IsDisabled && u.Id != id)
                 .ToListAsync();
-            return userWithAdmin.Count(u => u.Roles.Contains("admin"));
+            return otherEnabledUsers.Count(u => u.Roles.Contains("admin"));
         }
     }
 }

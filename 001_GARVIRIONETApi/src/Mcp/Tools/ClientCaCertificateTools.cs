@@ -196,7 +196,7 @@ public static class ClientCaCertificateTools
 
             // Host IDs are captured before Remove, because the regeneration below needs them after
             // the CA entity is gone.
-            var usedHosts = ca.ProxyHosts.Select(p => p.Id).ToList();
+            var usedHostIds = ca.ProxyHosts.Select(p => p.Id).ToList();
             db.ClientCaCertificates.Remove(ca);
             await db.SaveChangesAsync(cancellationToken);
 
@@ -204,7 +204,7 @@ public static class ClientCaCertificateTools
             // used because ca is already deleted.
             await caService.DeleteClientCaCertificateFilesAsync(id);
 
-            foreach (var hostId in usedHosts)
+            foreach (var hostId in usedHostIds)
             {
                 // Each host is reloaded with AccessList and Locations included, since config
                 // generation takes them from the host. Config is regenerated only after the save,
@@ -219,7 +219,7 @@ public static class ClientCaCertificateTools
 
             // A reload happens only when at least one host config changed. An unused CA needs no
             // nginx change.
-            if (usedHosts.Count > 0)
+            if (usedHostIds.Count > 0)
             {
                 await nginxConfig.TestNginxConfigAsync();
                 await nginxConfig.ReloadNginxAsync();
@@ -228,7 +228,7 @@ public static class ClientCaCertificateTools
             await syncService.SendNotifyAsync("ClientCaCertificate", id, ChangeOperation.Deleted);
             await auditLog.LogEntityActionAsync("ClientCaCertificateDeleted", "ClientCaCertificate", id, ca.Name, "Deleted", userName: "mcp-client");
 
-            return McpToolDefaults.Success(new { success = true, id, hostsReset = usedHosts });
+            return McpToolDefaults.Success(new { success = true, id, hostsReset = usedHostIds });
         }
         catch (Exception ex) { return McpToolDefaults.Error("delete_client_ca_certificate", ex); }
     }

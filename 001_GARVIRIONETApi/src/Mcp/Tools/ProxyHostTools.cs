@@ -183,13 +183,13 @@ public static class ProxyHostTools
             }
 
             // Check domain uniqueness
-            var dto = await db.ProxyHosts.AsNoTracking().ToListAsync(cancellationToken);
+            var existingHosts = await db.ProxyHosts.AsNoTracking().ToListAsync(cancellationToken);
             // Every stored host is loaded because DomainNames is compared in memory,
             // case-insensitively. The first clash returns an error and nothing is written. An
             // empty domainNames array passes this check.
             foreach (var domain in domainNames)
             {
-                if (dto.Any(p => p.DomainNames.Contains(domain, StringComparer.OrdinalIgnoreCase)))
+                if (existingHosts.Any(p => p.DomainNames.Contains(domain, StringComparer.OrdinalIgnoreCase)))
                     return $"{{\"error\": \"Domain '{domain}' is already assigned to another proxy host\"}}";
             }
 
