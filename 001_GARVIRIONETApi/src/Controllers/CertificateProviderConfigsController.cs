@@ -45,8 +45,7 @@ public class CertificateProviderConfigsController : ControllerBase
             .ThenBy(c => c.Name)
             .ToListAsync();
 
-        var result = configs.Select(MapToDto).ToList();
-        return Ok(result);
+        return Ok(configs.Select(MapToDto).ToList());
     }
 
     /// <summary>

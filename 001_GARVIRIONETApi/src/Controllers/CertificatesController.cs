@@ -118,10 +118,9 @@ public class CertificatesController : ControllerBase
                 certificate.UserId = userId;
                 certificate.CreatedAt = DateTime.UtcNow;
 
-                var result = await certificateService.RequestLetsEncryptCertificateAsync(certificate);
                 // The service's returned entity replaces the local one. ExternalRef is assigned
                 // again afterwards so the returned object always carries the caller's reference.
-                certificate = result;
+                certificate = await certificateService.RequestLetsEncryptCertificateAsync(certificate);
                 certificate.ExternalRef = externalRef;
 
                 // Renewal calls this with persist=false so the caller updates the
@@ -152,7 +151,7 @@ public class CertificatesController : ControllerBase
 
                 // The primary node issues and stores the certificate. The returned object is not
                 // added to this node's context here, so its Id is the one assigned by the primary.
-                var cert = await clusterHttpClient.ForwardCertificateRequestAsync(
+                var certificate = await clusterHttpClient.ForwardCertificateRequestAsync(
                     primaryNodeId,
                     certificateName,
                     domainNames,
@@ -161,12 +160,11 @@ public class CertificatesController : ControllerBase
                     userId,
                     externalRef);
 
-                if (cert == null)
+                if (certificate == null)
                 {
                     return (false, null, "Failed to forward certificate request to primary node");
                 }
 
-                var certificate = cert;
                 certificate.ExternalRef = externalRef;
                 logger.LogInformation(
                     "Certificate request forwarded successfully to primary node, certificate ID: {CertId}",

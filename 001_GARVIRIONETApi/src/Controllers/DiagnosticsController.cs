@@ -903,8 +903,7 @@ public class DiagnosticsController : ControllerBase
       if (request.Provider.ToLower() == "sqlite")
       {
         // Test SQLite connection
-        string connectionString = request.ConnectionString;
-        using Microsoft.Data.Sqlite.SqliteConnection sqliteConnection = new(connectionString);
+        using Microsoft.Data.Sqlite.SqliteConnection sqliteConnection = new(request.ConnectionString);
         await sqliteConnection.OpenAsync();
 
         // Run a simple query
