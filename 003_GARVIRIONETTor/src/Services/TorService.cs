@@ -547,19 +547,7 @@ public class TorService : ITorService
                 var settingsProp = typeof(Models.TorSettings).GetProperty(prop.Name);
                 if (settingsProp != null && settingsProp.CanWrite)
                 {
-                    // Handle nullable types
-                    var convertedValue = value;
-                    var targetType = settingsProp.PropertyType;
-
-                    if (Nullable.GetUnderlyingType(prop.PropertyType) != null)
-                    {
-                        convertedValue = value; // Already nullable
-                    }
-
-                    if (convertedValue != null)
-                    {
-                        settingsProp.SetValue(settings, Convert.ChangeType(convertedValue, targetType));
-                    }
+                    settingsProp.SetValue(settings, Convert.ChangeType(value, settingsProp.PropertyType));
                 }
             }
         }
@@ -594,10 +582,10 @@ public class TorService : ITorService
     public async Task<string> EnableHiddenServiceAsync(int proxyHostId, string serviceName, int port = 80)
     {
         var settings = await GetSettingsWithDatabaseOverridesAsync();
-        var hiddenServicesPath = Path.Combine(settings.DataDirectory, "hidden_services", $"host_{proxyHostId}");
-        Directory.CreateDirectory(hiddenServicesPath);
+        var hiddenServicePath = Path.Combine(settings.DataDirectory, "hidden_services", $"host_{proxyHostId}");
+        Directory.CreateDirectory(hiddenServicePath);
 
-        var hostnameFile = Path.Combine(hiddenServicesPath, "hostname");
+        var hostnameFile = Path.Combine(hiddenServicePath, "hostname");
         // An existing hostname file is reused, so a host keeps the same address across restarts.
         // The text is trimmed to drop the trailing newline a file may carry.
         if (File.Exists(hostnameFile))
@@ -608,15 +596,15 @@ public class TorService : ITorService
         }
 
         // TorBond's tor makes the real address; without TorBond a placeholder is generated. Either is saved.
-        var placeholderOnion = _torBond != null
+        var newOnionAddress = _torBond != null
             ? await SetTorBondHiddenServiceAsync(serviceName, enabled: true, settings.BootstrapTimeoutSeconds, port)
             : GeneratePlaceholderOnionAddress();
-        await File.WriteAllTextAsync(hostnameFile, placeholderOnion);
+        await File.WriteAllTextAsync(hostnameFile, newOnionAddress);
 
-        _hiddenServices[proxyHostId] = placeholderOnion;
-        _logger.LogInformation("Enabled hidden service for proxy host {ProxyHostId}: {OnionAddress}", proxyHostId, placeholderOnion);
+        _hiddenServices[proxyHostId] = newOnionAddress;
+        _logger.LogInformation("Enabled hidden service for proxy host {ProxyHostId}: {OnionAddress}", proxyHostId, newOnionAddress);
 
-        return placeholderOnion;
+        return newOnionAddress;
     }
 
     public async Task DisableHiddenServiceAsync(int proxyHostId, string serviceName)
