@@ -172,7 +172,7 @@ public class TrafficGateMiddleware
 
             context.Response.StatusCode = StatusCodes.Status502BadGateway;
             context.Response.ContentType = "text/html; charset=utf-8";
-            await context.Response.WriteAsync(TrafficGatePages.Error(502, errorReason, host));
+            await context.Response.WriteAsync(TrafficGatePages.Error(StatusCodes.Status502BadGateway, errorReason, host));
         }
     }
 
@@ -282,12 +282,10 @@ public class TrafficGateMiddleware
             }
         }
 
-        var response = await httpClient.SendAsync(
+        return await httpClient.SendAsync(
             proxyRequest,
             HttpCompletionOption.ResponseHeadersRead,
             context.RequestAborted);
-
-        return response;
     }
 
     private static async Task CopyResponseAsync(HttpResponseMessage upstreamResponse, HttpContext context)
