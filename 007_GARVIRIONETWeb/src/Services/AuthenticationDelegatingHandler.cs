@@ -23,8 +23,6 @@ public class AuthenticationDelegatingHandler : DelegatingHandler
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
         }
 
-        var response = await base.SendAsync(request, cancellationToken);
-
-        return response;
+        return await base.SendAsync(request, cancellationToken);
     }
 }

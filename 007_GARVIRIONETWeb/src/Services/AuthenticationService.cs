@@ -63,8 +63,7 @@ public class AuthenticationService : IAuthenticationService
 
     public async Task<string?> GetTokenAsync()
     {
-        var token = await authStateProvider.GetTokenAsync();
-        return token;
+        return await authStateProvider.GetTokenAsync();
     }
 
     /// <summary>

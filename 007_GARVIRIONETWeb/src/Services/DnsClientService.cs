@@ -38,8 +38,7 @@ public class DnsClientService : IDnsClientService
     {
         try
         {
-            var response = await httpClient.GetFromJsonAsync<DnsProviderDto>($"/api/dns/providers/{id}");
-            return response;
+            return await httpClient.GetFromJsonAsync<DnsProviderDto>($"/api/dns/providers/{id}");
         }
         catch
         {
@@ -145,8 +144,7 @@ public class DnsClientService : IDnsClientService
     {
         try
         {
-            var response = await httpClient.GetFromJsonAsync<DnsZoneListDto>("/api/dns/zones");
-            return response;
+            return await httpClient.GetFromJsonAsync<DnsZoneListDto>("/api/dns/zones");
         }
         catch
         {
@@ -158,8 +156,7 @@ public class DnsClientService : IDnsClientService
     {
         try
         {
-            var response = await httpClient.GetFromJsonAsync<DnsIntegrationStatusDto>("/api/dns/status");
-            return response;
+            return await httpClient.GetFromJsonAsync<DnsIntegrationStatusDto>("/api/dns/status");
         }
         catch
         {

@@ -18,8 +18,7 @@ public class HaProxyClientService : IHaProxyClientService
     public async Task<HaProxySettingsDto?> GetSettingsAsync()
     {
         // A non-2xx status throws here instead of returning null.
-        var response = await httpClient.GetFromJsonAsync<HaProxySettingsDto>("/api/haproxy/settings");
-        return response;
+        return await httpClient.GetFromJsonAsync<HaProxySettingsDto>("/api/haproxy/settings");
     }
 
     public async Task<HaProxySettingsDto> UpdateSettingsAsync(UpdateHaProxySettingsDto dto)
@@ -35,8 +34,7 @@ public class HaProxyClientService : IHaProxyClientService
     {
         try
         {
-            var response = await httpClient.GetFromJsonAsync<HaProxyStatusDto>("/api/haproxy/status");
-            return response;
+            return await httpClient.GetFromJsonAsync<HaProxyStatusDto>("/api/haproxy/status");
         }
         catch
         {
@@ -48,8 +46,7 @@ public class HaProxyClientService : IHaProxyClientService
     {
         try
         {
-            var response = await httpClient.GetFromJsonAsync<HaProxyStatsDto>("/api/haproxy/stats");
-            return response;
+            return await httpClient.GetFromJsonAsync<HaProxyStatsDto>("/api/haproxy/stats");
         }
         catch
         {
@@ -63,8 +60,7 @@ public class HaProxyClientService : IHaProxyClientService
         // Only a failed HTTP call throws; a config that fails validation comes back inside the
         // DTO.
         response.EnsureSuccessStatusCode();
-        var result = await response.Content.ReadFromJsonAsync<HaProxyConfigTestDto>();
-        return result!;
+        return (await response.Content.ReadFromJsonAsync<HaProxyConfigTestDto>())!;
     }
 
     public async Task<bool> RegenerateConfigAsync()
@@ -108,8 +104,7 @@ public class HaProxyClientService : IHaProxyClientService
 
     public async Task<SniRouteDto?> GetRouteByIdAsync(int id)
     {
-        var response = await httpClient.GetFromJsonAsync<SniRouteDto>($"/api/haproxy/routes/{id}");
-        return response;
+        return await httpClient.GetFromJsonAsync<SniRouteDto>($"/api/haproxy/routes/{id}");
     }
 
     public async Task<SniRouteDto> CreateRouteAsync(CreateSniRouteDto dto)

@@ -25,8 +25,7 @@ public class MetricsClientService : IMetricsClientService
     {
         try
         {
-            var response = await httpClient.GetFromJsonAsync<JsonElement>("/api/metrics/dashboard");
-            return response;
+            return await httpClient.GetFromJsonAsync<JsonElement>("/api/metrics/dashboard");
         }
         catch
         {

@@ -23,10 +23,9 @@ public class NginxConfigFileService : INginxConfigFileService
     {
         try
         {
-            var result = await httpClient.GetFromJsonAsync<NginxConfigFileListResponse>(
+            return await httpClient.GetFromJsonAsync<NginxConfigFileListResponse>(
                 "/api/nginxsettings/config-files"
             );
-            return result;
         }
         catch (Exception)
         {

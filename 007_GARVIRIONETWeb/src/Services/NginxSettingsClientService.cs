@@ -23,8 +23,7 @@ public class NginxSettingsClientService : INginxSettingsClientService
     {
         try
         {
-            var result = await httpClient.GetFromJsonAsync<NginxSettingsDto>("/api/nginxsettings");
-            return result;
+            return await httpClient.GetFromJsonAsync<NginxSettingsDto>("/api/nginxsettings");
         }
         catch (Exception)
         {
@@ -43,8 +42,7 @@ public class NginxSettingsClientService : INginxSettingsClientService
             var response = await httpClient.PutAsJsonAsync("/api/nginxsettings", settings);
             if (response.IsSuccessStatusCode)
             {
-                var result = await response.Content.ReadFromJsonAsync<NginxSettingsDto>();
-                return result;
+                return await response.Content.ReadFromJsonAsync<NginxSettingsDto>();
             }
             return null;
         }

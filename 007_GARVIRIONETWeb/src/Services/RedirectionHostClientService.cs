@@ -25,8 +25,7 @@ public class RedirectionHostClientService : IRedirectionHostClientService
 
     public async Task<RedirectionHostDto?> GetByIdAsync(int id)
     {
-        var result = await httpClient.GetFromJsonAsync<RedirectionHostDto>($"/api/redirectionhosts/{id}");
-        return result;
+        return await httpClient.GetFromJsonAsync<RedirectionHostDto>($"/api/redirectionhosts/{id}");
     }
 
     public async Task<RedirectionHostDto?> CreateAsync(CreateRedirectionHostDto dto)
@@ -34,8 +33,7 @@ public class RedirectionHostClientService : IRedirectionHostClientService
         var response = await httpClient.PostAsJsonAsync("/api/redirectionhosts", dto);
         // A non-success status throws HttpRequestException, so the body is never read as a DTO.
         response.EnsureSuccessStatusCode();
-        var result = await response.Content.ReadFromJsonAsync<RedirectionHostDto>();
-        return result;
+        return await response.Content.ReadFromJsonAsync<RedirectionHostDto>();
     }
 
     public async Task<bool> UpdateAsync(int id, UpdateRedirectionHostDto dto)

@@ -24,8 +24,7 @@ public class StreamClientService : IStreamClientService
 
     public async Task<StreamDto?> GetByIdAsync(int id)
     {
-        var result = await httpClient.GetFromJsonAsync<StreamDto>($"/api/streams/{id}");
-        return result;
+        return await httpClient.GetFromJsonAsync<StreamDto>($"/api/streams/{id}");
     }
 
     public async Task<StreamDto?> CreateAsync(CreateStreamDto dto)
@@ -33,8 +32,7 @@ public class StreamClientService : IStreamClientService
         var response = await httpClient.PostAsJsonAsync("/api/streams", dto);
         // A non-success status throws here, before the body is read.
         response.EnsureSuccessStatusCode();
-        var result = await response.Content.ReadFromJsonAsync<StreamDto>();
-        return result;
+        return await response.Content.ReadFromJsonAsync<StreamDto>();
     }
 
     public async Task<bool> UpdateAsync(int id, UpdateStreamDto dto)

@@ -26,8 +26,7 @@ public class TorClientService : ITorClientService
     {
         try
         {
-            var response = await _httpClient.GetFromJsonAsync<TorStatusDto>("/api/tor/status");
-            return response;
+            return await _httpClient.GetFromJsonAsync<TorStatusDto>("/api/tor/status");
         }
         catch
         {
@@ -92,8 +91,7 @@ public class TorClientService : ITorClientService
     {
         try
         {
-            var response = await _httpClient.GetFromJsonAsync<TorSettingsDto>("/api/tor/settings");
-            return response;
+            return await _httpClient.GetFromJsonAsync<TorSettingsDto>("/api/tor/settings");
         }
         catch
         {
@@ -232,8 +230,7 @@ public class TorClientService : ITorClientService
     {
         try
         {
-            var response = await _httpClient.GetFromJsonAsync<TorBondDiagnosticsDto>("/api/proxyhosts/torbond/diagnostics");
-            return response;
+            return await _httpClient.GetFromJsonAsync<TorBondDiagnosticsDto>("/api/proxyhosts/torbond/diagnostics");
         }
         catch
         {
@@ -261,8 +258,7 @@ public class TorClientService : ITorClientService
     {
         try
         {
-            var response = await _httpClient.GetFromJsonAsync<TorCircuitDto>($"/api/tor/circuits/{circuitId}");
-            return response;
+            return await _httpClient.GetFromJsonAsync<TorCircuitDto>($"/api/tor/circuits/{circuitId}");
         }
         catch
         {
@@ -309,8 +305,7 @@ public class TorClientService : ITorClientService
     {
         try
         {
-            var response = await _httpClient.GetFromJsonAsync<TorGatewayStatusDto>("/api/tor/gateway-status");
-            return response;
+            return await _httpClient.GetFromJsonAsync<TorGatewayStatusDto>("/api/tor/gateway-status");
         }
         catch
         {

@@ -500,16 +500,14 @@ public class AuditLogs : ComponentBase
             // spinner during filter changes and refreshes too.
             isLoading = true;
 
-            var logs = await AuditLogService.GetAuditLogsAsync(
+            // auditLogs is assigned only on success. After a failed load the previous list, or
+            // null on the first load, stays on screen.
+            auditLogs = await AuditLogService.GetAuditLogsAsync(
                 eventType: filterEventType,
                 entityType: filterEntityType,
                 startDate: filterStartDate,
                 endDate: filterEndDate,
                 limit: 100);
-
-            // auditLogs is assigned only on success. After a failed load the previous list, or
-            // null on the first load, stays on screen.
-            auditLogs = logs;
         }
         catch (Exception ex)
         {

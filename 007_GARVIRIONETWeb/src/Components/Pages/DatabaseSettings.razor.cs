@@ -635,9 +635,7 @@ public class DatabaseSettings : ComponentBase
             // The body is read as JSON whatever the status code. A non-JSON error body throws and
             // is reported through the catch block, while a JSON null leaves testResult null, so no
             // alert is shown.
-            var result = await response.Content.ReadFromJsonAsync<TestConnectionResult>();
-
-            testResult = result;
+            testResult = await response.Content.ReadFromJsonAsync<TestConnectionResult>();
         }
         catch (Exception ex)
         {

@@ -144,7 +144,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
                     var statusCodes = last24Hours.GetProperty("statusCodes");
                     // GetInt32 throws if a count does not fit an int, and the catch below then
                     // hides the whole traffic section.
-                    var success = statusCodes.GetProperty("status2xx").GetInt32();
+                    var successCount = statusCodes.GetProperty("status2xx").GetInt32();
                     var clientErrors = statusCodes.GetProperty("status4xx").GetInt32();
                     var serverErrors = statusCodes.GetProperty("status5xx").GetInt32();
 
@@ -155,7 +155,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
                     // 950 successes out of 1000 requests gives 95.0.
                     if (totalRequests > 0)
                     {
-                        successRate = (double)success / totalRequests * 100.0;
+                        successRate = (double)successCount / totalRequests * 100.0;
                         clientErrorRate = (double)clientErrors / totalRequests * 100.0;
                         serverErrorRate = (double)serverErrors / totalRequests * 100.0;
                     }

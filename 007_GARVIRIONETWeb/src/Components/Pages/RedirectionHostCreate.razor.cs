@@ -52,11 +52,7 @@ namespace GARVIRIO.NET.Web.Components.Pages
             // are more. For example, domains a, b and c give "Name (a, b...)". A null result
             // leaves the list empty.
             certificateOptions = certificates?.Select(c =>
-            {
-                var id = c.Id;
-                var value = id.ToString();
-                return new CertificateOption(value, $"{c.Name} ({string.Join(", ", c.DomainNames.Take(2))}{(c.DomainNames.Count() > 2 ? "..." : "")})");
-            }).ToList() ?? [];
+                new CertificateOption(c.Id.ToString(), $"{c.Name} ({string.Join(", ", c.DomainNames.Take(2))}{(c.DomainNames.Count() > 2 ? "..." : "")})")).ToList() ?? [];
 
             // These repeat the property initializers in RedirectionFormModel, so a changed default
             // must be edited in both places.
