@@ -104,15 +104,15 @@ public class ApplicationDbContext : DbContext
 
         // string[] columns are stored as one comma-joined TEXT value.
         var delimited = new ValueConverter<string[], string>(v => DelimitedStrings.Join(v), v => DelimitedStrings.Split(v));
-        var sequence = new ValueComparer<string[]>(
+        var sequenceComparer = new ValueComparer<string[]>(
             (a, b) => (a ?? Array.Empty<string>()).SequenceEqual(b ?? Array.Empty<string>()),
             v => v.Aggregate(0, (h, s) => HashCode.Combine(h, s.GetHashCode())),
             v => v.ToArray());
-        modelBuilder.Entity<User>().Property(u => u.Roles).HasConversion(delimited, sequence);
-        modelBuilder.Entity<ProxyHost>().Property(p => p.DomainNames).HasConversion(delimited, sequence);
-        modelBuilder.Entity<RedirectionHost>().Property(p => p.DomainNames).HasConversion(delimited, sequence);
-        modelBuilder.Entity<DeadHost>().Property(p => p.DomainNames).HasConversion(delimited, sequence);
-        modelBuilder.Entity<Certificate>().Property(p => p.DomainNames).HasConversion(delimited, sequence);
+        modelBuilder.Entity<User>().Property(u => u.Roles).HasConversion(delimited, sequenceComparer);
+        modelBuilder.Entity<ProxyHost>().Property(p => p.DomainNames).HasConversion(delimited, sequenceComparer);
+        modelBuilder.Entity<RedirectionHost>().Property(p => p.DomainNames).HasConversion(delimited, sequenceComparer);
+        modelBuilder.Entity<DeadHost>().Property(p => p.DomainNames).HasConversion(delimited, sequenceComparer);
+        modelBuilder.Entity<Certificate>().Property(p => p.DomainNames).HasConversion(delimited, sequenceComparer);
 
         modelBuilder.Entity<ProxyHost>(e =>
         {

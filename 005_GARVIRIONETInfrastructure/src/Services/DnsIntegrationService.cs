@@ -405,10 +405,10 @@ public class DnsIntegrationService : IDnsIntegrationService
         }
 
         // Deactivate all others
-        var allProviders = await dbContext.DnsProviderConfigs
+        var activeProviders = await dbContext.DnsProviderConfigs
             .Where(p => p.IsActive)
             .ToListAsync();
-        foreach (var p in allProviders)
+        foreach (var p in activeProviders)
         {
             p.IsActive = false;
         }

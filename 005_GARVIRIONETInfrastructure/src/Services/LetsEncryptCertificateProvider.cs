@@ -156,7 +156,6 @@ public class LetsEncryptCertificateProvider : ICertificateProvider
 						this.logger.LogWarning(broadcastEx, "Failed to broadcast ACME challenge to peers");
 					}
 
-					using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
 					try
 					{
 						// Validate only asks the server to start checking and does not wait for

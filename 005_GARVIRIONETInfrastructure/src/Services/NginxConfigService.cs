@@ -117,8 +117,7 @@ public class NginxConfigService : INginxConfigService
             config.AppendLine("# HTTPS Server");
             config.AppendLine("server {");
 
-            var http2Directive = proxyHost.Http2Support ? "    listen 443 ssl http2;" : $"    listen 443 ssl;";
-            config.AppendLine(http2Directive);
+            config.AppendLine(proxyHost.Http2Support ? "    listen 443 ssl http2;" : "    listen 443 ssl;");
 
             config.AppendLine($"    server_name {string.Join(" ", proxyHost.DomainNames)};");
             config.AppendLine();
@@ -1717,8 +1716,6 @@ public class NginxConfigService : INginxConfigService
 
         var files = Directory.GetFiles(configPath, "*.conf")
             .Select(f => Path.GetFileName(f))
-            .Where(f => f != null)
-            .Cast<string>()
             .OrderBy(f => f)
             .ToList();
 

@@ -335,9 +335,9 @@ public static class RootCertificateInstaller
     private static async Task<string> GetCertificateHashAsync(X509Certificate2 certificate)
     {
         // Calculate subject hash similar to c_rehash
-        var subject = System.Text.Encoding.ASCII.GetBytes(certificate.Subject);
+        var subjectBytes = System.Text.Encoding.ASCII.GetBytes(certificate.Subject);
         using var sha1 = SHA1.Create();
-        var hash = sha1.ComputeHash(subject);
+        var hash = sha1.ComputeHash(subjectBytes);
         // Takes the first four SHA-1 bytes of the ASCII subject, reversed, as lowercase hex. For
         // example, bytes 0A 1B 2C 3D give "3d2c1b0a".
         return BitConverter.ToString(hash.Take(4).Reverse().ToArray()).Replace("-", "").ToLowerInvariant();

@@ -241,12 +241,11 @@ public partial class TorBondService : ITorBondService
             return string.Empty;
         }
         // Replace all non-alphanumeric chars with underscores and lowercase
-        var sanitized = ServiceNameRegex().Replace(domain.ToLowerInvariant(), "_");
         // Lowercasing first matters because the pattern keeps only a-z and 0-9, so uppercase
         // letters would otherwise become underscores. "Shop.Example-1.com" becomes
         // "shop_example_1_com". Different domains can collide: "a-b.com" and "a.b.com" both give
         // "a_b_com".
-        return sanitized;
+        return ServiceNameRegex().Replace(domain.ToLowerInvariant(), "_");
     }
 
     /// <summary>
