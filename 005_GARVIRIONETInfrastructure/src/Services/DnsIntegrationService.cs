@@ -150,7 +150,7 @@ public class DnsIntegrationService : IDnsIntegrationService
         // Remove old domains
         foreach (var domain in domainsToRemove)
         {
-            var deleteResult = await DeleteDnsRecordAsync(proxyHost.Id, activeProvider, provider, domain);
+            var deleteResult = await DeleteDnsRecordAsync(proxyHost.Id, domain);
             if (deleteResult.Success)
             {
                 result.RecordsDeleted++;
@@ -657,8 +657,6 @@ public class DnsIntegrationService : IDnsIntegrationService
 
     private async Task<DnsIntegrationResult> DeleteDnsRecordAsync(
         int proxyHostId,
-        DnsProviderConfig providerConfig, 
-        IDnsProvider provider, 
         string domain)
     {
         try
