@@ -140,8 +140,7 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
         var id = await CreateProxyHostAsync(await cluster.A.SignInAsync(), "synced.example.test");
 
         var config = Path.Combine(cluster.B.Dir, "conf.d", $"proxy-host-{id}.conf");
-        Assert.True(await ApiFixture.Until(() => Task.FromResult(File.Exists(config))));
-        Assert.Contains("server_name synced.example.test;", File.ReadAllText(config));
+        Assert.True(await ApiFixture.Until(() => Task.FromResult(File.Exists(config) && File.ReadAllText(config).Contains("server_name synced.example.test;"))));
         var onB = await (await cluster.B.SignInAsync()).GetFromJsonAsync<ProxyHostDto>($"/api/proxyhosts/{id}");
         Assert.Equal("synced.example.test", onB!.DomainNames.Single());
     }
@@ -161,7 +160,8 @@ public sealed class ClusterTests : IClassFixture<ClusterFixture>
         Assert.True(await ApiFixture.Until(async () => (await b.GetFromJsonAsync<ProxyHostDto>($"/api/proxyhosts/{id}"))!.Locations.SingleOrDefault()?.ForwardPort == 18701));
         Assert.Equal(listId, (await b.GetFromJsonAsync<ProxyHostDto>($"/api/proxyhosts/{id}"))!.AccessListId);
         Assert.Equal("sd:team", (await b.GetFromJsonAsync<AccessListDto>($"/api/accesslists/{listId}"))!.ExternalRef);
-        Assert.Contains($"access-list-{listId}.conf;", File.ReadAllText(Path.Combine(cluster.B.Dir, "conf.d", $"proxy-host-{id}.conf")));
+        var config = Path.Combine(cluster.B.Dir, "conf.d", $"proxy-host-{id}.conf");
+        Assert.True(await ApiFixture.Until(() => Task.FromResult(File.Exists(config) && File.ReadAllText(config).Contains($"access-list-{listId}.conf;"))));
     }
 
     [Fact]
