@@ -3,8 +3,8 @@
 // SocksPort startingSocksPort+i, ControlPort startingControlPort+i, DataDirectory {dataDirectoryBase}/tor_{port}),
 // with a HiddenServiceDir {DataDirectory}/hs_{name} for each listed hidden service, so tor writes the
 // hs_{name}/hostname files the service reads. When {config-dir}/.reload appears it is deleted, the torrc files
-// are rewritten, running tors get SIGHUP, instances no longer listed are stopped, new ones started, and
-// hs_ folders no longer listed are removed.
+// are rewritten, running tors get SIGHUP (one that dies of it is started again), instances no longer listed are
+// stopped, new ones started, and hs_ folders no longer listed are removed.
 // Without internet tor never bootstraps, but it listens on its SocksPort and makes the onion keys.
 // Start: dotnet run --project stubs/TorBond -- --config-dir /var/lib/solmerex/torbond
 //        [--data-dir /var/lib/solmerex/tor-data --socks-port 9060 --control-port 9150 --count 3 --tor /usr/bin/tor]
@@ -105,7 +105,8 @@ void Apply()
             Log($"tor_{port}: reloading (SIGHUP to {process.Id})");
             kill(process.Id, 1);
         }
-        else
+        // A tor that has not set up its signal handlers yet is ended by SIGHUP; it is started again on the new torrc.
+        if (process is null || process.WaitForExit(500))
         {
             process = Process.Start(new ProcessStartInfo(torPath, ["-f", torrcPath]))!;
             running[port] = process;
