@@ -162,7 +162,9 @@ public sealed class ProxyHostRoutingService(
         }
     }
 
-    public void Dispose() => cts?.Dispose();
+    // Cancels rather than disposes, as BackgroundService does: when the host is stopped from outside while
+    // Main's RunAsync stops and disposes it too (as under a test host), StopAsync can follow Dispose.
+    public void Dispose() => cts?.Cancel();
 
     // === Background refresh loop ===
 
