@@ -24,5 +24,6 @@ public interface IAuditLogService
     Task<AuditLog> LogEventAsync(string eventType, string action, int? userId = null, bool success = true, string? changeData = null, string? errorMessage = null, string? ipAddress = null, string? metadata = null);
     Task<IEnumerable<AuditLog>> GetAuditLogsAsync(string? eventType = null, int? userId = null, string? entityType = null, DateTime? startDate = null, DateTime? endDate = null, int limit = 100);
     Task<IEnumerable<AuditLog>> GetEntityAuditLogsAsync(string entityType, int entityId, int limit = 50);
+    Task<AuditLog?> GetAuditLogAsync(int id);
     Task<int> CleanupOldLogsAsync(int retentionDays);
 }

@@ -69,9 +69,9 @@ public interface IDnsIntegrationService
     Task<DnsOperationResult> TestProviderConnectionAsync(DnsProviderConfig config);
     
     /// <summary>
-    /// List available zones from the active DNS provider
+    /// List available zones from the given DNS provider settings, or from the active provider
     /// </summary>
-    Task<DnsOperationResult<IEnumerable<string>>> ListZonesAsync();
+    Task<DnsOperationResult<IEnumerable<string>>> ListZonesAsync(DnsProviderConfig? config = null);
     
     /// <summary>
     /// Get DNS records managed by this tool

@@ -140,8 +140,10 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
     public async Task Audit_logs_list_with_filters_per_entity_event_types_and_cleanup()
     {
         var client = await api.SignInAsync("audit@example.test");
-        await AddAuditLogAsync("LongAgo", -100);
+        var longAgo = await AddAuditLogAsync("LongAgo", -100);
+        await AddAuditLogAsync("Recent", 0, 1000);
         var audit = new AuditLogClientService(client);
+        Assert.Equal(longAgo, (await client.GetFromJsonAsync<JsonElement>($"/api/auditlogs/{longAgo}")).GetProperty("id").GetInt32());
 
         dynamic row = Assert.Single((await audit.GetAuditLogsAsync(eventType: "UserRegistered", entityType: "User"))!, r => ((AuditLogEntry)r).EntityName == "first-admin@example.test");
         Assert.Equal("Created", (string)row.Action);
@@ -314,12 +316,14 @@ public sealed class AdminTests : IClassFixture<ApiFixture>
         await (Task)typeof(MetricsAggregationBackgroundService).GetMethod("AggregateMetricsAsync", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(aggregation, null)!;
     }
 
-    private async Task AddAuditLogAsync(string eventType, int days)
+    private async Task<int> AddAuditLogAsync(string eventType, int days, int count = 1)
     {
         using var scope = api.Services.CreateScope();
         var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
-        db.AuditLogs.Add(new AuditLog { EventType = eventType, Action = "Updated", NodeId = "test", Timestamp = DateTime.UtcNow.AddDays(days) });
+        var logs = Enumerable.Range(0, count).Select(_ => new AuditLog { EventType = eventType, Action = "Updated", NodeId = "test", Timestamp = DateTime.UtcNow.AddDays(days) }).ToList();
+        db.AuditLogs.AddRange(logs);
         await db.SaveChangesAsync();
+        return logs[^1].Id;
     }
 
     private static async Task<JsonElement> Json(Task<HttpResponseMessage> response) =>

@@ -63,6 +63,8 @@ public sealed class DnsTests : IClassFixture<ApiFixture>, IClassFixture<Techniti
             new TestDnsProviderConnectionDto("technitium", dns.Url, token))).Content.ReadFromJsonAsync<JsonElement>();
 
         Assert.True((await Test("good-token")).GetProperty("success").GetBoolean());
+        var zones = await client.PostAsJsonAsync("/api/dns/zones", new TestDnsProviderConnectionDto("technitium", dns.Url, "good-token"));
+        Assert.Equal(["example.test"], (await zones.Content.ReadFromJsonAsync<DnsZoneListDto>())!.Zones);
         var wrong = await Test("wrong-token");
         Assert.False(wrong.GetProperty("success").GetBoolean());
         Assert.Contains("Invalid token", wrong.GetProperty("message").GetString());

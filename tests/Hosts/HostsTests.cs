@@ -128,6 +128,9 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         Assert.Contains("proxy_read_timeout 45s;", config);
         Assert.Contains($"zone=garvirio_ratelimit_host_{host.Id}", File.ReadAllText(Conf("rate-limit-zones.conf")));
         Assert.Contains(await client.GetFromJsonAsync<ProxyHostDto[]>("/api/proxyhosts"), h => h.Id == host.Id);
+
+        var gated = await Created<ProxyHostDto>(client.PostAsJsonAsync("/api/proxyhosts", ApiFixture.NewProxyHost("gate.hosts.test") with { TrafficGateEnabled = true, EnableFileDownloadOptimization = true }));
+        Assert.Single(System.Text.RegularExpressions.Regex.Matches(File.ReadAllText(Conf($"proxy-host-{gated.Id}.conf")), "proxy_read_timeout 3600s;"));
     }
 
     [Fact]
@@ -210,6 +213,7 @@ public sealed class HostsTests : IClassFixture<HostsFixture>
         var answer = await ServeAsync(file, "old.hosts.test", "/a?x=1");
         Assert.Equal(HttpStatusCode.Found, answer.StatusCode);
         Assert.Equal("https://new.hosts.test/a?x=1", answer.Headers.Location!.ToString());
+        Assert.Equal(HttpStatusCode.NotFound, (await ServeAsync(file, "old.hosts.test", "/.well-known/acme-challenge/none")).StatusCode);
 
         var edit = await client.PutAsJsonAsync($"/api/redirectionhosts/{redirect.Id}", new UpdateRedirectionHostDto(["old.hosts.test"], "https", "new2.hosts.test", 308, false, null, null, null, null, null));
         Assert.Equal(HttpStatusCode.NoContent, edit.StatusCode);

@@ -69,8 +69,12 @@ public sealed class TrafficGateTests : IAsyncLifetime
         MaintenanceEstimatedEnd = maintenance ? new DateTime(2030, 1, 2, 15, 30, 0, DateTimeKind.Utc) : null,
     };
 
-    private Task<HttpResponseMessage> GetAsync(string host, string path) =>
-        gate.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri($"http://{host}") }).GetAsync(path);
+    private Task<HttpResponseMessage> GetAsync(string host, string path, string forwardedFor = "198.51.100.1")
+    {
+        var client = gate.CreateClient(new WebApplicationFactoryClientOptions { BaseAddress = new Uri($"http://{host}") });
+        client.DefaultRequestHeaders.Add("X-Forwarded-For", forwardedFor);
+        return client.GetAsync(path);
+    }
 
     [Fact]
     public async Task Forwards_a_gated_host_to_its_upstream()
@@ -104,8 +108,9 @@ public sealed class TrafficGateTests : IAsyncLifetime
     [Fact]
     public async Task Upstream_429_rate_limits_the_client_at_the_gate_with_Retry_After()
     {
-        var first = await GetAsync("app.test", "/limited");
-        var second = await GetAsync("app.test", "/hello");
+        // As nginx forwards them: the client's own X-Forwarded-For with its connection's address appended.
+        var first = await GetAsync("app.test", "/limited", "203.0.113.7, 198.51.100.1");
+        var second = await GetAsync("app.test", "/hello", "203.0.113.8, 198.51.100.1");
         Assert.Equal(HttpStatusCode.TooManyRequests, first.StatusCode);
         Assert.Equal(HttpStatusCode.TooManyRequests, second.StatusCode);
         Assert.True(int.Parse(second.Headers.GetValues("Retry-After").Single()) is > 0 and <= 30);

@@ -112,8 +112,7 @@ public class AuditLogsController : ControllerBase
     {
         try
         {
-            var logs = await auditLogService.GetAuditLogsAsync(limit: 1000);
-            var log = logs.FirstOrDefault(l => l.Id == id);
+            var log = await auditLogService.GetAuditLogAsync(id);
 
             if (log == null)
             {

@@ -284,6 +284,22 @@ public class DnsProvidersController : ControllerBase
     }
 
     /// <summary>
+    /// List DNS zones with unsaved provider settings (for new providers being configured)
+    /// </summary>
+    [HttpPost("zones")]
+    public async Task<ActionResult<DnsZoneListDto>> ListZonesWithConfig([FromBody] TestDnsProviderConnectionDto dto)
+    {
+        // As for the connection test, only the type, URL and token are used and nothing is saved.
+        var result = await this.dnsIntegration.ListZonesAsync(new DnsProviderConfig
+        {
+            ProviderType = dto.ProviderType,
+            ApiBaseUrl = dto.ApiBaseUrl,
+            ApiToken = dto.ApiToken
+        });
+        return this.Ok(new DnsZoneListDto(result.Success, result.Data ?? Enumerable.Empty<string>(), result.ErrorMessage));
+    }
+
+    /// <summary>
     /// Get DNS integration status
     /// </summary>
     [HttpGet("status")]

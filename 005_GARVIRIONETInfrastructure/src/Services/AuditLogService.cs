@@ -360,6 +360,18 @@ public class AuditLogService : IAuditLogService
     }
 
     /// <summary>
+    /// Get one audit log entry by its id; null when there is none
+    /// </summary>
+    public async Task<AuditLog?> GetAuditLogAsync(int id)
+    {
+        using var scope = this.scopeFactory.CreateScope();
+        var dbContext = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        return await dbContext.AuditLogs
+            .Include(a => a.User)
+            .FirstOrDefaultAsync(a => a.Id == id);
+    }
+
+    /// <summary>
     /// Clean up old audit logs based on retention policy
     /// </summary>
     public async Task<int> CleanupOldLogsAsync(int retentionDays)

@@ -457,9 +457,9 @@ public class DnsIntegrationService : IDnsIntegrationService
 
     #region Zone Operations
 
-    public async Task<DnsOperationResult<IEnumerable<string>>> ListZonesAsync()
+    public async Task<DnsOperationResult<IEnumerable<string>>> ListZonesAsync(DnsProviderConfig? config = null)
     {
-        var activeProvider = await GetActiveProviderAsync();
+        var activeProvider = config ?? await GetActiveProviderAsync();
         if (activeProvider == null)
         {
             return DnsOperationResult<IEnumerable<string>>.Fail("No active DNS provider configured");

@@ -573,7 +573,8 @@ public class NginxConfigService : INginxConfigService
             config.AppendLine("        proxy_cache off;");
             config.AppendLine("        proxy_intercept_errors off;");
             config.AppendLine("        send_timeout 3600s;");
-            if (!proxyHost.AllowWebsocketUpgrade)
+            // The upgrade block below sets both timeouts for websocket and traffic-gate hosts.
+            if (!proxyHost.AllowWebsocketUpgrade && !proxyHost.TrafficGateEnabled)
             {
                 config.AppendLine("        proxy_read_timeout 3600s;");
                 config.AppendLine("        proxy_send_timeout 3600s;");
@@ -652,7 +653,10 @@ public class NginxConfigService : INginxConfigService
             ? $"$request_uri"
             : string.Empty;
         
-        config.AppendLine($"    return {redirectionHost.ForwardHttpCode} {redirectionHost.ForwardScheme}://{redirectionHost.ForwardDomainName}{destination};");
+        // Inside a location, so that the ACME challenge location above is matched first.
+        config.AppendLine("    location / {");
+        config.AppendLine($"        return {redirectionHost.ForwardHttpCode} {redirectionHost.ForwardScheme}://{redirectionHost.ForwardDomainName}{destination};");
+        config.AppendLine("    }");
 
         if (!string.IsNullOrWhiteSpace(redirectionHost.AdvancedConfig))
         {

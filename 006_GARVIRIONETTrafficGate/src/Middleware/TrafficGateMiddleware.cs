@@ -407,9 +407,10 @@ public class TrafficGateMiddleware
         var forwardedFor = context.Request.Headers["X-Forwarded-For"].FirstOrDefault();
         if (!string.IsNullOrEmpty(forwardedFor))
         {
-            // X-Forwarded-For can contain multiple IPs, take the first one
+            // X-Forwarded-For can contain multiple IPs; the client may send its own, so take the
+            // last one, which nginx appends from the connection
             var ips = forwardedFor.Split(',', StringSplitOptions.RemoveEmptyEntries);
-            return ips[0].Trim();
+            return ips[^1].Trim();
         }
 
         var realIp = context.Request.Headers["X-Real-IP"].FirstOrDefault();

@@ -152,6 +152,19 @@ public class DnsClientService : IDnsClientService
         }
     }
 
+    public async Task<DnsZoneListDto?> ListZonesAsync(TestDnsProviderConnectionDto dto)
+    {
+        try
+        {
+            var response = await httpClient.PostAsJsonAsync("/api/dns/zones", dto);
+            return await response.Content.ReadFromJsonAsync<DnsZoneListDto>();
+        }
+        catch
+        {
+            return null;
+        }
+    }
+
     public async Task<DnsIntegrationStatusDto?> GetStatusAsync()
     {
         try

@@ -27,6 +27,10 @@ namespace GARVIRIO.NET.Web.Services
 
         // Zone & record management
         Task<DnsZoneListDto?> ListZonesAsync();
+        /// <summary>
+        /// Lists zones with unsaved connection settings; the overload above uses the active provider.
+        /// </summary>
+        Task<DnsZoneListDto?> ListZonesAsync(TestDnsProviderConnectionDto dto);
         Task<DnsIntegrationStatusDto?> GetStatusAsync();
         /// <summary>
         /// proxyHostId is optional and defaults to null.

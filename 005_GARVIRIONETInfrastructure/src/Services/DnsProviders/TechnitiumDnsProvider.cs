@@ -115,7 +115,7 @@ public class TechnitiumDnsProvider : IDnsProvider
         try
         {
             var client = CreateHttpClient(config);
-            var url = $"api/zones/records/get?token={HttpUtility.UrlEncode(config.ApiToken)}&domain={HttpUtility.UrlEncode(zone)}&zone={HttpUtility.UrlEncode(zone)}";
+            var url = $"api/zones/records/get?token={HttpUtility.UrlEncode(config.ApiToken)}&domain={HttpUtility.UrlEncode(zone)}&zone={HttpUtility.UrlEncode(zone)}&listZone=true";
             
             var response = await client.GetAsync(url);
             var content = await response.Content.ReadAsStringAsync();

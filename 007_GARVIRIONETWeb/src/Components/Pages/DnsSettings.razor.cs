@@ -1197,7 +1197,12 @@ public class DnsSettings : ComponentBase
     {
         try
         {
-            var result = await DnsService.ListZonesAsync();
+            // The form's URL and token when a token is entered (a new provider always has one);
+            // else, as when editing with the stored token kept, the active provider's zones.
+            var result = string.IsNullOrEmpty(editingProvider?.ApiToken)
+                ? await DnsService.ListZonesAsync()
+                : await DnsService.ListZonesAsync(new TestDnsProviderConnectionDto(
+                    editingProvider.ProviderType, editingProvider.ApiBaseUrl ?? string.Empty, editingProvider.ApiToken));
             // The null-conditional covers a null result, and an empty zone list counts as no
             // zones. On this path availableZones keeps whatever an earlier fetch loaded.
             if (result?.Success == true && result.Zones.Any())
